@@ -1,0 +1,7 @@
+/// <summary>
+/// Holds the account email read with the other settings.
+/// </summary>
+public class AuthSettings
+{
+    public string Email { get; set; }
+}
