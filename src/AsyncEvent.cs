@@ -73,7 +73,7 @@ public sealed class ContinuousAsyncEvent : AsyncEvent
     private readonly int _intervalMs;
     private int _last;
 
-    public ContinuousAsyncEvent(Func<bool> condition, Action actionWhileTrue, Action actionOnceFalse, int intervalMilliseconds, string id = null) : base(id)
+    public ContinuousAsyncEvent(Func<bool> condition, Action actionWhileTrue, Action actionOnceFalse, int intervalMilliseconds = 0, string id = null) : base(id)
     {
         _condition = condition ?? (() => false);
         _whileTrue = actionWhileTrue ?? (() => { });

@@ -4,4 +4,5 @@
 public class AuthSettings
 {
     public string Email { get; set; }
+    public string ServerUrl { get; set; } = "https://mods.example";
 }

@@ -306,24 +306,24 @@ public class BreakingBad : DynamicEventBase
             HandleEventBlip(location, context, sprite: (BlipSprite)864);
 
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-            condition: () => Game.Player.Character.Position.DistanceTo(location) <= DespawnDistance,
-            whileIsTrue: delegate { },
-            runWhenConditionMet: delegate
+            () => Game.Player.Character.Position.DistanceTo(location) <= DespawnDistance,
+            delegate { },
+            delegate
             {
                 InProgress = false;
                 foreach (var entity in SpawnedEntities)
                     entity.MarkAsNoLongerNeeded();
             },
-            repeatEvery: 1000
+            1000
         ));
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-            condition: () => Game.Player.Character.Position.DistanceTo(location) >= 150f,
-            whileIsTrue: delegate { },
-            runWhenConditionMet: delegate
+            () => Game.Player.Character.Position.DistanceTo(location) >= 150f,
+            delegate { },
+            delegate
             {
                 Scenario(context);
             },
-            repeatEvery: 1000
+            1000
         ));
     }
     private void Scenario(EventContext context)
@@ -389,9 +389,9 @@ public class BreakingBad : DynamicEventBase
         // against InProgress. It sends the surviving allies away in the van and releases every
         // spawned entity.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-            condition: () => InProgress,
-            whileIsTrue: delegate { },
-            runWhenConditionMet: delegate
+            () => InProgress,
+            delegate { },
+            delegate
             {
                 Jesse.AttachedBlip.Delete();
                 Heis.AttachedBlip.Delete();
@@ -416,16 +416,16 @@ public class BreakingBad : DynamicEventBase
                             // The cruise order waits on Jesse's in-vehicle state so Walter does
                             // not leave before his passenger is handled.
                             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                                condition: () => !Jesse.IsInVehicle(),
-                                whileIsTrue: delegate { },
-                                runWhenConditionMet: delegate
+                                () => !Jesse.IsInVehicle(),
+                                delegate { },
+                                delegate
                                 {
                                     Heis.Task.CruiseWithVehicle(Van, 30f, DrivingStyle.Normal);
                                     // Clearing BlockPermanentEvents hands the driver back to
                                     // normal ambient reactions once the scripted part is over.
                                     Heis.BlockPermanentEvents = false;
                                 },
-                                repeatEvery: 1000
+                                1000
                             ));
                         }
                         else
@@ -449,14 +449,14 @@ public class BreakingBad : DynamicEventBase
                 foreach (var entity in SpawnedEntities)
                     entity.MarkAsNoLongerNeeded();
             },
-            repeatEvery: 1000
+            1000
         ));
 
         // Reward step, polled every 1000 ms on whether any enemy is still alive.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-            condition: () => Enemies.Any(e => e.IsAlive),
-            whileIsTrue: delegate { },
-            runWhenConditionMet: delegate
+            () => Enemies.Any(e => e.IsAlive),
+            delegate { },
+            delegate
             {
                 // Does nothing if the event has already been ended by another step.
                 if (!InProgress) return;
@@ -480,9 +480,9 @@ public class BreakingBad : DynamicEventBase
                 // The hand-over is tied to Walter's distance to the player, with a 2-unit
                 // threshold, checked every second.
                 GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                    condition: () => Heis.Position.DistanceTo(Game.Player.Character.Position) >= 2f,
-                    whileIsTrue: delegate { },
-                    runWhenConditionMet: delegate
+                    () => Heis.Position.DistanceTo(Game.Player.Character.Position) >= 2f,
+                    delegate { },
+                    delegate
                     {
                         Heis.Task.ClearAll();
                         Heis.Weapons.Select(WeaponHash.Unarmed);
@@ -493,24 +493,24 @@ public class BreakingBad : DynamicEventBase
                         SpawnBriefcase(Heis.Position,context);
                         InProgress = false;
                     },
-                    repeatEvery: 1000
+                    1000
                 ));
                 // Completion is recorded as soon as the reward step runs, before the hand-over
                 // finishes.
                 Completed = new Dictionary<string, bool> { { CurrentEncounter.Id, true } };
             },
-            repeatEvery: 1000
+            1000
         ));
 
         // Tied to both allies being alive; its callback ends the event so the wind-down runs.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-            condition: () => Jesse.IsAlive && Heis.IsAlive,
-            whileIsTrue: delegate { },
-            runWhenConditionMet: delegate
+            () => Jesse.IsAlive && Heis.IsAlive,
+            delegate { },
+            delegate
             {
                 InProgress = false;
             },
-            repeatEvery: 1000
+            1000
         ));
     }
     private void SpawnBriefcase(Vector3 position, EventContext context)

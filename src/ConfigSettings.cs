@@ -85,6 +85,7 @@ public class ConfigSettings
         General.EnablePedGroups = config.GetValue("General", "ENABLE_PED_GROUPS", true);
 
         Auth.Email = config.GetValue("Auth", "Email", "na");
+        Auth.ServerUrl = config.GetValue("Auth", "SERVER_URL", "https://mods.example");
         // With no MOD_TOGGLE_KEY entry the key is Keys.None.
         General.ModToggleKey = config.GetValue("General", "MOD_TOGGLE_KEY", Keys.None);
         LogOnScreen = config.GetValue("General", "LOG_ON_SCREEN", false);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using StopAndFrisk;
 public static class CrimeDetector
 {
     private const int DontInfluenceWantedLevelFlag = 42;

@@ -1,3 +1,5 @@
+using GTA;
+
 public static class CustomPedFlags
 {
     /// <summary>

@@ -37,6 +37,10 @@ public static class DebugService
     /// Pass -1 to flip the flag; any other value forces it, with 0 meaning off and anything nonzero
     /// meaning on.
     /// </summary>
+    public enum DebugMode { OFF, ON }
+
+    public static void ToggleDebugMode(DebugMode mode) => ToggleDebugMode((int)mode);
+
     public static void ToggleDebugMode(int forceValue = -1)
     {
         if (forceValue != -1)
@@ -194,9 +198,9 @@ public static class DebugService
     /// Log is gated by EXTREME_LOGGING, while PlainLog still also requires DEBUG_MODE, so both must
     /// be on for output.
     /// </summary>
-    public static void Log(string message, Ped? npc = null, bool timestamp = true)
+    public static void Log(string message, Ped? npc = null, bool timestamp = true, bool force = false)
     {
-        if (!EXTREME_LOGGING)
+        if (!EXTREME_LOGGING && !force)
         {
             return;
         }

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using GTA.Native;
 using GTA.UI;
-using Immersify.Extensions;
 
 /// <summary>
 /// Swaps at most one nearby traffic car per 10-second window and tags each swap so the same car is

@@ -4,7 +4,6 @@ using System.Linq;
 using GTA;
 using GTA.Math;
 using GTA.Native;
-using ImmersifyII;
 
 public class DriveBy : DynamicEventBase
 {

@@ -92,8 +92,8 @@ public static class DriversThreatResponder
         // reached again.
         var key = $"threatenedPedHandling:{ped.Handle}";
         GlobalAsync.Ensure(key, () => new ContinuousAsyncEvent(
-            condition: () => ped.IsInVehicle() && (IsPedThreatened(ped) || Game.GameTime - lastThreatenedAt[ped] <= 1500),
-            loopAction: () => {
+            () => ped.IsInVehicle() && (IsPedThreatened(ped) || Game.GameTime - lastThreatenedAt[ped] <= 1500),
+            () => {
                 if (IsPedThreatened(ped)) lastThreatenedAt[ped] = Game.GameTime;
                 // Brakes gently for the first 2000 ms, then pins speed to 0 every tick.
                 if (ped.IsInVehicle() && (Game.GameTime - ThreatenedAt <= 2000))
@@ -106,7 +106,7 @@ public static class DriversThreatResponder
                 pedsProcessStage[ped] = 1;
                 ped.Task.PlayAnimation("veh@busted_truck", "stay_in_car_crim", 8, -1, AnimationFlags.UpperBodyOnly | AnimationFlags.Secondary);
             },
-            fallbackAction: () => {
+            () => {
                 if (!ped.IsInVehicle() && !ped.IsFleeing) {
                     ped.Task.ReactAndFlee(Game.Player.Character);
                 }
@@ -117,13 +117,13 @@ public static class DriversThreatResponder
         // Second event, using the 4000 ms figure: stage 2 makes the ped leave the vehicle while
         // still threatened.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-            condition: () => IsPedThreatened(ped),
-            loopAction: () => {
+            () => IsPedThreatened(ped),
+            () => {
                 if (pedsProcessStage[ped] >= 2) return;
                 pedsProcessStage[ped] = 2;
                 ped.Task.LeaveVehicle(LeaveVehicleFlags.None);
             },
-            fallbackAction: () => {
+            () => {
                 if (!ped.IsInVehicle() && !ped.IsFleeing) {
                     ped.Task.ReactAndFlee(Game.Player.Character);
                 }
@@ -132,13 +132,13 @@ public static class DriversThreatResponder
 
         // Third event, using the 6000 ms figure: stage 3 sends the ped fleeing.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-            condition: () => IsPedThreatened(ped),
-            loopAction: () => {
+            () => IsPedThreatened(ped),
+            () => {
                 if (pedsProcessStage[ped] >= 3) return;
                 pedsProcessStage[ped] = 3;
                 ped.Task.ReactAndFlee(Game.Player.Character);
             },
-            fallbackAction: () => {
+            () => {
                 if (!ped.IsInVehicle() && !ped.IsFleeing) {
                     ped.Task.ReactAndFlee(Game.Player.Character);
                 }

@@ -142,8 +142,8 @@ public abstract class DynamicEventBase : IDynamicEventWithEncounter
 		SafeNative.Call(Hash.CENTRE_GPS_ON_FLASHING_REQUESTED_BLIP);
 
 		GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-		   checkCondition: () => InProgress && evtBlipRadius.Exists() ,
-		   mainAction: () => {
+		   () => InProgress && evtBlipRadius.Exists() ,
+		   () => {
 			   // One pulse grows from 0.9 to 2.3 in steps of 0.007, which is about 200 ticks,
 			   // while alpha falls from 200 toward 9.
 			   if (radius >= 2.3f)
@@ -156,7 +156,7 @@ public abstract class DynamicEventBase : IDynamicEventWithEncounter
 			   evtBlipRadius.Alpha = alpha;
 			   evtBlipRadius.Scale = radius;
 		   },
-		   cleanupAction: () => {
+		   () => {
 				evtBlip.Delete();
 				evtBlipRadius.Delete();
 		   },
@@ -165,18 +165,18 @@ public abstract class DynamicEventBase : IDynamicEventWithEncounter
 
 		// This stops the pulse from displaying once the player is 20 units or more from the blip.
 		GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-			checkCondition: () => evtBlip.Position.DistanceTo(Game.Player.Character.Position) >= 20,
-			mainAction: () => { },
-			cleanupAction: () => { evtBlipRadius.DisplayType = BlipDisplayType.NoDisplay; },
+			() => evtBlip.Position.DistanceTo(Game.Player.Character.Position) >= 20,
+			() => { },
+			() => { evtBlipRadius.DisplayType = BlipDisplayType.NoDisplay; },
 			1000
 		));
 
 		// The pulse blip is removed as soon as the point blip no longer exists, even while the
 		// event is still in progress.
 		GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-			checkCondition: () => evtBlip.Exists(),
-			mainAction: () => { },
-			cleanupAction: () => { evtBlipRadius.Delete(); },
+			() => evtBlip.Exists(),
+			() => { },
+			() => { evtBlipRadius.Delete(); },
 			1000
 		));
         
@@ -228,7 +228,7 @@ public abstract class DynamicEventBase : IDynamicEventWithEncounter
 		public float Radius { get; set; }
 		public virtual float Reward { get; set; } = 0f;
 
-		public EventEncounter(string id, Vector3 location, float radius)
+		public EventEncounter(string id, Vector3 location, float radius = 0f)
 		{
 			this.Id = id;
 			this.Location = location;

@@ -1,7 +1,6 @@
 using GTA;
 using GTA.Math;
 using GTA.Native;
-using ImmersifyII.src;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -145,7 +144,7 @@ public class Enemy
         SafeNative.Call(Hash.SET_PED_COMBAT_ATTRIBUTES, Actor, eCombatAttribute.CA_DISABLE_SECONDARY_TARGET, false);
 
 
-        Actor.IsEnemy = true;
+        Actor.SetCustomData("IsEnemy", true);
 
         foreach (var blip in Actor.AttachedBlips)
         {

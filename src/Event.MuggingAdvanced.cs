@@ -134,9 +134,9 @@ public class MuggingAdvanced : DynamicEventBase
 
         // Close watchdog
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                    shouldRun: () => Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) <= DespawnDistance,
-                    search: () => { },
-                    onSuccess: () =>
+                    () => Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) <= DespawnDistance,
+                    () => { },
+                    () =>
                     {
                         if (PlayerPickedUpWallet)
                         {
@@ -150,9 +150,9 @@ public class MuggingAdvanced : DynamicEventBase
         // Scenario is queued until the player is 150 or more units from Location, so the scene is
         // built away from the player.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                    shouldRun: () => Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) >= 150f,
-                    search: () => { },
-                    onSuccess: () =>
+                    () => Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) >= 150f,
+                    () => { },
+                    () =>
                     {
                         Scenario(context);
                     }, 1000));
@@ -226,9 +226,9 @@ public class MuggingAdvanced : DynamicEventBase
         // Polled every 200 ms. When the player interacts, ReturnWallet runs; that method checks
         // range, InProgress and the wallet flag itself.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                shouldRun: () => !victim.GetCustomDataAsBool("playerInteracted"),
-                search: () => { },
-                onSuccess: () => { ReturnWallet(); }, 200));
+                () => !victim.GetCustomDataAsBool("playerInteracted"),
+                () => { },
+                () => { ReturnWallet(); }, 200));
 
         // If the teleport did not land within 10 units of Location, the start counts as a failure,
         // and after the fourth failure the event ends.
@@ -246,9 +246,9 @@ public class MuggingAdvanced : DynamicEventBase
 
         // The victim's death completes and ends the event.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                shouldRun: () => victim.IsAlive,
-                search: () => { },
-                onSuccess: () =>
+                () => victim.IsAlive,
+                () => { },
+                () =>
                 {
                     Completed = new Dictionary<string, bool>() { { CurrentEncounter.Id, true } };
                     DebugService.Log($"[DynamicEvent | Mugging] Victim is dead! Aborting event & marking as complete", force: true);
@@ -274,9 +274,9 @@ public class MuggingAdvanced : DynamicEventBase
         mugger.Heading = HeadingTowards(mugger.Position, victim.Position);
 
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                shouldRun: () => Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) >= 50f,
-                search: () => { },
-                onSuccess: () =>
+                () => Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) >= 50f,
+                () => { },
+                () =>
                 {
                     mugger.Task.AimAt(victim, 15000);
                     // After the 15 s aim, the mugger escapes only if the player has not intruded
@@ -294,8 +294,8 @@ public class MuggingAdvanced : DynamicEventBase
         // Every second the hands-up animation is restarted if it stopped, and the heading is
         // reset, until the mugger flees or dies or the event ends.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                shouldRun: () => InProgress && !mugger.IsFleeing && !mugger.IsDead,
-                search: () =>
+                () => InProgress && !mugger.IsFleeing && !mugger.IsDead,
+                () =>
                 {
                     var dict = "mp_am_hold_up";
                     var anim = "handsup_base";
@@ -307,14 +307,14 @@ public class MuggingAdvanced : DynamicEventBase
                         victim.Heading = CurrentEncounter.VictimHeading;
                     }
                 },
-                onSuccess: () => { }, 1000));
+                () => { }, 1000));
 
         // The wallet drops at the mugger's position once the mugger is fleeing with health below
         // 200, or once the mugger is dead.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                shouldRun: () => (!mugger.IsFleeing || mugger.Health >= 200) && !mugger.IsDead,
-                search: () => { },
-                onSuccess: () =>
+                () => (!mugger.IsFleeing || mugger.Health >= 200) && !mugger.IsDead,
+                () => { },
+                () =>
                 {
                     if (!mugger.Exists()) return;
 
@@ -329,9 +329,9 @@ public class MuggingAdvanced : DynamicEventBase
                     // Player to pick  up the wallet
                     Action pickupWallet = () => { };
                     GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                            shouldRun: () => walletPickup != null && walletPickup.ObjectExists(),
-                            search: pickupWallet,
-                            onSuccess: () =>
+                            () => walletPickup != null && walletPickup.ObjectExists(),
+                            pickupWallet,
+                            () =>
                             {
                                 if (walletBlip != null && walletBlip.Exists())
                                 {
@@ -352,9 +352,9 @@ public class MuggingAdvanced : DynamicEventBase
         // When the player comes within 15 units, the mugger reacts: with r in 0 to 4, three of
         // five outcomes fight and two flee.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                shouldRun: () => mugger.Position.DistanceTo(Game.Player.Character.Position) >= 15f && InProgress,
-                search: () => { },
-                onSuccess: () =>
+                () => mugger.Position.DistanceTo(Game.Player.Character.Position) >= 15f && InProgress,
+                () => { },
+                () =>
                 {
                     PlayerIntruded = true;
 
@@ -372,8 +372,8 @@ public class MuggingAdvanced : DynamicEventBase
         // The threat and the victim's begging play once the player is within 40 units, with the
         // beg coming 1.5 s later.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                shouldRun: () => Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) >= 40f,
-                search: () => { }, onSuccess: () =>
+                () => Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) >= 40f,
+                () => { }, () =>
                 {
                     mugger.PlayAmbientSpeech("CHALLENGE_THREATEN");
                     GlobalAsync.AddAsyncEvent(new DelayedAsyncEvent(1500, () =>
@@ -385,7 +385,7 @@ public class MuggingAdvanced : DynamicEventBase
         // Teardown for when InProgress turns false: it removes the wallet and its blip, releases
         // the victim and spawned peds, and deletes the victim blip.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                shouldRun: () => InProgress, search: () => { }, onSuccess: () =>
+                () => InProgress, () => { }, () =>
                 {
                     if (walletPickup != null && walletPickup.Exists())
                     {
@@ -424,9 +424,9 @@ public class MuggingAdvanced : DynamicEventBase
 
         // Failsafe to end the event when the mugger got away
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                shouldRun: () => InProgress && Game.Player.Character.Position.DistanceTo(mugger.Position) <= DespawnDistance,
-                search: () => { },
-                onSuccess: () =>
+                () => InProgress && Game.Player.Character.Position.DistanceTo(mugger.Position) <= DespawnDistance,
+                () => { },
+                () =>
                 {
                     if (mugger.IsFleeing && !PlayerPickedUpWallet)
                     {
@@ -443,7 +443,7 @@ public class MuggingAdvanced : DynamicEventBase
                         InProgress = false;
                     }
                 },
-                pollMs: 500));
+                500));
     }
 
     // ---------- Helpers ----------

@@ -99,9 +99,9 @@ public static class GangData
     public static void UseDynamic() => _impl = new GangDataDynamicAdapter();
 
     // Delegates
-    public static List<object> Gangs => _impl.Gangs;
-    public static object FindGangBy(object attr, object val) => _impl.FindGangBy(attr, val);
-    public static object GetPedGang(Ped p) => _impl.GetPedGang(p);
+    public static List<Gang> Gangs => _impl.Gangs.Cast<Gang>().ToList();
+    public static Gang FindGangBy(object attr, object val) => (Gang)_impl.FindGangBy(attr, val);
+    public static Gang GetPedGang(Ped p) => (Gang)_impl.GetPedGang(p);
     public static bool IsPedAndPlayerSameGang(Ped npc) => _impl.IsPedAndPlayerSameGang(npc);
     public static bool IsPedAndPedSameGang(Ped npc1, Ped npc2) => _impl.IsPedAndPedSameGang(npc1, npc2);
     public static bool IsPedGangMember(Ped npc) => _impl.IsPedGangMember(npc);

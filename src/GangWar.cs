@@ -4,7 +4,6 @@ using System.Linq;
 using GTA;
 using GTA.Math;
 using GTA.Native;
-using static DynamicEventsStatic;
 using static GangDataStatic;
 
 /// <summary>
@@ -119,7 +118,7 @@ public class GangWar : DynamicEventBase
                 () => { }, 
                 () => { Scenario(context, eventBlip); }, 
                 1000,
-                performIfOriginalCompletionParametersAreMet: null));
+                null));
 
         // The event stops being in progress once the player moves beyond DespawnDistance. This in
         // turn triggers the cleanup watcher below.
@@ -128,7 +127,7 @@ public class GangWar : DynamicEventBase
                 () => { }, 
                 () => { InProgress = false; },
                 1000,
-                performIfOriginalCompletionParametersAreMet: null));
+                null));
 
     }
 
@@ -274,8 +273,8 @@ public class GangWar : DynamicEventBase
                 Completed = new Dictionary<string, bool> { [CurrentEncounter.Id] = true };
                 InProgress = false;
             },
-            completedTimeout: 1000,
-            performIfOriginalCompletionParametersAreMet: null));
+            1000,
+            null));
 
         // Cleanup runs once InProgress turns false, whether from the fight ending or the player
         // leaving.
@@ -310,7 +309,7 @@ public class GangWar : DynamicEventBase
                 }
             ,
             1000,
-            performIfOriginalCompletionParametersAreMet: null));
+            null));
 
 
         if (CurrentEncounter.SupportVehicles)

@@ -134,17 +134,17 @@ public class GangWarAdvanced : DynamicEventBase
         // The fight is only staged once the player is at least 150 from the location, so the
         // spawning happens out of the player's close view.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-            condition: () => Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) >= 150,
-            action: () => { },
-            onComplete: () => Scenario(context, eventBlip)
+            () => Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) >= 150,
+            () => { },
+            () => Scenario(context, eventBlip)
         ));
 
         // This watcher ends the event once the player is within DespawnDistance (180); that also
         // stops the melee watchers and triggers the cleanup watcher.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-            condition: () => Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) <= DespawnDistance,
-            action: () => { },
-            onComplete: () => InProgress = false
+            () => Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) <= DespawnDistance,
+            () => { },
+            () => InProgress = false
         ));
     }
 
@@ -232,9 +232,9 @@ public class GangWarAdvanced : DynamicEventBase
                 PedWeaponsManager.Instance.ForceGiveMeleeToPed(f);
                 f.CanSwitchWeapons = false;
                 GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                    condition: () => f.IsAlive && InProgress && f.Weapons.Current.Group != WeaponGroup.Melee,
-                    action: () => { f.Weapons.RemoveAll(); PedWeaponsManager.Instance.ForceGiveMeleeToPed(f); },
-                    onComplete: () => { },
+                    () => f.IsAlive && InProgress && f.Weapons.Current.Group != WeaponGroup.Melee,
+                    () => { f.Weapons.RemoveAll(); PedWeaponsManager.Instance.ForceGiveMeleeToPed(f); },
+                    () => { },
                     200
             ));
             }
@@ -278,9 +278,9 @@ public class GangWarAdvanced : DynamicEventBase
                 PedWeaponsManager.Instance.ForceGiveMeleeToPed(f);
                 f.CanSwitchWeapons = false;
                 GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                    condition: () => f.IsAlive && InProgress && f.Weapons.Current.Group != WeaponGroup.Melee,
-                    action: () => { f.Weapons.RemoveAll(); PedWeaponsManager.Instance.ForceGiveMeleeToPed(f); },
-                    onComplete: () => { },
+                    () => f.IsAlive && InProgress && f.Weapons.Current.Group != WeaponGroup.Melee,
+                    () => { f.Weapons.RemoveAll(); PedWeaponsManager.Instance.ForceGiveMeleeToPed(f); },
+                    () => { },
                     200
             ));
             }
@@ -303,9 +303,9 @@ public class GangWarAdvanced : DynamicEventBase
 
         // completion watcher
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-            condition: () => gang1Members.Any(m => m.Exists() && !m.IsDead) && gang2Members.Any(m => m.Exists() && !m.IsDead) && InProgress,
-            action: () => { },
-            onComplete: () =>
+            () => gang1Members.Any(m => m.Exists() && !m.IsDead) && gang2Members.Any(m => m.Exists() && !m.IsDead) && InProgress,
+            () => { },
+            () =>
             {
                 // Both directions are checked; only the side whose enemies are all dead or gone
                 // gets sent to vehicles, so a fight ended early by the event stopping moves
@@ -319,9 +319,9 @@ public class GangWarAdvanced : DynamicEventBase
 
         // cleanup
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-            condition: () => InProgress,
-            action: () => { },
-            onComplete: () =>
+            () => InProgress,
+            () => { },
+            () =>
             {
                 gang1Members.ForEach(m => { if (m.AttachedBlip != null) m.AttachedBlip.Delete(); m.MarkAsNoLongerNeeded(); });
                 gang2Members.ForEach(m => { if (m.AttachedBlip != null) m.AttachedBlip.Delete(); m.MarkAsNoLongerNeeded(); });

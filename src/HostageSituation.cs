@@ -176,11 +176,11 @@ public class HostageSituation : DynamicEventBase
         // Dynamic Event Cancel -> distance out of range
         GlobalAsync.AddAsyncEvent(
             new ContinuousAsyncEvent(
-                runCondition: () => Game.Player.Character.Position.DistanceTo(location) <= 200f,
-                codeToRun: () =>
+                () => Game.Player.Character.Position.DistanceTo(location) <= 200f,
+                () =>
                 {
                 },
-                codeWhenConditionFalse: () =>
+                () =>
                 {
                     // Leaving the 200-unit radius only clears InProgress. That also ends the
                     // blip-fade loop below, which then releases hostages, props and the team.
@@ -193,11 +193,11 @@ public class HostageSituation : DynamicEventBase
         // units away.
         GlobalAsync.AddAsyncEvent(
             new ContinuousAsyncEvent(
-                runCondition: () => Game.Player.Character.Position.DistanceTo(location) >= 120f,
-                codeToRun: () =>
+                () => Game.Player.Character.Position.DistanceTo(location) >= 120f,
+                () =>
                 {
                 },
-                codeWhenConditionFalse: () =>
+                () =>
                 {
                     Scenario(context);
                 }
@@ -258,15 +258,15 @@ public class HostageSituation : DynamicEventBase
             }
             GlobalAsync.AddAsyncEvent(
                 new ContinuousAsyncEvent(
-                    runCondition: () => attacker.Position.DistanceTo(Game.Player.Character.Position) >= attackerInfo.FightingDistance && !attacker.CanSeePlayer(),
-                    codeToRun: () =>
+                    () => attacker.Position.DistanceTo(Game.Player.Character.Position) >= attackerInfo.FightingDistance && !attacker.CanSeePlayer(),
+                    () =>
                     {
                     },
-                    codeWhenConditionFalse: () =>
+                    () =>
                     {
                         attacker.Task.FightAgainst(Game.Player.Character);
                     },
-                    checkingInterval: 500
+                    500
                 )
             );
         }
@@ -337,12 +337,12 @@ public class HostageSituation : DynamicEventBase
                 // him to the briefing pose. Both checks run every 500 ms.
                 GlobalAsync.AddAsyncEvent(
                     new ContinuousAsyncEvent(
-                        runCondition: () => swat.Position.DistanceTo(Game.Player.Character.Position) >= 25f,
-                        codeToRun: () =>
+                        () => swat.Position.DistanceTo(Game.Player.Character.Position) >= 25f,
+                        () =>
                         {
 
                         },
-                        codeWhenConditionFalse: () =>
+                        () =>
                         {
                             swat.Task.PlayAnimation(
                                 animDictionary: "anim@amb@waving@male",
@@ -354,17 +354,17 @@ public class HostageSituation : DynamicEventBase
                             Screen.ShowSubtitle("Hey! Over here!", duration: 2000);
                             swat.PlaySpeechWithDelayedQueue("PINNED_DOWN");
                         },
-                        checkingInterval: 500
+                        500
                     )
                 );
                 GlobalAsync.AddAsyncEvent(
                     new ContinuousAsyncEvent(
-                        runCondition: () => swat.Position.DistanceTo(Game.Player.Character.Position) >= 8f,
-                        codeToRun: () =>
+                        () => swat.Position.DistanceTo(Game.Player.Character.Position) >= 8f,
+                        () =>
                         {
 
                         },
-                        codeWhenConditionFalse: () =>
+                        () =>
                         {
                             Screen.ShowSubtitle("We got a hostage situation! Help us clean the mess", duration: 2000);
                             swat.Task.PlayAnimation(
@@ -376,7 +376,7 @@ public class HostageSituation : DynamicEventBase
                             );
                             swat.PlaySpeechWithDelayedQueue("COVER_ME");
                         },
-                        checkingInterval: 500
+                        500
                     )
                 );
             }
@@ -385,22 +385,22 @@ public class HostageSituation : DynamicEventBase
         // these watchers are registered.
         GlobalAsync.AddAsyncEvent(
             new ContinuousAsyncEvent(
-                runCondition: () => !swatTeamLeader.GetCustomDataAsBool("playerDeclined"),
-                codeToRun: () =>
+                () => !swatTeamLeader.GetCustomDataAsBool("playerDeclined"),
+                () =>
                 {
                 },
-                codeWhenConditionFalse: () =>
+                () =>
                 {
                     Game.Player.Character.PlayAmbientSpeech(SpeechLabels.GenericNo);
                     // The leader reacts only after the player's spoken reply has finished, so the
                     // two lines do not overlap.
                     GlobalAsync.AddAsyncEvent(
                         new ContinuousAsyncEvent(
-                            runCondition: () => Game.Player.Character.IsAmbientSpeechPlaying,
-                            codeToRun: () =>
+                            () => Game.Player.Character.IsAmbientSpeechPlaying,
+                            () =>
                             {
                             },
-                            codeWhenConditionFalse: () =>
+                            () =>
                             {
                                 swatTeamLeader.Task.StandStill(-1);
                                 Screen.ShowSubtitle("You're nuts, it's a suicidal mission!", duration: 5000);
@@ -417,12 +417,12 @@ public class HostageSituation : DynamicEventBase
                                     }
                                 }
                             },
-                            checkingInterval: 500
+                            500
                         )
                     );
 
                 },
-                checkingInterval: 500
+                500
             )
         );
 
@@ -430,11 +430,11 @@ public class HostageSituation : DynamicEventBase
         // leader's blip back to the small police style used by the rest of the team.
         GlobalAsync.AddAsyncEvent(
             new ContinuousAsyncEvent(
-                runCondition: () => !swatTeamLeader.GetCustomDataAsBool("playerInteracted"),
-                codeToRun: () =>
+                () => !swatTeamLeader.GetCustomDataAsBool("playerInteracted"),
+                () =>
                 {
                 },
-                codeWhenConditionFalse: () =>
+                () =>
                 {
                     Game.Player.Character.PlayAmbientSpeech(SpeechLabels.GenericYes);
                     Blip blip = swatTeamLeader.AttachedBlip;
@@ -443,11 +443,11 @@ public class HostageSituation : DynamicEventBase
 
                     GlobalAsync.AddAsyncEvent(
                         new ContinuousAsyncEvent(
-                            runCondition: () => Game.Player.Character.IsAmbientSpeechPlaying,
-                            codeToRun: () =>
+                            () => Game.Player.Character.IsAmbientSpeechPlaying,
+                            () =>
                             {
                             },
-                            codeWhenConditionFalse: () =>
+                            () =>
                             {
                                 swatTeamLeader.Task.PlayAnimation(
                                     animDictionary: "swat",
@@ -460,8 +460,8 @@ public class HostageSituation : DynamicEventBase
                                 // follow player and fight with weapon
                                 GlobalAsync.AddAsyncEvent(
                                     new DelayedAsyncEvent(
-                                        delayMs: 1500,
-                                        codeToRun: () =>
+                                        1500,
+                                        () =>
                                         {
                                             foreach (Ped swat in swatMembers)
                                             {
@@ -482,11 +482,11 @@ public class HostageSituation : DynamicEventBase
                                     )
                                 );
                             },
-                            checkingInterval: 500
+                            500
                         )
                     );
                 },
-                checkingInterval: 200
+                200
             )
         );
 
@@ -546,11 +546,11 @@ public class HostageSituation : DynamicEventBase
         // Dynamic Event Cancel -> Attackers dead or fleeing
         GlobalAsync.AddAsyncEvent(
             new ContinuousAsyncEvent(
-                runCondition: () => !attackers.All(at => at.IsDead || at.IsFleeing),
-                codeToRun: () =>
+                () => !attackers.All(at => at.IsDead || at.IsFleeing),
+                () =>
                 {
                 },
-                codeWhenConditionFalse: () =>
+                () =>
                 {
                     InProgress = false;
                     // Completed is replaced with a new dictionary on each completion rather than
@@ -560,15 +560,15 @@ public class HostageSituation : DynamicEventBase
                         { CurrentEncounter.Id, true }
                     };
                 },
-                checkingInterval: 500
+                500
             )
         );
         // This loop runs every 100 ms while InProgress is true. When InProgress ends, for any
         // reason, it performs the shared release.
         GlobalAsync.AddAsyncEvent(
             new ContinuousAsyncEvent(
-                runCondition: () => InProgress,
-                codeToRun: () =>
+                () => InProgress,
+                () =>
                 {
                     // adjust blips visibility
                     foreach (Ped attacker in attackers)
@@ -609,7 +609,7 @@ public class HostageSituation : DynamicEventBase
                         }
                     }
                 },
-                codeWhenConditionFalse: () =>
+                () =>
                 {
                     // Hostage blips with the Friend sprite are kept. All other hostage blips are
                     // deleted before the hostage flees from the first attacker.
@@ -664,7 +664,7 @@ public class HostageSituation : DynamicEventBase
                     }
 
                 },
-                checkingInterval: 100
+                100
             )
         );
     }

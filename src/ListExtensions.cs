@@ -24,4 +24,21 @@ public static class ListExtensions
             list[j] = temp;
         }
     }
+
+    /// <summary>
+    /// A random element, or default when the sequence is empty.
+    /// </summary>
+    public static T GetRandomElement<T>(this IEnumerable<T> source)
+    {
+        var items = source as IList<T> ?? source.ToList();
+        return items.Count == 0 ? default : items[_random.Next(items.Count)];
+    }
+
+    /// <summary>
+    /// Runs the action on a copy of the set, so the action may add to or remove from it.
+    /// </summary>
+    public static void ForEach<T>(this HashSet<T> set, Action<T> action)
+    {
+        foreach (var item in set.ToList()) action(item);
+    }
 }

@@ -15,6 +15,7 @@ using GTA;
 using GTA.Math;
 using GTA.Native;
 using GTA.UI;
+using BrileTec.GTA5.Scripts.TrafficDetection;
 
 /// <summary>
 /// Main script. It checks the edition, then drives every subsystem from the game tick. Input-driven
@@ -496,7 +497,7 @@ public class ImmersifyII : Script
                 // then events are allowed again and their blips removed.
                 foreach (var enemy in Combat.Enemies)
                 {
-                    enemy.Release(immediately: true);
+                    enemy.Release(clearTask: true);
                     enemy.Actor.BlockPermanentEvents = true;
                     GlobalAsync.AddAsyncEvent(new DelayedAsyncEvent(2000, new Action(() =>
                     {

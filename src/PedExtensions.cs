@@ -56,7 +56,7 @@ public static class PedExtensions
     /// <param name="primarySpeech">Say X slot.</param>
     /// <param name="speechParam">Voice param</param>
     /// <param name="speechQueue">Other lines they may say.</param>
-    public static void PlaySpeechWithDelayedQueue(this Ped speaker, string primarySpeech, string speechParam, string[] speechQueue = null)
+    public static void PlaySpeechWithDelayedQueue(this Ped speaker, string primarySpeech, string speechParam = "SPEECH_PARAMS_FORCE", params string[] speechQueue)
     {
         // Sent three times to push the line through; a single call may be too quiet.
         speaker.PlayAmbientSpeech(primarySpeech, SpeechModifier.Force);
@@ -103,7 +103,7 @@ public static class PedExtensions
         else return false;
     }
 
-    public static void RequestAndPlayAnim(this Ped ped, string animDict, string animName, float blendInSpeed, float blendOutSpeed, int duration, int flag, float playbackRate)
+    public static void RequestAndPlayAnim(this Ped ped, string animDict, string animName, float blendInSpeed, float blendOutSpeed, int duration, int flag, float playbackRate = 0f)
     {
         Function.Call(Hash.REQUEST_ANIM_DICT, animDict);
         // Blocks the script until the dictionary loads, with no timeout, so a bad dictionary name
@@ -120,7 +120,7 @@ public static class PedExtensions
     /// </summary>
     /// <param name="ped"></param>
     /// <param name="value"></param>
-    public static void SetOwnedByImmersify(this Ped ped, bool value)
+    public static void SetOwnedByImmersify(this Ped ped, bool value = true)
     {
         ped.SetCustomData("ImmersifyOwned", value);
     }

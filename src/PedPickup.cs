@@ -1,6 +1,7 @@
 using GTA;
 using GTA.Math;
 using GTA.Native;
+using UI = GTA.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;

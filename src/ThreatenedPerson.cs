@@ -79,11 +79,11 @@ public class ThreatenedPerson
                     GlobalAsync.AddAsyncEvent(new DelayedAsyncEvent(500, () =>
                     {
                         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                        condition: () => Game.Player.Character.IsAmbientSpeechPlaying,
-                        loopAction: () =>
+                        () => Game.Player.Character.IsAmbientSpeechPlaying,
+                        () =>
                         {
                         },
-                        fallbackAction: () =>
+                        () =>
                         {
                             if (Temperament == TemperamentType.Cool)
                             {
@@ -218,12 +218,12 @@ public class ThreatenedPerson
                      // Watches distance. Once the player is more than 20 units away, the ped gets
                      // its final action and is dropped.
                      GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                        condition: () => Actor.Position.DistanceTo(Game.Player.Character.Position) <= 20f,
-                        loopAction: () =>
+                        () => Actor.Position.DistanceTo(Game.Player.Character.Position) <= 20f,
+                        () =>
                         {
 
                         },
-                        fallbackAction: () =>
+                        () =>
                         {
                             if (Temperament == TemperamentType.Quickdraw && Actor.HasFirearm())
                             {

@@ -7,8 +7,6 @@ using GTA;
 using GTA.Math;
 using GTA.Native;
 
-namespace ImmersifyII
-{
     public class Mugging : DynamicEventBase
     {
         private EventEncounter CurrentEncounter;
@@ -87,14 +85,14 @@ namespace ImmersifyII
                 }
 
                 InProgress = false;
-            }, updateInterval: 1000));
+            }, 1000));
 
             // The scene is built once the player is within 150 units, so setup happens out of
             // close view.
             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(() => { return Game.Player.Character.Position.DistanceTo(location) >= 150.0f; }, () => { }, () =>
             {
                 Scenario(context);
-            }, updateInterval: 1000));
+            }, 1000));
         }
 
         private void Scenario(EventContext context)
@@ -143,7 +141,7 @@ namespace ImmersifyII
                 {
                     ReturnWallet();
                 },
-                updateInterval: 200));
+                200));
 
             // A victim that ended up more than 10 units from the spot leaves the event in progress
             // for a retry. Only after the fourth such failure is the event given up.
@@ -166,7 +164,7 @@ namespace ImmersifyII
             {
                 Completed = new Dictionary<string, bool> { { CurrentEncounter.Id, true } };
                 InProgress = false; // task failed successfully
-            }, updateInterval: 1000));
+            }, 1000));
 
             Blip blip = victim.AddBlip();
             GarbageCleaner.AddBlip(blip);
@@ -199,7 +197,7 @@ namespace ImmersifyII
                     mugger.Task.FleeFrom(Game.Player.Character);
                 }
             }));
-        }, updateInterval: 1000));
+        }, 1000));
 
             // While the mugger neither flees nor dies, the victim is kept in the hands-up pose and
             // facing the set heading. The victim is unfrozen when that ends.
@@ -282,7 +280,7 @@ namespace ImmersifyII
                          {
                              victim.PlayAmbientSpeech("GUN_BEG");
                          }));
-                }, updateInterval: 500));
+                }, 500));
 
             //cleanup
             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(() => { return InProgress; }, () => { },
@@ -314,7 +312,7 @@ namespace ImmersifyII
                         entity.MarkAsNoLongerNeeded();
                     }
                     blip.Delete();
-                }, updateInterval: 1000));
+                }, 1000));
             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
                 () => { return InProgress && Game.Player.Character.Position.DistanceTo(mugger.Position) <= 70.0f; }, () => { },
                 () =>
@@ -332,7 +330,7 @@ namespace ImmersifyII
 
                         InProgress = false;
                     }
-                }, updateInterval: 500));
+                }, 500));
         }
         private HashSet<Ped> GetAllPedsNotInPlayerFOV()
         {
@@ -395,4 +393,3 @@ namespace ImmersifyII
             return dotProduct > cosHalfRadianFov;
         }
     }
-}

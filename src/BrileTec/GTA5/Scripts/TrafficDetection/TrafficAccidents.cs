@@ -5,8 +5,6 @@ using System.Linq;
 using GTA.Math;
 using GTA.Native;
 using GTA.UI;
-using BrileTec.GTA5.Extensions;
-using BrileTec.GTA5.Lib.Wrappers;
 
 namespace BrileTec.GTA5.Scripts.TrafficDetection
 {
@@ -221,9 +219,9 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
             vehicle.IsRightIndicatorLightOn = true; // These need to be added before the car malfunctions
 
             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                    condition: () => GetAccidentStage(driver) != AccidentStage.ExitingVehicle,
-                    onSuccess: () => { },
-                    onCondition: () =>
+                    () => GetAccidentStage(driver) != AccidentStage.ExitingVehicle,
+                    () => { },
+                    () =>
                     {
                         GlobalAsync.AddAsyncEvent(new DelayedAsyncEvent(500, () =>
                         {
@@ -243,12 +241,12 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                             }));
                         }));
                     },
-                    repeatRate: 1000));
+                    1000));
 
             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                condition: () => GetAccidentStage(driver) != AccidentStage.Cursing,
-                onSuccess: () => { },
-                onCondition: () =>
+                () => GetAccidentStage(driver) != AccidentStage.Cursing,
+                () => { },
+                () =>
                 {
                     if (!Prerequisites(driver, vehicle)) return;
 
@@ -264,12 +262,12 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                         driversInAction[driver] = AccidentStage.GoingToCollisionPoint;
                     }));
                 }, 
-                repeatRate: 1000));
+                1000));
 
             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                condition: () => GetAccidentStage(driver) != AccidentStage.GoingToCollisionPoint,
-                onSuccess: () => { },
-                onCondition: () =>
+                () => GetAccidentStage(driver) != AccidentStage.GoingToCollisionPoint,
+                () => { },
+                () =>
                 {
                     if (!Prerequisites(driver, vehicle)) return;
                     
@@ -285,26 +283,26 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                     }
 
                     GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                        condition: () => driver.Position.DistanceTo(colPoint) >= 2.0f,
-                        onSuccess: () => 
+                        () => driver.Position.DistanceTo(colPoint) >= 2.0f,
+                        () => 
                         {
                             // If the run task ends before the driver arrives within 2 m, the run
                             // is reissued.
                             if(driver.TaskSequenceProgress == -1) driver.Task.RunTo(colPoint);
                         },
-                        onCondition: () =>
+                        () =>
                         {
                             driver.Task.TurnTo(vehicle);
                             driversInAction[driver] = AccidentStage.FacingCollisionPoint;
                         },
-                        repeatRate: 100));
+                        100));
                 },
-                repeatRate: 1000));
+                1000));
 
             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                condition: () => GetAccidentStage(driver) != AccidentStage.FacingCollisionPoint,
-                onSuccess: () => { },
-                onCondition: () =>
+                () => GetAccidentStage(driver) != AccidentStage.FacingCollisionPoint,
+                () => { },
+                () =>
                 {
                     if (!Prerequisites(driver, vehicle)) return;
                     
@@ -315,16 +313,16 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                         driversInAction[driver] = AccidentStage.CollisionPointAction;
                     }));
                 },
-                repeatRate: 1000));
+                1000));
 
             // The action is captured by the closures below and overwritten each time the stage
             // runs.
             string action = "";
             
             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                condition: () => GetAccidentStage(driver) != AccidentStage.CollisionPointAction,
-                onSuccess: () => { },
-                onCondition: () =>
+                () => GetAccidentStage(driver) != AccidentStage.CollisionPointAction,
+                () => { },
+                () =>
                 {
                     if (!Prerequisites(driver, vehicle)) return;
 
@@ -380,12 +378,12 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                     
                     driver.PlayAmbientSpeech("CRASH_GENERIC");
                 },
-                repeatRate: 1000));
+                1000));
 
             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                condition: () => GetAccidentStage(driver) != AccidentStage.Negotiation,
-                onSuccess: () => { },
-                onCondition: () =>
+                () => GetAccidentStage(driver) != AccidentStage.Negotiation,
+                () => { },
+                () =>
                 {
                     if (!Prerequisites(driver, vehicle)) return;
 
@@ -417,9 +415,9 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                     // The pay prompt is repeated once per second while the player is within 3 m
                     // and the driver is still negotiating.
                     GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                        condition: () => Game.Player.Character.Position.DistanceTo(driver.Position) >= 3.0f,
-                        onSuccess: () => { },
-                        onCondition: () =>
+                        () => Game.Player.Character.Position.DistanceTo(driver.Position) >= 3.0f,
+                        () => { },
+                        () =>
                         {
                             if(GetAccidentStage(driver) == AccidentStage.Negotiation)
                             {
@@ -428,11 +426,11 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                                 Screen.ShowHelpText($"Press ~INPUT_CONTEXT~ to pay ${amountOwedToDrivers[driver]}", 3000);
                             }
                         },
-                        repeatRate: 1000));
+                        1000));
                     GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                        condition: () => GetAmountOwedToDriver(driver) != -1,
-                        onSuccess: () => { },
-                        onCondition: () =>
+                        () => GetAmountOwedToDriver(driver) != -1,
+                        () => { },
+                        () =>
                         {
                             if(GetAccidentStage(driver) == AccidentStage.Negotiation)
                             {
@@ -458,12 +456,12 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                                 }));  
                             }
                         },
-                        repeatRate: 1000));
+                        1000));
                     // Moving beyond 25 m during Negotiation makes the driver call the police.
                     GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                        condition: () => Game.Player.Character.Position.DistanceTo(driver.Position) <= 25.0f,
-                        onSuccess: () => { },
-                        onCondition: () =>
+                        () => Game.Player.Character.Position.DistanceTo(driver.Position) <= 25.0f,
+                        () => { },
+                        () =>
                         {
                             if(GetAccidentStage(driver) == AccidentStage.Negotiation)
                             {
@@ -474,14 +472,14 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                                 driversInAction[driver] = AccidentStage.CallingCops;
                             }
                         },
-                        repeatRate: 1000));
+                        1000));
                 },
-                repeatRate: 1000));
+                1000));
 
             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                condition: () => GetAccidentStage(driver) != AccidentStage.CallingCops,
-                onSuccess: () => { },
-                onCondition: () =>
+                () => GetAccidentStage(driver) != AccidentStage.CallingCops,
+                () => { },
+                () =>
                 {
                     if (!Prerequisites(driver, vehicle)) return;
 
@@ -516,13 +514,13 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                         }
                     }));
                 },
-                repeatRate: 1000)
+                1000)
             );
 
             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                condition: () => GetAccidentStage(driver) != AccidentStage.ReturningToVehicle,
-                onSuccess: () => { },
-                onCondition: () =>
+                () => GetAccidentStage(driver) != AccidentStage.ReturningToVehicle,
+                () => { },
+                () =>
                 {
                     if (!Prerequisites(driver, vehicle)) return;
 
@@ -537,7 +535,7 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                         blip.Delete();
                     }
                 },
-                repeatRate: 1000));
+                1000));
         }
 
         /// <summary>
