@@ -422,6 +422,8 @@ public class ImmersifyII : Script
             if (World.VehicleCapacity == World.VehicleCount) Notification.Show("World vehicle limit reached!");
         }
 
+        if (Config.LogOnScreen) DebugService.DrawLogsOnScreen();
+
         bool stealthNow = Game.Player.Character.IsInStealthMode;
         if (LastStealthOn != stealthNow)
         {
@@ -456,6 +458,8 @@ public class ImmersifyII : Script
             Combat.Track();
 
             CustomDataCleaner.Update();
+
+            GarbageCleaner.Cleaner.Update();
 
             BodyResponder.Process();
 

@@ -35,6 +35,8 @@ namespace GTA
         public bool IsOnScreen { get; set; } = true;
         public bool HasCollided { get; set; }
         public int Alpha { get; set; } = 255;
+        /// <summary>The script that owns the entity; empty for an ambient one.</summary>
+        public string OwnerScript { get; set; } = "";
         internal bool Deleted;
         /// <summary>The entity that last damaged this one; the host or a test sets it.</summary>
         public Entity LastDamagedBy { get; set; }
@@ -106,7 +108,10 @@ namespace GTA
             get
             {
                 if (_character == null || !_character.Exists())
+                {
                     _character = World.CreatePed(PedHash.Franklin, Vector3.Zero);
+                    _character.RelationshipGroup = "PLAYER";
+                }
                 return _character;
             }
             internal set => _character = value;

@@ -35,7 +35,9 @@ namespace GTA.Native
     {
         internal object Result;
 
-        public T GetResult<T>() => Result is T t ? t : Result == null ? default : (T)Convert.ChangeType(Result, typeof(T));
+        public T GetResult<T>() =>
+            Result is T t ? t : Result == null ? default
+            : typeof(T).IsEnum ? (T)Enum.ToObject(typeof(T), Result) : (T)Convert.ChangeType(Result, typeof(T));
     }
 
     public static class Function
@@ -65,6 +67,7 @@ namespace GTA.Native
         {
             switch (hash)
             {
+                case Hash.GET_ENTITY_SCRIPT: return EntityArg(args, 0)?.OwnerScript ?? "";
                 case Hash.DOES_ENTITY_EXIST: return EntityArg(args, 0)?.Exists() == true;
                 case Hash.GET_HASH_KEY: return Game.GenerateHash(args[0] as string);
                 case Hash.IS_MODEL_VALID:

@@ -16,7 +16,8 @@ namespace GTA
 
         public TaskInvoker Task { get; }
         public WeaponCollection Weapons { get; }
-        public RelationshipGroup RelationshipGroup { get; set; }
+        /// <summary>Ambient peds start in the civilians' group, the player in the player's.</summary>
+        public RelationshipGroup RelationshipGroup { get; set; } = "CIVMALE";
         public PedGroup PedGroup { get; set; }
         public Vehicle CurrentVehicle { get; internal set; }
         public VehicleSeat SeatIndex { get; internal set; } = VehicleSeat.None;
@@ -53,7 +54,6 @@ namespace GTA
         public Ped MeleeTarget { get; set; }
         /// <summary>The ped this one fights; set by a combat task or by the host.</summary>
         public Ped CombatTarget { get; set; }
-        public bool CanSeePlayer { get; set; } = true;
         /// <summary>Every line of speech the ped played, in order.</summary>
         public List<string> Speech { get; } = new List<string>();
         internal int LastSpeechTime = -1;

@@ -90,6 +90,7 @@ namespace GTA
             Native.Function.CallLog.Clear();
             UI.Screen.Shown.Clear();
             Audio.Played.Clear();
+            Audio.PlayingSounds.Clear();
         }
     }
 }

@@ -231,13 +231,7 @@ namespace GTA
         public static bool operator ==(Model a, Model b) => a.Equals(b);
         public static bool operator !=(Model a, Model b) => !a.Equals(b);
 
-        public override string ToString()
-        {
-            uint raw = unchecked((uint)Hash);
-            if (Enum.IsDefined(typeof(PedHash), raw)) return ((PedHash)raw).ToString();
-            if (Enum.IsDefined(typeof(VehicleHash), raw)) return ((VehicleHash)raw).ToString();
-            return "0x" + raw.ToString("X8");
-        }
+        public override string ToString() => "0x" + unchecked((uint)Hash).ToString("X");
     }
 
     public readonly struct RelationshipGroup : IEquatable<RelationshipGroup>
@@ -278,18 +272,18 @@ namespace GTA
     public static class Audio
     {
         private static int _nextSound = 1;
-        internal static readonly HashSet<int> Playing = new HashSet<int>();
+        public static readonly HashSet<int> PlayingSounds = new HashSet<int>();
         public static readonly List<string> Played = new List<string>();
 
         public static int PlaySoundFrontend(string soundFile, string soundSet = null)
         {
             Played.Add(soundFile);
             int id = _nextSound++;
-            Playing.Add(id);
+            PlayingSounds.Add(id);
             return id;
         }
 
-        public static void StopSound(int id) => Playing.Remove(id);
-        public static void ReleaseSound(int id) => Playing.Remove(id);
+        public static void StopSound(int id) => PlayingSounds.Remove(id);
+        public static void ReleaseSound(int id) => PlayingSounds.Remove(id);
     }
 }
