@@ -36,7 +36,7 @@ public static class Combat
     public static void Track()
     {
         orphanedBlipsCleaner.Update();
-        ReinforcementsManager.Process(Enemies);
+        if (Config.NpcCombat.ReinforcementsEnabled) ReinforcementsManager.Process(Enemies);
         PeriodicWorldPedsUpdater.Update();
         VehicleBlipsCleaner.Update();
         AlertEnemiesIfPossible();

@@ -42,6 +42,7 @@ public class Enemy
         this.Actor = actor;
         ActorReference = actor.Handle;
         this.PersonalityType = EnumExtensions.GetRandomValue<Personality.Type>();
+        actor.SetCustomData("EnemyPersonalityType", this.PersonalityType);
 
         Personality.Apply(actor, this.PersonalityType);
         this.Gang = GangData.GetPedGang(actor);

@@ -210,9 +210,9 @@ public static class InteractionsManager
         }
         else if (!Game.Player.Character.IsInVehicle() && CurrentInterlocutor != null && !CurrentInterlocutor.Actor.IsWalking && !CurrentInterlocutor.IsCoward)
         {
-            // A focused ped that is standing still and not a coward turns hostile once both focus
-            // timers have been set.
-            if (CurrentInterlocutor.FirstFocusTime != -1 && CurrentInterlocutor.FocusWithoutTalkingPatienceTime != -1)
+            // A focused ped that is standing still and not a coward turns hostile once it has been
+            // focused without talk for longer than its patience.
+            if (CurrentInterlocutor.FirstFocusTime != -1 && CurrentInterlocutor.FocusWithoutTalkingPatienceTime != -1 && Game.GameTime - CurrentInterlocutor.FirstFocusTime >= CurrentInterlocutor.FocusWithoutTalkingPatienceTime)
             {
                 CurrentInterlocutor.AntagonizePlayer();
             }

@@ -42,8 +42,9 @@ namespace GTA
         internal static string CheatString;
 
         public static bool IsKeyPressed(Keys key) => PressedKeys.Contains(key);
-        public static bool IsControlPressed(Control control) => PressedControls.Contains(control) && !DisabledControls.Contains(control);
-        public static bool IsControlJustPressed(Control control) => JustPressedControls.Contains(control) && !DisabledControls.Contains(control);
+        /// <summary>Input reads as pressed even while disabled: disabling only stops the game's own response.</summary>
+        public static bool IsControlPressed(Control control) => PressedControls.Contains(control);
+        public static bool IsControlJustPressed(Control control) => JustPressedControls.Contains(control);
         public static void DisableControlThisFrame(Control control) => DisabledControls.Add(control);
         public static void EnableControlThisFrame(Control control) => DisabledControls.Remove(control);
 

@@ -70,6 +70,9 @@ namespace GTA
             ped.Position = Position;
         }
 
+        /// <summary>The ped gets out, as a task to leave would make it do.</summary>
+        public void RemovePassenger(Ped ped) => RemovePed(ped);
+
         internal void RemovePed(Ped ped)
         {
             foreach (var seat in _seats.Where(s => s.Value == ped).Select(s => s.Key).ToList()) _seats.Remove(seat);

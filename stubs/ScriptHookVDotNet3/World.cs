@@ -117,7 +117,10 @@ namespace GTA
         public static string GetStreetName(Vector3 position) =>
             StreetNames.OrderBy(s => s.Key.DistanceTo(position)).Select(s => s.Value).FirstOrDefault() ?? "";
 
-        /// <summary>The first entity, nearest the source, whose position lies within a metre of the segment.</summary>
+        /// <summary>
+        /// The first entity, nearest the source, whose position lies within a metre of the segment;
+        /// the half metre at the source, where the ray starts, hits nothing.
+        /// </summary>
         public static RaycastResult Raycast(Vector3 source, Vector3 target, IntersectFlags options, Entity ignoreEntity = null)
         {
             Vector3 segment = target - source;
@@ -128,7 +131,7 @@ namespace GTA
             {
                 Vector3 toEntity = e.Position - source;
                 float along = length == 0 ? 0 : Vector3.Dot(toEntity, segment) / length;
-                if (along < 0 || along > length + 0.5f) continue;
+                if (along < 0.5f || along > length + 0.5f) continue;
                 Vector3 closest = length == 0 ? source : source + segment * (along / length);
                 if (closest.DistanceTo(e.Position) > 1f || along >= best) continue;
                 best = along;
