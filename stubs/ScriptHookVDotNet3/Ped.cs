@@ -258,10 +258,11 @@ namespace GTA
             return true;
         }
 
+        /// <summary>A ped whose weapon in hand is taken takes up its best remaining one.</summary>
         public void Remove(WeaponHash weapon)
         {
             _weapons.Remove(weapon);
-            if (_current == weapon) _current = WeaponHash.Unarmed;
+            if (_current == weapon) _current = BestWeapon.Hash;
         }
 
         public void Remove(Weapon weapon) => Remove(weapon.Hash);

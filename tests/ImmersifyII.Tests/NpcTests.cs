@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using GTA;
 using GTA.Math;
+using GTA.Native;
 using Xunit;
 
 public class NpcTests
@@ -174,6 +175,218 @@ public class NpcTests
             Assert.Empty(gang.Task.History);
             Assert.Empty(cop.Task.History);
             Assert.Empty(tank.Task.History);
+        }
+    }
+
+    [Fact]
+    public void Combat_FighterBecomesAnEnemyWithPersonalityAndGangColouredBlip()
+    {
+        using (var h = new Harness("GangBlipColors.Ballas=27"))
+        {
+            var ped = Enemy(h, new Vector3(0, 10, 0), RelationshipGroups.AmbientGangBallas);
+            h.Start();
+            h.Frames(2);
+            var enemy = Combat.Enemies.Single();
+            Assert.Same(ped, enemy.Actor);
+            Assert.Equal(enemy.PersonalityType, ped.GetCustomData("EnemyPersonalityType"));
+            Assert.Contains(Function.CallLog, c => c.Key == Hash.SET_PED_COMBAT_MOVEMENT && c.Value[0] == (object)ped);
+            Assert.Equal(BlipSprite.Enemy, ped.AttachedBlip.Sprite);
+            Assert.Equal((BlipColor)27, ped.AttachedBlip.Color);
+        }
+    }
+
+    [Fact]
+    public void Combat_LosingSightStartsTheSearch()
+    {
+        using (var h = new Harness())
+        {
+            var ped = Enemy(h, new Vector3(0, 10, 0), RelationshipGroups.AmbientGangBallas);
+            h.Start();
+            h.Frames(2);
+            ped.Heading = 0f;
+            h.Frames(90);
+            var enemy = Combat.Enemies.Single();
+            Assert.Equal(global::Enemy.ActionState.Search, enemy.State);
+            Assert.NotEqual(-1, enemy.SearchTime);
+        }
+    }
+
+    [Fact]
+    public void Combat_HurtEnemyFleesAndFarEnemyIsReleased()
+    {
+        using (var h = new Harness("NpcCombat.FLEE_CHANCE=100", "NpcCombat.ENEMIES_PERSISTANCE_DISTANCE=100"))
+        {
+            var hurt = Enemy(h, new Vector3(0, 10, 0), RelationshipGroups.AmbientGangBallas);
+            var far = Enemy(h, new Vector3(2, 10, 0), RelationshipGroups.AmbientGangBallas);
+            h.Start();
+            h.Frames(2);
+            Assert.Equal(2, Combat.Enemies.Count);
+            hurt.Health = 100;
+            far.Position = new Vector3(0, 150, 0);
+            h.Frames(2);
+            Assert.Empty(Combat.Enemies);
+            Assert.Equal("ReactAndFlee", hurt.Task.Current);
+            Assert.False(far.IsEnemy());
+            Assert.Null(far.AttachedBlip);
+        }
+    }
+
+    private static List<Ped> Gang(Harness h, int count) =>
+        Enumerable.Range(0, count).Select(i => Enemy(h, new Vector3(i * 2 - 4, 12, 0), RelationshipGroups.AmbientGangBallas)).ToList();
+
+    [Fact]
+    public void Reinforcements_ComeWhenAFightOfFiveDropsToThree()
+    {
+        using (var h = new Harness("NpcCombat.REINFORCEMENTS_SPAWN_CHANCE_PERCENT=100"))
+        {
+            var gang = Gang(h, 5);
+            gang.ForEach(p => p.CombatTarget = null);
+            h.Start();
+            h.Frames(600);
+            gang.ForEach(p => p.CombatTarget = h.Player);
+            h.Frames(105);
+            gang[0].Kill();
+            gang[1].Kill();
+            h.Frames(105);
+            Assert.Contains("Help: ~p~Enemy~s~ reinforcements incoming!", Harness.Shown);
+            h.Frames(20);
+            Assert.True(World.GetAllPeds().Count(p => p.RelationshipGroup == RelationshipGroups.AmbientGangBallas) > 5);
+        }
+    }
+
+    [Fact]
+    public void Reinforcements_SwitchedOffNeverCome()
+    {
+        using (var h = new Harness("NpcCombat.REINFORCEMENTS_SPAWN_CHANCE_PERCENT=100", "NpcCombat.REINFORCEMENTS_ENABLED=false"))
+        {
+            var gang = Gang(h, 5);
+            gang.ForEach(p => p.CombatTarget = null);
+            h.Start();
+            h.Frames(600);
+            gang.ForEach(p => p.CombatTarget = h.Player);
+            h.Frames(105);
+            gang[0].Kill();
+            gang[1].Kill();
+            h.Frames(125);
+            Assert.DoesNotContain(Harness.Shown, s => s.Contains("reinforcements"));
+        }
+    }
+
+    [Fact]
+    public void Reinforcements_WithoutBackupCowardsRunAndAggressiveOnesStay()
+    {
+        using (var h = new Harness("NpcCombat.REINFORCEMENTS_SPAWN_CHANCE_PERCENT=0"))
+        {
+            var gang = Gang(h, 5);
+            h.Start();
+            h.Frames(105);
+            gang[0].Kill();
+            gang[1].Kill();
+            Combat.Enemies.Single(e => e.Actor == gang[2]).PersonalityType = Personality.Type.Coward;
+            Combat.Enemies.Single(e => e.Actor == gang[3]).PersonalityType = Personality.Type.Aggressive;
+            Combat.Enemies.Single(e => e.Actor == gang[4]).PersonalityType = Personality.Type.Aggressive;
+            h.Frames(105);
+            Assert.Equal("ReactAndFlee", gang[2].Task.Current);
+            Assert.DoesNotContain("ReactAndFlee", gang[3].Task.History);
+            Assert.DoesNotContain("ReactAndFlee", gang[4].Task.History);
+        }
+    }
+
+    [Fact]
+    public void Bystander_RunsToABodyReactsAndIsReleased()
+    {
+        using (var h = new Harness())
+        {
+            var body = Civilian(new Vector3(0, 20, 0));
+            body.Kill();
+            var bystander = Civilian(new Vector3(0, 5, 0), 0f);
+            h.Start();
+            h.Frames(2);
+            Assert.Equal("RunTo", bystander.Task.Current);
+            Assert.Contains(bystander.AttachedBlips, b => b.Name == "?");
+
+            bystander.Position = new Vector3(0, 17, 0);
+            h.Frames(80);
+            Assert.True(bystander.GetCustomDataAsBool("AlreadyReactedToBody"));
+            Assert.Contains("TurnTo", bystander.Task.History);
+            Assert.NotEmpty(bystander.Speech);
+        }
+    }
+
+    [Fact]
+    public void Bystander_KeepsAwayWhenACopIsNearTheBody()
+    {
+        using (var h = new Harness())
+        {
+            var body = Civilian(new Vector3(0, 20, 0));
+            body.Kill();
+            World.CreatePed(PedHash.Swat01SMY, new Vector3(3, 20, 0)).RelationshipGroup = RelationshipGroups.COP;
+            var bystander = Civilian(new Vector3(0, 5, 0), 0f);
+            h.Start();
+            h.Frames(3);
+            Assert.Empty(bystander.Task.History);
+        }
+    }
+
+    [Fact]
+    public void BodyMarkers_MarkHumansAndAnimalsAndGoWithTheBody()
+    {
+        using (var h = new Harness("BodyMarkers.DISTANCE_TO_HIDE=100"))
+        {
+            var human = Civilian(new Vector3(0, 20, 0));
+            human.Kill();
+            var animal = World.CreatePed(new Model("a_c_deer"), new Vector3(0, 30, 0));
+            animal.IsHuman = false;
+            animal.Kill();
+            h.Start();
+            h.Frames(1);
+            Assert.Equal("Dead Body", human.AttachedBlip.Name);
+            Assert.Equal("Dead Animal", animal.AttachedBlip.Name);
+
+            var humanBlip = human.AttachedBlip;
+            var animalBlip = animal.AttachedBlip;
+            human.Delete();
+            animal.Position = new Vector3(0, 200, 0);
+            System.Threading.Thread.Sleep(1100);
+            h.Frames(1);
+            Assert.False(humanBlip.Exists());
+            Assert.False(animalBlip.Exists());
+        }
+    }
+
+    [Fact]
+    public void GangWeapons_MembersAreRearmedOnceFromTheSettingsPool()
+    {
+        using (var h = new Harness("GangFirearmsPool.HeavyRifle=10"))
+        {
+            var member = World.CreatePed(PedHash.BallaEast01GMY, new Vector3(0, 20, 0));
+            member.RelationshipGroup = RelationshipGroups.AmbientGangBallas;
+            member.Weapons.Give(WeaponHash.Pistol, 10, true, true);
+            var civilian = Civilian(new Vector3(0, 21, 0));
+            civilian.Weapons.Give(WeaponHash.Pistol, 10, true, true);
+            h.Start();
+            h.Frames(1);
+            Assert.True(member.Weapons.HasWeapon(WeaponHash.HeavyRifle));
+            Assert.False(civilian.Weapons.HasWeapon(WeaponHash.HeavyRifle));
+
+            member.Weapons.Remove(WeaponHash.HeavyRifle);
+            h.Frames(2);
+            Assert.False(member.Weapons.HasWeapon(WeaponHash.HeavyRifle));
+        }
+    }
+
+    [Fact]
+    public void GangWeapons_EmptyPoolsFallBackToTheBuiltInOnes()
+    {
+        using (var h = new Harness())
+        {
+            var member = World.CreatePed(PedHash.BallaEast01GMY, new Vector3(0, 20, 0));
+            member.RelationshipGroup = RelationshipGroups.AmbientGangBallas;
+            member.Weapons.Give(WeaponHash.Bat, 1, true, true);
+            h.Start();
+            h.Frames(1);
+            var melee = new[] { WeaponHash.KnuckleDuster, WeaponHash.Bat, WeaponHash.Crowbar, WeaponHash.SwitchBlade, WeaponHash.Knife };
+            Assert.Single(melee, w => member.Weapons.HasWeapon(w));
         }
     }
 }
