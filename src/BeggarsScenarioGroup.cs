@@ -88,11 +88,11 @@ public class BeggarsScenarioGroup : ScenarioGroupBase, IScenarioGroup
         }
 
         /// <summary>
-        /// Overrides the base Tick without calling it, so the distance and anchor checks never run
-        /// and IsFinished is never set by this scene.
+        /// Ends the scene as the base does, once the player is past Radius.
         /// </summary>
         public override void Tick()
         {
+            base.Tick();
         }
 
         public override void Start()

@@ -158,6 +158,8 @@ public static class DlcTrafficManager
       Vector3 oriVelocity = v.Velocity;
       bool isEngineOn = v.IsEngineRunning;
       bool areLightsOn = v.AreLightsOn;
+      VehicleLockStatus oriLockStatus = v.LockStatus;
+      bool hadDriver = v.Driver != null;
       // Create the DLC vehicle //   ↓↓↓↓
       Model mdl = newHash;
       // Both model checks must pass before Request, or a bad hash would stall the frame for up to
@@ -185,7 +187,7 @@ public static class DlcTrafficManager
       newV.Mods.PrimaryColor = oriPrimaryColor;
       newV.Mods.SecondaryColor = oriSecondaryColor;
       newV.Mods.LicensePlate = plateText;
-      newV.LockStatus = v.LockStatus;
+      newV.LockStatus = oriLockStatus;
       newV.IsEngineRunning = isEngineOn;
       newV.Velocity = oriVelocity;
       newV.AreLightsOn = areLightsOn;
@@ -213,7 +215,7 @@ public static class DlcTrafficManager
       // A running engine with no driver needs a new driver. The starting hash is blacklisted on
       // purpose, so the loop always draws at least once from nearby humans and rejects gang and
       // player models.
-      if (newV.IsEngineRunning && v.Driver == null)
+      if (newV.IsEngineRunning && !hadDriver)
       {
         int retries = 0;
         bool failedToFind = false;

@@ -467,6 +467,8 @@ public class ImmersifyII : Script
 
             DynamicEventManager.Process();
 
+            ScenarioGroupsManager.Process();
+
             if (AdvancedEdition)
             {
                 // The traffic interval is rechecked at most every 500 ms of game time.
@@ -480,9 +482,9 @@ public class ImmersifyII : Script
                         TrafficSpeedsSetter._intervalMilliseconds = 5000;
                 }
 
-                TrafficSpeedsSetter.Update();
+                if (Config.General.FasterTraffic) TrafficSpeedsSetter.Update();
 
-                DlcTrafficUpdater.Update();
+                if (Config.General.DlcVehiclesInTraffic) DlcTrafficUpdater.Update();
             }
 
             bodyMarkersManager.Process(Config.BodyMarkers.Enabled);

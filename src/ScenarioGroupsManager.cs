@@ -4,7 +4,7 @@ using GTA;
 
 public static class ScenarioGroupsManager
 {
-    private static readonly List<ScenarioGroupBase> _scenarioGroups = new List<ScenarioGroupBase>();
+    private static readonly List<ScenarioGroupBase> _scenarioGroups = new List<ScenarioGroupBase> { new BeggarsScenarioGroup(), new GraffityScenarioGroup() };
     public static IEnumerable<ScenarioGroupBase> ScenarioGroups => _scenarioGroups;
 
     private static ScenarioGroupBase LastScenarioGroup;

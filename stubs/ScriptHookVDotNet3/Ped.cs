@@ -185,9 +185,12 @@ namespace GTA
         public void LookAt(Vector3 position, int duration = -1) => Record(nameof(LookAt));
         public void TurnTo(Entity target, int duration = -1) => Record(nameof(TurnTo));
         public void TurnTo(Vector3 position, int duration = -1) => Record(nameof(TurnTo));
-        public void GoTo(Entity target, Vector3 offset = default, int timeout = -1) => Record(nameof(GoTo));
-        public void GoTo(Vector3 position, int timeout = -1) => Record(nameof(GoTo));
-        public void RunTo(Vector3 position, bool ignorePaths = false, int timeout = -1) => Record(nameof(RunTo));
+        public void GoTo(Entity target, Vector3 offset = default, int timeout = -1) { Record(nameof(GoTo)); Destination = target.Position + offset; }
+        public void GoTo(Vector3 position, int timeout = -1) { Record(nameof(GoTo)); Destination = position; }
+        public void RunTo(Vector3 position, bool ignorePaths = false, int timeout = -1) { Record(nameof(RunTo)); Destination = position; }
+
+        /// <summary>Where the last task to go somewhere sends the ped.</summary>
+        public Vector3 Destination { get; private set; }
         public void WanderAround() => Record(nameof(WanderAround));
         public void WanderAround(Vector3 position, float radius) => Record(nameof(WanderAround));
         public void UseMobilePhone() => Record(nameof(UseMobilePhone));

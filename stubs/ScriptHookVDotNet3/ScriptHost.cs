@@ -74,6 +74,10 @@ namespace GTA
         /// <summary>Gives a model its vehicle class (every other vehicle model is a compact).</summary>
         public static void SetVehicleClass(Model model, VehicleClass vehicleClass) => World.ModelClasses[model.Hash] = vehicleClass;
 
+        public static void SetModelValue(Model model, int value) => World.ModelValues[model.Hash] = value;
+
+        public static void SetZoneScumminess(int scumminess) => World.ZoneScumminess = scumminess;
+
         public static void SetStreetName(Vector3 position, string name) => World.StreetNames.Add(new KeyValuePair<Vector3, string>(position, name));
 
         /// <summary>Empties the world and the session: a fresh game for the next run.</summary>
@@ -83,6 +87,8 @@ namespace GTA
             World.Reset();
             World.ModelClasses.Clear();
             World.StreetNames.Clear();
+            World.ModelValues.Clear();
+            World.ZoneScumminess = 0;
             Game.Player = new Player();
             Game.GameTime = 0;
             Game.IsLoading = Game.IsPaused = Game.IsCutsceneActive = Game.IsMissionActive = false;

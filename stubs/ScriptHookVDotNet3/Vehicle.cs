@@ -16,7 +16,10 @@ namespace GTA
         }
 
         public int PassengerCapacity { get; set; } = 3;
-        public VehicleLockStatus LockStatus { get; set; } = VehicleLockStatus.Unlocked;
+        private VehicleLockStatus _lockStatus = VehicleLockStatus.Unlocked;
+
+        /// <summary>A deleted vehicle reads as None, as the game answers for a handle that is gone.</summary>
+        public VehicleLockStatus LockStatus { get => Deleted ? VehicleLockStatus.None : _lockStatus; set => _lockStatus = value; }
         public float BodyHealth { get; set; } = 1000f;
         public float EngineHealth { get; set; } = 1000f;
         public bool IsEngineRunning { get; set; } = true;

@@ -13,6 +13,9 @@ namespace GTA
         internal static readonly List<Blip> Blips = new List<Blip>();
         internal static readonly List<Pickup> Pickups = new List<Pickup>();
         internal static readonly Dictionary<int, VehicleClass> ModelClasses = new Dictionary<int, VehicleClass>();
+        /// <summary>What each vehicle model is worth; the city is one zone of one scumminess.</summary>
+        internal static readonly Dictionary<int, int> ModelValues = new Dictionary<int, int>();
+        internal static int ZoneScumminess;
         internal static readonly Dictionary<int, Dictionary<int, Relationship>> Relationships = new Dictionary<int, Dictionary<int, Relationship>>();
         /// <summary>Street names by area; a position takes the name of the nearest entry.</summary>
         internal static readonly List<KeyValuePair<Vector3, string>> StreetNames = new List<KeyValuePair<Vector3, string>>();
