@@ -192,7 +192,7 @@ public class WorldTests
         using (var h = new Harness())
         {
             h.Start();
-            h.Player.Position = new Vector3(28.72013f, -1347.589f, 29.49702f);
+            h.Player.Position = new Vector3(2.713379f, -1352.049f, 29.32578f);
             h.Frames(1);
             var tramps = World.GetNearbyPeds(new Vector3(17.37609f, -1347.849f, 29.29143f), 4f);
             Assert.Equal(2, tramps.Length);
