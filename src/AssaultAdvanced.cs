@@ -235,10 +235,10 @@ public class AssaultAdvanced : DynamicEventBase
 
         // intrude detection
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-            () => InProgress && Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) <= 25f,
+            () => InProgress && Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) > 25f,
             () =>
             {
-                DebugService.Log($@"[Assault] Player intruded on assault at {Game.Player.Character.Position} (distance: {Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location)})");
+                DebugService.Log($@"[Assault] Watching for intrusion on assault; player at {Game.Player.Character.Position} (distance: {Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location)})");
             },
             () =>
             {

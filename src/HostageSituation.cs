@@ -303,7 +303,7 @@ public class HostageSituation : DynamicEventBase
             swatMembers.Add(swat);
             swat.Weapons.Give(WeaponHash.BullpupRifle, 100, true, true);
             swat.BlockPermanentEvents = true;
-            swat.RelationshipGroup = RelationshipGroups.HatesPlayer;
+            swat.RelationshipGroup = RelationshipGroups.COP;
             swat.Task.PlayAnimation(
                 animDictionary: "move_action@p_m_zero@armed@2h_short@idle@high_energy@a",
                 animationName: "idle",

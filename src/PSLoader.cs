@@ -116,7 +116,6 @@ public class ImmersifyII : Script
         DynamicEventManager.RegisterEvent(new ShopRobbery(Config.DynamicEvents.MinutesBetweenEventsOfSameKind * 60));
         DynamicEventManager.RegisterEvent(new PedPickup(Config.DynamicEvents.MinutesBetweenEventsOfSameKind * 60));
         DynamicEventManager.RegisterEvent(new BreakingBad(Config.DynamicEvents.MinutesBetweenEventsOfSameKind * 60));
-        DynamicEventManager.RegisterEvent(new Mugging(Config.DynamicEvents.MinutesBetweenEventsOfSameKind * 60));
         DynamicEventManager.RegisterEvent(new HostageSituation(Config.DynamicEvents.MinutesBetweenEventsOfSameKind * 60));
         DynamicEventManager.RegisterEvent(new DriveBy(Config.DynamicEvents.MinutesBetweenEventsOfSameKind * 60));
 
@@ -405,6 +404,7 @@ public class ImmersifyII : Script
             {
                 DynamicEventManager.RegisterEvent(new MuggingAdvanced(Config.DynamicEvents.MinutesBetweenEventsOfSameKind * 60));
                 DynamicEventManager.RegisterEvent(new GangWarAdvanced(Config.DynamicEvents.MinutesBetweenEventsOfSameKind * 60));
+                DynamicEventManager.RegisterEvent(new AssaultAdvanced(Config.DynamicEvents.MinutesBetweenEventsOfSameKind * 60));
             }
             else
             {

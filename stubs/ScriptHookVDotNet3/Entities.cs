@@ -18,7 +18,7 @@ namespace GTA
 
         public int Handle { get; }
         public Model Model { get; internal set; }
-        public Vector3 Position { get; set; }
+        public virtual Vector3 Position { get; set; }
         public float Heading { get; set; }
         public Vector3 Velocity { get; set; }
         public float Speed { get => Velocity.Length(); set => Velocity = ForwardVector * value; }
@@ -111,6 +111,7 @@ namespace GTA
                 {
                     _character = World.CreatePed(PedHash.Franklin, Vector3.Zero);
                     _character.RelationshipGroup = "PLAYER";
+                    new PedGroup(World.NextHandle()).Add(_character, true);
                 }
                 return _character;
             }

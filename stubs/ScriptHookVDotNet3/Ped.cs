@@ -14,6 +14,9 @@ namespace GTA
             Weapons = new WeaponCollection(this);
         }
 
+        /// <summary>A ped in a vehicle is where the vehicle is.</summary>
+        public override Vector3 Position { get => IsInVehicle() ? CurrentVehicle.Position : base.Position; set => base.Position = value; }
+
         public TaskInvoker Task { get; }
         public WeaponCollection Weapons { get; }
         /// <summary>Ambient peds start in the civilians' group, the player in the player's.</summary>

@@ -49,7 +49,8 @@ namespace GTA
 
         public Ped GetPedOnSeat(VehicleSeat seat) => _seats.TryGetValue(seat, out var ped) && ped.Exists() ? ped : null;
 
-        public bool IsSeatFree(VehicleSeat seat) => GetPedOnSeat(seat) == null;
+        /// <summary>Any: some seat is free.</summary>
+        public bool IsSeatFree(VehicleSeat seat) => seat == VehicleSeat.Any ? Occupants.Length <= PassengerCapacity : GetPedOnSeat(seat) == null;
 
         public Ped CreatePedOnSeat(VehicleSeat seat, Model model)
         {
