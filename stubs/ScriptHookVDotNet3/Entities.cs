@@ -32,7 +32,6 @@ namespace GTA
         public bool IsCollisionEnabled { get; set; } = true;
         public bool HasGravity { get; set; } = true;
         public bool IsInvincible { get; set; }
-        public bool IsOnScreen { get; set; } = true;
         public bool HasCollided { get; set; }
         public int Alpha { get; set; } = 255;
         /// <summary>The script that owns the entity; empty for an ambient one.</summary>

@@ -37,11 +37,6 @@ namespace GTA
         SecondaryMap = 5,
     }
 
-    public enum BlipCategoryType
-    {
-        Default = 0,
-    }
-
     public enum WeaponHash : uint
     {
         Unarmed = 0xA2719263,

@@ -68,7 +68,7 @@ namespace GTA.Native
             switch (hash)
             {
                 case Hash.GET_ZONE_AT_COORDS: return 0;
-                case Hash.GET_ZONE_SCUMMINESS: return World.ZoneScumminess;
+                case Hash.GET_ZONE_SCUMMINESS: return 0; // the city is one zone, of the best sort
                 case Hash.GET_VEHICLE_MODEL_VALUE: return World.ModelValues.TryGetValue(ModelArg(args, 0).Hash, out int value) ? value : 0;
                 case Hash.GET_ENTITY_SCRIPT: return EntityArg(args, 0)?.OwnerScript ?? "";
                 case Hash.DOES_ENTITY_EXIST: return EntityArg(args, 0)?.Exists() == true;

@@ -33,7 +33,6 @@ namespace GTA
         public bool CanWrithe { get; set; } = true;
         public bool CanSwitchWeapons { get; set; } = true;
         public bool NeverLeavesGroup { get; set; }
-        public bool DropsEquippedWeaponOnDeath { get; set; }
         public bool IsFleeing { get; set; }
         public bool IsInCombat => CombatTarget != null && CombatTarget.Exists();
         public bool IsInMeleeCombat { get; set; }
@@ -228,7 +227,6 @@ namespace GTA
         public WeaponHash Hash { get; }
         public int Ammo { get; set; }
         public WeaponGroup Group => WeaponCollection.GroupOf(Hash);
-        public bool IsPresent => true;
     }
 
     public sealed class WeaponCollection

@@ -67,12 +67,11 @@ namespace GTA
         }
     }
 
-    /// <summary>The gameplay camera: at the player's head, looking where the player faces, unless the host places it.</summary>
+    /// <summary>The gameplay camera: at the player's head, looking where the player faces.</summary>
     public static class GameplayCamera
     {
-        internal static Math.Vector3? PlacedPosition, PlacedDirection;
-        public static Math.Vector3 Position => PlacedPosition ?? Game.Player.Character.Position + new Math.Vector3(0, 0, 0.7f);
-        public static Math.Vector3 Direction => PlacedDirection ?? Game.Player.Character.ForwardVector;
+        public static Math.Vector3 Position => Game.Player.Character.Position + new Math.Vector3(0, 0, 0.7f);
+        public static Math.Vector3 Direction => Game.Player.Character.ForwardVector;
         public static float FieldOfView { get; set; } = 50f;
     }
 
@@ -105,9 +104,6 @@ namespace GTA
             }
             return settings;
         }
-
-        public string[] GetAllKeys(string section) =>
-            _values.TryGetValue(section, out var keys) ? keys.Keys.ToArray() : new string[0];
 
         public T GetValue<T>(string section, string name, T defaultvalue)
         {

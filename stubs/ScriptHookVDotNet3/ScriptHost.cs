@@ -65,18 +65,10 @@ namespace GTA
             return player;
         }
 
-        public static void PlaceCamera(Vector3 position, Vector3 direction)
-        {
-            GameplayCamera.PlacedPosition = position;
-            GameplayCamera.PlacedDirection = direction;
-        }
-
         /// <summary>Gives a model its vehicle class (every other vehicle model is a compact).</summary>
         public static void SetVehicleClass(Model model, VehicleClass vehicleClass) => World.ModelClasses[model.Hash] = vehicleClass;
 
         public static void SetModelValue(Model model, int value) => World.ModelValues[model.Hash] = value;
-
-        public static void SetZoneScumminess(int scumminess) => World.ZoneScumminess = scumminess;
 
         public static void SetStreetName(Vector3 position, string name) => World.StreetNames.Add(new KeyValuePair<Vector3, string>(position, name));
 
@@ -88,11 +80,9 @@ namespace GTA
             World.ModelClasses.Clear();
             World.StreetNames.Clear();
             World.ModelValues.Clear();
-            World.ZoneScumminess = 0;
             Game.Player = new Player();
             Game.GameTime = 0;
             Game.IsLoading = Game.IsPaused = Game.IsCutsceneActive = Game.IsMissionActive = false;
-            GameplayCamera.PlacedPosition = GameplayCamera.PlacedDirection = null;
             Native.Function.CallLog.Clear();
             UI.Screen.Shown.Clear();
             Audio.Played.Clear();

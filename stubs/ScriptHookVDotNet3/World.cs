@@ -13,10 +13,8 @@ namespace GTA
         internal static readonly List<Blip> Blips = new List<Blip>();
         internal static readonly List<Pickup> Pickups = new List<Pickup>();
         internal static readonly Dictionary<int, VehicleClass> ModelClasses = new Dictionary<int, VehicleClass>();
-        /// <summary>What each vehicle model is worth; the city is one zone of one scumminess.</summary>
+        /// <summary>What each vehicle model is worth.</summary>
         internal static readonly Dictionary<int, int> ModelValues = new Dictionary<int, int>();
-        internal static int ZoneScumminess;
-        internal static readonly Dictionary<int, Dictionary<int, Relationship>> Relationships = new Dictionary<int, Dictionary<int, Relationship>>();
         /// <summary>Street names by area; a position takes the name of the nearest entry.</summary>
         internal static readonly List<KeyValuePair<Vector3, string>> StreetNames = new List<KeyValuePair<Vector3, string>>();
 
@@ -39,7 +37,6 @@ namespace GTA
             Entities.Clear();
             Blips.Clear();
             Pickups.Clear();
-            Relationships.Clear();
         }
 
         public static Ped CreatePed(Model model, Vector3 position, float heading = 0f)
@@ -140,7 +137,7 @@ namespace GTA
                 best = along;
                 hit = e;
             }
-            return new RaycastResult(hit, hit == null ? target : source + segment * (best / System.Math.Max(length, 0.0001f)));
+            return new RaycastResult(hit);
         }
 
         public static RelationshipGroup AddRelationshipGroup(string name) => new RelationshipGroup(Game.GenerateHash(name));
@@ -153,15 +150,10 @@ namespace GTA
 
     public readonly struct RaycastResult
     {
-        public RaycastResult(Entity hitEntity, Vector3 hitPosition)
-        {
-            HitEntity = hitEntity;
-            HitPosition = hitPosition;
-        }
+        public RaycastResult(Entity hitEntity) { HitEntity = hitEntity; }
 
         public bool DidHit => HitEntity != null;
         public Entity HitEntity { get; }
-        public Vector3 HitPosition { get; }
     }
 
     public sealed class Blip
@@ -193,7 +185,6 @@ namespace GTA
         public bool ShowRoute { get; set; }
         public bool ShowsHeadingIndicator { get; set; }
         public BlipDisplayType DisplayType { get; set; } = BlipDisplayType.Default;
-        public BlipCategoryType CategoryType { get; set; }
 
         public bool Exists() => !Deleted;
         public void Delete() => Deleted = true;
@@ -246,21 +237,9 @@ namespace GTA
 
         public int Hash { get; }
 
-        public void SetRelationshipBetweenGroups(RelationshipGroup targetGroup, Relationship relationship, bool bidirectionally = false)
-        {
-            Set(this, targetGroup, relationship);
-            if (bidirectionally) Set(targetGroup, this, relationship);
-        }
-
+        /// <summary>Peds of one group respect each other; other groups are neutral.</summary>
         public Relationship GetRelationshipBetweenGroups(RelationshipGroup targetGroup) =>
-            World.Relationships.TryGetValue(Hash, out var map) && map.TryGetValue(targetGroup.Hash, out var r) ? r
-            : Hash == targetGroup.Hash ? Relationship.Respect : Relationship.Neutral;
-
-        private static void Set(RelationshipGroup from, RelationshipGroup to, Relationship relationship)
-        {
-            if (!World.Relationships.TryGetValue(from.Hash, out var map)) World.Relationships[from.Hash] = map = new Dictionary<int, Relationship>();
-            map[to.Hash] = relationship;
-        }
+            Hash == targetGroup.Hash ? Relationship.Respect : Relationship.Neutral;
 
         public static implicit operator RelationshipGroup(int hash) => new RelationshipGroup(hash);
         public static implicit operator RelationshipGroup(uint hash) => new RelationshipGroup(unchecked((int)hash));
