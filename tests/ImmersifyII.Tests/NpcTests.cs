@@ -231,22 +231,26 @@ public class NpcTests
         }
     }
 
-    private static List<Ped> Gang(Harness h, int count) =>
-        Enumerable.Range(0, count).Select(i => Enemy(h, new Vector3(i * 2 - 4, 12, 0), RelationshipGroups.AmbientGangBallas)).ToList();
+    /// <summary>Five gang members take on the player a minute into the game, and two of them die.</summary>
+    private static List<Ped> FightCutToThree(Harness h)
+    {
+        var gang = Enumerable.Range(0, 5).Select(i => Enemy(h, new Vector3(i * 2 - 4, 12, 0), RelationshipGroups.AmbientGangBallas)).ToList();
+        gang.ForEach(p => p.CombatTarget = null);
+        h.Start();
+        h.Frames(600);
+        gang.ForEach(p => p.CombatTarget = h.Player);
+        h.Frames(105);
+        gang[0].Kill();
+        gang[1].Kill();
+        return gang;
+    }
 
     [Fact]
     public void Reinforcements_ComeWhenAFightOfFiveDropsToThree()
     {
         using (var h = new Harness("NpcCombat.REINFORCEMENTS_SPAWN_CHANCE_PERCENT=100"))
         {
-            var gang = Gang(h, 5);
-            gang.ForEach(p => p.CombatTarget = null);
-            h.Start();
-            h.Frames(600);
-            gang.ForEach(p => p.CombatTarget = h.Player);
-            h.Frames(105);
-            gang[0].Kill();
-            gang[1].Kill();
+            FightCutToThree(h);
             h.Frames(105);
             Assert.Contains("Help: ~p~Enemy~s~ reinforcements incoming!", Harness.Shown);
             h.Frames(20);
@@ -259,14 +263,7 @@ public class NpcTests
     {
         using (var h = new Harness("NpcCombat.REINFORCEMENTS_SPAWN_CHANCE_PERCENT=100", "NpcCombat.REINFORCEMENTS_ENABLED=false"))
         {
-            var gang = Gang(h, 5);
-            gang.ForEach(p => p.CombatTarget = null);
-            h.Start();
-            h.Frames(600);
-            gang.ForEach(p => p.CombatTarget = h.Player);
-            h.Frames(105);
-            gang[0].Kill();
-            gang[1].Kill();
+            FightCutToThree(h);
             h.Frames(125);
             Assert.DoesNotContain(Harness.Shown, s => s.Contains("reinforcements"));
         }
@@ -277,11 +274,7 @@ public class NpcTests
     {
         using (var h = new Harness("NpcCombat.REINFORCEMENTS_SPAWN_CHANCE_PERCENT=0"))
         {
-            var gang = Gang(h, 5);
-            h.Start();
-            h.Frames(105);
-            gang[0].Kill();
-            gang[1].Kill();
+            var gang = FightCutToThree(h);
             Combat.Enemies.Single(e => e.Actor == gang[2]).PersonalityType = Personality.Type.Coward;
             Combat.Enemies.Single(e => e.Actor == gang[3]).PersonalityType = Personality.Type.Aggressive;
             Combat.Enemies.Single(e => e.Actor == gang[4]).PersonalityType = Personality.Type.Aggressive;

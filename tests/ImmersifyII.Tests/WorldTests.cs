@@ -9,23 +9,28 @@ using Xunit;
 
 public class WorldTests
 {
-    /// <summary>A camera 10 m north of the player, looking south at it.</summary>
-    private static Prop Camera() => World.CreateProp(new Model(unchecked((int)0x4DE126A4)), new Vector3(0, 10, 3), new Vector3(0, 0, -10f), false, false);
+    /// <summary>A camera 10 m north of the player, looking south at it, sees the player fire a shot.</summary>
+    private static Prop ShootingInView(Harness h)
+    {
+        var camera = World.CreateProp(new Model(unchecked((int)0x4DE126A4)), new Vector3(0, 10, 3), new Vector3(0, 0, -10f), false, false);
+        h.Start();
+        h.Frames(1);
+        Assert.NotNull(camera.AttachedBlip);
+        h.Player.Weapons.Give(WeaponHash.Pistol, 50, true, true);
+        h.Player.IsShooting = true;
+        h.Frames(2);
+        h.Player.IsShooting = false;
+        Assert.Contains("Help: Security camera detected you shooting!", Harness.Shown);
+        return camera;
+    }
 
     [Fact]
     public void Cameras_ReportACrimeInViewAfterTheDelay()
     {
         using (var h = new Harness())
         {
-            var camera = Camera();
-            h.Start();
-            h.Frames(1);
+            ShootingInView(h);
             Assert.Contains(Function.CallLog, c => c.Key == Hash.SUPPRESS_CRIME_THIS_FRAME);
-            h.Player.Weapons.Give(WeaponHash.Pistol, 50, true, true);
-            h.Player.IsShooting = true;
-            h.Frames(2);
-            h.Player.IsShooting = false;
-            Assert.Contains("Help: Security camera detected you shooting!", Harness.Shown);
             Assert.Equal(0, Game.Player.WantedLevel);
             h.Frames(35);
             Assert.Contains(Function.CallLog, c => c.Key == Hash.REPORT_CRIME && (int)c.Value[1] == (int)CrimeKind.FirearmDischarge);
@@ -38,13 +43,8 @@ public class WorldTests
     {
         using (var h = new Harness())
         {
-            var camera = Camera();
-            h.Start();
-            h.Frames(1);
+            var camera = ShootingInView(h);
             var blip = camera.AttachedBlip;
-            h.Player.IsShooting = true;
-            h.Frames(2);
-            h.Player.IsShooting = false;
             camera.LastDamagedBy = h.Player;
             h.Frames(35);
             Assert.False(blip.Exists());
