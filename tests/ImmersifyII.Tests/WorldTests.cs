@@ -54,7 +54,8 @@ public class WorldTests
         }
     }
 
-    private static Ped Crash(Harness h, int chance)
+    /// <summary>The player drives into another car, whose driver rolls the given chance to report it.</summary>
+    private static Ped Collision(Harness h, int chance)
     {
         var playerCar = World.CreateVehicle(VehicleHash.Granger, Vector3.Zero);
         h.Player.SetIntoVehicle(playerCar, VehicleSeat.Driver);
@@ -63,14 +64,20 @@ public class WorldTests
         playerCar.Touching.Add(otherCar);
         h.Start();
         var accidents = typeof(ImmersifyII).GetField("TrafficAccidentsMgr", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(h.Script);
-        var chances = (Dictionary<Ped, int>)accidents.GetType().GetField("pedChances", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(accidents);
-        chances[driver] = chance;
+        ((Dictionary<Ped, int>)accidents.GetType().GetField("pedChances", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(accidents))[driver] = chance;
+        return driver;
+    }
+
+    /// <summary>A collision the driver reports: it gets out and goes to inspect the damage.</summary>
+    private static Ped Crash(Harness h, int chance)
+    {
+        var driver = Collision(h, chance);
         h.Frames(25);
         Assert.Contains("Help: A driver is about to report an accident!", Harness.Shown);
         Assert.Contains("LeaveVehicle", driver.Task.History);
-        otherCar.RemovePassenger(driver);
-        playerCar.RemovePassenger(h.Player);
-        playerCar.Touching.Clear();
+        driver.CurrentVehicle.RemovePassenger(driver);
+        h.Player.CurrentVehicle.Touching.Clear();
+        h.Player.CurrentVehicle.RemovePassenger(h.Player);
         h.Frames(20);
         driver.Position = driver.Task.Destination;
         return driver;
@@ -117,14 +124,7 @@ public class WorldTests
     {
         using (var h = new Harness("General.TRAFFIC_ACCIDENT_REPORT_CHANCE=30"))
         {
-            var playerCar = World.CreateVehicle(VehicleHash.Granger, Vector3.Zero);
-            h.Player.SetIntoVehicle(playerCar, VehicleSeat.Driver);
-            var otherCar = World.CreateVehicle(VehicleHash.Emperor2, new Vector3(0, 5, 0));
-            var driver = otherCar.CreatePedOnSeat(VehicleSeat.Driver, PedHash.Tramp01AMM);
-            playerCar.Touching.Add(otherCar);
-            h.Start();
-            var accidents = typeof(ImmersifyII).GetField("TrafficAccidentsMgr", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(h.Script);
-            ((Dictionary<Ped, int>)accidents.GetType().GetField("pedChances", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(accidents))[driver] = 31;
+            var driver = Collision(h, 31);
             h.Frames(15);
             Assert.Empty(driver.Task.History);
         }
