@@ -27,11 +27,9 @@ public static class Util
 
 public static class EnumExtensions
 {
-    private static readonly Random _random = new Random();
-
     public static T GetRandomValue<T>() where T : Enum
     {
         var values = (T[])Enum.GetValues(typeof(T));
-        return values[_random.Next(values.Length)];
+        return values[Util.RandomInt(values.Length)];
     }
 }
