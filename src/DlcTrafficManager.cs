@@ -159,7 +159,6 @@ public static class DlcTrafficManager
       bool isEngineOn = v.IsEngineRunning;
       bool areLightsOn = v.AreLightsOn;
       VehicleLockStatus oriLockStatus = v.LockStatus;
-      bool hadDriver = v.Driver != null;
       // Create the DLC vehicle //   ↓↓↓↓
       Model mdl = newHash;
       // Both model checks must pass before Request, or a bad hash would stall the frame for up to
@@ -215,7 +214,7 @@ public static class DlcTrafficManager
       // A running engine with no driver needs a new driver. The starting hash is blacklisted on
       // purpose, so the loop always draws at least once from nearby humans and rejects gang and
       // player models.
-      if (newV.IsEngineRunning && !hadDriver)
+      if (newV.IsEngineRunning && newV.Driver == null)
       {
         int retries = 0;
         bool failedToFind = false;

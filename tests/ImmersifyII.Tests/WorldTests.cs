@@ -182,7 +182,7 @@ public class WorldTests
             Assert.Equal(90f, swapped.Heading);
             Assert.Equal(VehicleLockStatus.Locked, swapped.LockStatus);
             Assert.True(swapped.GetCustomDataAsBool("DlcReplaced"));
-            Assert.Null(swapped.Driver);
+            Assert.Equal(oldDriver.Model, swapped.Driver.Model);
         }
     }
 
