@@ -229,7 +229,7 @@ public class AssaultAdvanced : DynamicEventBase
                 thug.Task.LookAt(victim, 500);
                 victim.Task.LookAt(thug, 500);
             },
-            () => { },
+            () => { Completed = new Dictionary<string, bool>() { { CurrentEncounter.Id, true } }; InProgress = false; },
             500
         ));
 

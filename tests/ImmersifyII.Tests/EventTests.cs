@@ -323,7 +323,7 @@ public class EventTests
     }
 
     [Fact]
-    public void AssaultAdvanced_PlayerIntrudesOnlyByComingClose()
+    public void AssaultAdvanced_PlayerIntrudesOnlyByComingCloseAndTheThugsDeathCompletesIt()
     {
         using (var h = Scene(new Vector3(159.8297f, -1615.406f, 29.1f), "AssaultAdvanced"))
         {
@@ -339,6 +339,12 @@ public class EventTests
             h.Player.Position = ev.LastLocation + new Vector3(0, -10, 0);
             h.Frames(10);
             Assert.True((bool)intruded.GetValue(ev));
+
+            World.GetAllPeds().Single(p => p.Task.History.Contains("PlayAnimation:light_punch")).Kill();
+            h.Frames(60);
+            Assert.False(ev.InProgress);
+            Assert.Single(ev.Completed, c => c.Value);
+            Assert.Contains(ev.Completed.Single().Key, File.ReadAllText(Path.Combine(Harness.Dir, "ImmersifyIIData.xml")));
         }
     }
 }
