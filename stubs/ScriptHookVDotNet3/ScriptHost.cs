@@ -72,6 +72,10 @@ namespace GTA
 
         public static void SetStreetName(Vector3 position, string name) => World.StreetNames.Add(new KeyValuePair<Vector3, string>(position, name));
 
+        public static void PlaceStreetPoints(params Vector3[] positions) => World.StreetPoints.AddRange(positions);
+
+        public static void PlaceSidewalkPoints(params Vector3[] positions) => World.SidewalkPoints.AddRange(positions);
+
         /// <summary>Empties the world and the session: a fresh game for the next run.</summary>
         public static void Reset()
         {
@@ -79,6 +83,8 @@ namespace GTA
             World.Reset();
             World.ModelClasses.Clear();
             World.StreetNames.Clear();
+            World.StreetPoints.Clear();
+            World.SidewalkPoints.Clear();
             World.ModelValues.Clear();
             Game.Player = new Player();
             Game.GameTime = 0;

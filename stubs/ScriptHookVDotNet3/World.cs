@@ -17,6 +17,9 @@ namespace GTA
         internal static readonly Dictionary<int, int> ModelValues = new Dictionary<int, int>();
         /// <summary>Street names by area; a position takes the name of the nearest entry.</summary>
         internal static readonly List<KeyValuePair<Vector3, string>> StreetNames = new List<KeyValuePair<Vector3, string>>();
+        /// <summary>Points placed on streets and on sidewalks; with none of a kind placed, that kind is everywhere.</summary>
+        internal static readonly List<Vector3> StreetPoints = new List<Vector3>();
+        internal static readonly List<Vector3> SidewalkPoints = new List<Vector3>();
 
         public static int PedCapacity { get; set; } = 256;
         public static int VehicleCapacity { get; set; } = 256;
@@ -108,11 +111,14 @@ namespace GTA
         private static IEnumerable<T> Alive<T>(Model[] models) where T : Entity =>
             Entities.OfType<T>().Where(e => e.Exists() && (models == null || models.Length == 0 || models.Contains(e.Model))).ToList();
 
-        /// <summary>A flat world at height zero whose streets and sidewalks are everywhere.</summary>
+        /// <summary>A flat world at height zero; the next street or sidewalk position is the nearest placed point of its kind.</summary>
         public static float GetGroundHeight(Vector3 position) => 0f;
         public static float GetGroundHeight(Vector2 position) => 0f;
-        public static Vector3 GetNextPositionOnStreet(Vector3 position, bool unoccupied = false) => new Vector3(position.X, position.Y, 0f);
-        public static Vector3 GetNextPositionOnSidewalk(Vector3 position) => new Vector3(position.X, position.Y, 0f);
+        public static Vector3 GetNextPositionOnStreet(Vector3 position, bool unoccupied = false) => Nearest(StreetPoints, position);
+        public static Vector3 GetNextPositionOnSidewalk(Vector3 position) => Nearest(SidewalkPoints, position);
+
+        private static Vector3 Nearest(List<Vector3> points, Vector3 position) =>
+            points.Count == 0 ? new Vector3(position.X, position.Y, 0f) : points.OrderBy(p => p.DistanceTo(position)).First();
 
         public static string GetStreetName(Vector3 position) =>
             StreetNames.OrderBy(s => s.Key.DistanceTo(position)).Select(s => s.Value).FirstOrDefault() ?? "";

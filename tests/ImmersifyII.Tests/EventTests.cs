@@ -347,4 +347,28 @@ public class EventTests
             Assert.Contains(ev.Completed.Single().Key, File.ReadAllText(Path.Combine(Harness.Dir, "ImmersifyIIData.xml")));
         }
     }
+
+    [Fact]
+    public void AssaultAdvanced_StagesItsSceneInsideANearbyAlley()
+    {
+        using (var h = Scene(new Vector3(159.8297f, -1615.406f, 0f), "AssaultAdvanced"))
+        {
+            var player = h.Player.Position;
+            ScriptHost.PlaceStreetPoints(player + new Vector3(0, -20, 0), player + new Vector3(0, 20, 0));
+            for (int y = -15; y <= 15; y += 2)
+                ScriptHost.PlaceSidewalkPoints(player + new Vector3(-2, y, 0), player + new Vector3(2, y, 0));
+            Civilians(player);
+            var ev = Advanced(h, new AssaultAdvanced(300));
+            for (int i = 0; i < 60 && !ev.InProgress; i++) h.Frames(1);
+            h.Frames(30);
+            Assert.NotNull(AlleyRegistry.All.Single());
+            var thug = World.GetAllPeds().Single(p => p.Task.History.Contains("PlayAnimation:light_punch"));
+            var victim = World.GetAllPeds().Single(p => p.Task.History.Contains("HandsUp"));
+            foreach (var staged in new[] { ev.LastLocation, thug.Position, victim.Position })
+            {
+                Assert.InRange(staged.X - player.X, -2f, 2f);
+                Assert.InRange(staged.Y - player.Y, -15f, 15f);
+            }
+        }
+    }
 }
