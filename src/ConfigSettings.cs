@@ -240,9 +240,8 @@ public class ConfigSettings
         DebugService.Log("\n===================================================", null, true);
     }
     /// <summary>
-    /// Keys are matched and written by name only, with no section awareness, so keys such as
-    /// SIMOULTANEOUS_WITNESSES or BODY_MARKERS_ENABLED written here are not the section and key
-    /// names that LoadSettings reads.
+    /// A fresh file is written section by section; missing keys of an existing file are matched
+    /// and appended by name only, with no section awareness.
     /// </summary>
     public void EnsureSettingsFileExists()
     {
@@ -250,51 +249,56 @@ public class ConfigSettings
 
         if (!File.Exists(path))
         {
-            // A fresh file puts every key under the single [Settings] section.
+            // A fresh file puts every key under the section that LoadSettings reads it from.
             using (StreamWriter sw = File.CreateText(path))
             {
-                sw.WriteLine("[Settings]");
+                sw.WriteLine("[General]");
                 sw.WriteLine("MOD_ENABLED=true");
-                sw.WriteLine("; set to '0' to disable");
-                sw.WriteLine("DISARM_CHANCE=50");
-                sw.WriteLine("; For how long will enemies search after the contact loss");
-                sw.WriteLine("SEARCH_DURATION_SECONDS=30");
-                sw.WriteLine("; How much time must pass after the contact loss for search to start");
-                sw.WriteLine("PRECISE_SEARCH_START_SECONDS=7");
-                sw.WriteLine("; For how long will npc go in wrong direction");
-                sw.WriteLine("WRONG_DIRECTION_DURATION_SECONDS=5");
-                sw.WriteLine("; Chance for npc to flee if is low on hp; set to '0' to disable");
-                sw.WriteLine("FLEE_CHANCE=25");
                 sw.WriteLine("; NPC have blip color corresponding to their gang");
                 sw.WriteLine("GANG_COLORED_BLIPS=true");
-                sw.WriteLine("; If NPC's health is low, what is chance they would writhe");
-                sw.WriteLine("WRITHE_IF_LOW_HP_CHANCE=50");
                 sw.WriteLine("; Gang members will possess different weapons based on rarity (AK - rarest, SMG - less common, Pistol - common and so on");
                 sw.WriteLine("DYNAMIC_WEAPONS=true");
                 sw.WriteLine("; Chance that NPC will report to police if you hit their car");
                 sw.WriteLine("TRAFFIC_ACCIDENT_REPORT_CHANCE=50");
                 sw.WriteLine("; Disable mod during mission");
                 sw.WriteLine("DISABLE_DURING_MISSION=true");
-                sw.WriteLine("; Enable body markers");
-                sw.WriteLine("BODY_MARKERS_ENABLED=true");
-                sw.WriteLine("; Hide body markers on distance");
-                sw.WriteLine("BODY_MARKERS_HIDE_ON_DISTANCE=true");
-                sw.WriteLine("; Distance to hide body markers");
-                sw.WriteLine("BODY_MARKERS_DISTANCE_TO_HIDE=600");
-                sw.WriteLine("ENEMIES_PERSISTANCE_DISTANCE=600");
-                sw.WriteLine("ALWAYS_SHOW_BLIP_HEADING=true");
-                sw.WriteLine("SIMOULTANEOUS_WITNESSES=3");
-                sw.WriteLine("WITNESS_COOLDOWN_SECONDS=10");
-                sw.WriteLine("PED_CHANCE_TO_BECOME_WITNESS=50");
-                sw.WriteLine("REINFORCEMENTS_ENABLED=true");
                 sw.WriteLine("DISABLE_NOTIFICATIONS=false");
                 sw.WriteLine("ENABLE_FUEL_SCENARIO_BLIPS=false");
                 sw.WriteLine("ENABLE_PED_GROUPS_BLIPS=false");
                 sw.WriteLine("ENABLE_FUEL_SCENARIOS=true");
                 sw.WriteLine("ENABLE_PED_GROUPS=true");
-                sw.WriteLine("HIDE_OUT_OF_SIGHT_STEALTH_ENEMY_BLIPS=true");
                 sw.WriteLine("MOD_TOGGLE_KEY=None");
                 sw.WriteLine("PED_CHANCE_TO_SURRENDER_VEHICLE=50");
+                sw.WriteLine("[NpcCombat]");
+                sw.WriteLine("; set to '0' to disable");
+                sw.WriteLine("DISARM_CHANCE=50");
+                sw.WriteLine("; Chance for npc to flee if is low on hp; set to '0' to disable");
+                sw.WriteLine("FLEE_CHANCE=25");
+                sw.WriteLine("; If NPC's health is low, what is chance they would writhe");
+                sw.WriteLine("WRITHE_IF_LOW_HP_CHANCE=50");
+                sw.WriteLine("ENEMIES_PERSISTANCE_DISTANCE=600");
+                sw.WriteLine("ALWAYS_SHOW_BLIP_HEADING=true");
+                sw.WriteLine("REINFORCEMENTS_ENABLED=true");
+                sw.WriteLine("[EnemiesSearch]");
+                sw.WriteLine("; For how long will enemies search after the contact loss");
+                sw.WriteLine("SEARCH_DURATION_SECONDS=30");
+                sw.WriteLine("; How much time must pass after the contact loss for search to start");
+                sw.WriteLine("PRECISE_SEARCH_START_SECONDS=7");
+                sw.WriteLine("; For how long will npc go in wrong direction");
+                sw.WriteLine("WRONG_DIRECTION_DURATION_SECONDS=5");
+                sw.WriteLine("HIDE_OUT_OF_SIGHT_STEALTH_ENEMY_BLIPS=true");
+                sw.WriteLine("[BodyMarkers]");
+                sw.WriteLine("; Enable body markers");
+                sw.WriteLine("ENABLED=true");
+                sw.WriteLine("; Hide body markers on distance");
+                sw.WriteLine("HIDE_ON_DISTANCE=true");
+                sw.WriteLine("; Distance to hide body markers");
+                sw.WriteLine("DISTANCE_TO_HIDE=600");
+                sw.WriteLine("[Witness]");
+                sw.WriteLine("SIMULTANEOUS_WITNESSES=3");
+                sw.WriteLine("COOLDOWN_BETWEEN_REPORTS=10");
+                sw.WriteLine("PED_CHANCE_TO_BECOME_WITNESS=50");
+                sw.WriteLine("[DynamicEvents]");
                 sw.WriteLine("MINUTES_BETWEEN_ALL_EVENTS=5");
                 sw.WriteLine("MINUTES_BETWEEN_EVENTS_OF_SAME_KIND=5");
                 sw.WriteLine("MINUTES_BETWEEN_EVENTS_AT_SAME_PLACE=60");
@@ -321,8 +325,8 @@ public class ConfigSettings
                     $"BODY_MARKERS_DISTANCE_TO_HIDE=600",
                     $"ALWAYS_SHOW_BLIP_HEADING=true",
                     $"ENEMIES_PERSISTANCE_DISTANCE=600",
-                    $"SIMOULTANEOUS_WITNESSES=3",
-                    $"WITNESS_COOLDOWN_SECONDS=10",
+                    $"SIMULTANEOUS_WITNESSES=3",
+                    $"COOLDOWN_BETWEEN_REPORTS=10",
                     $"PED_CHANCE_TO_BECOME_WITNESS=50",
                     $"REINFORCEMENTS_ENABLED=true",
                     $"PED_CHANCE_TO_SURRENDER_VEHICLE=50",
@@ -338,8 +342,7 @@ public class ConfigSettings
                     $"HIDE_OUT_OF_SIGHT_STEALTH_ENEMY_BLIPS=true",
                 };
 
-            // The raw text is kept for substring checks; a required key counts as present if its
-            // name appears anywhere, even inside a longer key or a comment.
+            // A required key counts as present if a line of the file holds that key.
             var content = File.ReadAllText(path);
             var lines = File.ReadAllLines(path); // Read all lines
                                                  // Find the index of the [GangFirearmsPool] section
@@ -356,7 +359,7 @@ public class ConfigSettings
                     {
                         // The text before the first '=' is the key name, e.g. "ENEMY_FOV=75" is
                         // checked as "ENEMY_FOV".
-                        if (!content.Contains(requiredParam.Split('=')[0]))
+                        if (!lines.Any(line => line.Split('=')[0].Trim() == requiredParam.Split('=')[0]))
                         {
                             sw.WriteLine(requiredParam);
                         }
@@ -371,7 +374,7 @@ public class ConfigSettings
 
                 foreach (var requiredParam in requiredLines)
                 {
-                    if (!content.Contains(requiredParam.Split('=')[0]))
+                    if (!lines.Any(line => line.Split('=')[0].Trim() == requiredParam.Split('=')[0]))
                     {
                         // Lines go directly above the [GangFirearmsPool] header, so they belong to
                         // the preceding section.

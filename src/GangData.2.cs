@@ -96,6 +96,9 @@ public static class GangDataDynamic
                     // same type as the gang's field.
                     if (gang.Hash.Equals(value)) return gang;
                     break;
+                case GangAttribute.Alias:
+                    if (gang.Alias?.ToLower().Equals((value as string)?.ToLower()) == true) return gang;
+                    break;
                 case GangAttribute.Color:
                     if (gang.blipColor.Equals(value)) return gang;
                     break;

@@ -50,13 +50,11 @@ public class Gang
     }
 
     /// <summary>
-    /// A new Random is created on every call, and an empty MembersPool makes Next(0) return 0,
-    /// which then throws on indexing.
+    /// An empty MembersPool makes the draw return 0, which then throws on indexing.
     /// </summary>
     public PedHash GetRandomMemberHash()
     {
-        var random = new Random();
-        return MembersPool[random.Next(MembersPool.Count)];
+        return MembersPool[Util.RandomInt(MembersPool.Count)];
     }
 }
 

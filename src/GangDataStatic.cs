@@ -245,6 +245,10 @@ public static class GangDataStatic
                     if (gang.Hash.Equals(value))
                         return gang;
                     break;
+                case GangAttribute.Alias:
+                    if (gang.Alias?.ToLower().Equals((value as string)?.ToLower()) == true)
+                        return gang;
+                    break;
                 case GangAttribute.Color:
                     if (gang.blipColor.Equals(value))
                         return gang;

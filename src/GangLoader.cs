@@ -66,9 +66,8 @@ public static class GangLoader
                             // throws; the catch logs it.
                             var currentGang = gangs.FirstOrDefault(g => g.Name == gangFile.Name);
                             var otherGang = gangs.FirstOrDefault(g => g.Name == kv.Key);
-                            // A value that does not parse leaves rel at the enum's default value
-                            // and is still applied.
-                            Enum.TryParse(kv.Value, out Relationship rel);
+                            // Names match in any casing; a value that does not parse is skipped.
+                            if (!Enum.TryParse(kv.Value, true, out Relationship rel)) continue;
                             // Relationships toward a gang named "Default" are never set from
                             // files.
                             if (otherGang != null && otherGang.Name != "Default")

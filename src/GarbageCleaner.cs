@@ -121,8 +121,7 @@ public static class GarbageCleaner
     }
 
     /// <summary>
-    /// Releases persistent entities that are dead or gone, but they are never removed from
-    /// PersistentEntities, so they are released again on every pass.
+    /// Releases persistent entities that are dead or gone and drops them from PersistentEntities.
     /// </summary>
     public static void CleanPersistentEntities()
     {
@@ -140,6 +139,7 @@ public static class GarbageCleaner
             }
 
             persistent.MarkAsNoLongerNeeded();
+            PersistentEntities.Remove(persistent);
         }
     }
     /// <summary>

@@ -389,7 +389,7 @@ public class ImmersifyII : Script
             return;
         }
 
-        if (Game.IsCutsceneActive || Game.IsMissionActive) return;
+        if (Game.IsCutsceneActive) return;
 
         if (Config.General.DisableDuringMission && Game.IsMissionActive)
         {

@@ -33,6 +33,22 @@ public class ScriptTests
     }
 
     [Fact]
+    public void Mission_StopsProcessingOnlyWhenTheSettingSaysSo()
+    {
+        foreach (bool disable in new[] { true, false })
+        {
+            using (var h = new Harness("General.DISABLE_DURING_MISSION=" + disable))
+            {
+                Fighter(h, new Vector3(0, 10, 0));
+                h.Start();
+                Game.IsMissionActive = true;
+                h.Frames(3);
+                Assert.Equal(disable ? 0 : 1, Combat.Enemies.Count);
+            }
+        }
+    }
+
+    [Fact]
     public void ToggleKey_StopsAndResumesProcessing()
     {
         using (var h = new Harness("General.MOD_TOGGLE_KEY=F10"))

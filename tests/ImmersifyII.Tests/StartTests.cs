@@ -56,6 +56,24 @@ public class StartTests
     }
 
     [Fact]
+    public void Settings_AFreshFileIsReadBackAfterTheUserEditsIt()
+    {
+        using (var h = new Harness())
+        {
+            string path = Path.Combine(Harness.Dir, "ImmersifyII.ini");
+            File.Delete(path);
+            var settings = (ConfigSettings)System.Activator.CreateInstance(typeof(ConfigSettings), true);
+            settings.EnsureSettingsFileExists();
+            File.WriteAllText(path, File.ReadAllText(path).Replace("FLEE_CHANCE=25", "FLEE_CHANCE=5")
+                .Replace("SIMULTANEOUS_WITNESSES=3", "SIMULTANEOUS_WITNESSES=7").Replace("DISTANCE_TO_HIDE=600", "DISTANCE_TO_HIDE=90"));
+            settings.LoadSettings();
+            Assert.Equal(5, settings.NpcCombat.FleeChance);
+            Assert.Equal(7, settings.Witness.SimultaneousWitnesses);
+            Assert.Equal(90, settings.BodyMarkers.DistanceToHide);
+        }
+    }
+
+    [Fact]
     public void Licence_WithoutFileStaysStandard()
     {
         using (var h = new Harness())
