@@ -108,7 +108,7 @@ public class AttentionBlip
         // Once the player comes within ExpandingShowDistance, the expanding blip is hidden for
         // good; it never reappears.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-            () => MainBlip.Position.DistanceTo(Game.Player.Character.Position) >= ExpandingShowDistance,
+            () => MainBlip.Exists() && MainBlip.Position.DistanceTo(Game.Player.Character.Position) >= ExpandingShowDistance,
 
             // while TRUE tick
             () => { },

@@ -195,10 +195,10 @@ public static class Combat
                     }
                     else if (enemyInstance.State == Enemy.ActionState.LostVisual)
                     {
-                        // 7 is the status the code treats as valid for the fight task; any other
-                        // status gives the ped a new fight task against the player.
+                        // 7 is the status of a fight task that has ended; only then does the ped
+                        // get a new fight task against the player.
                         int taskStatus = SafeNative.Call<int>(Hash.GET_SCRIPT_TASK_STATUS, enemyInstance.Actor, 0x811E343Cu);
-                        if (taskStatus != 7)
+                        if (taskStatus == 7)
                         {
                             DebugService.Log($"[EnemiesProcessor] NPC HAS INVALID TASK!!! Native method: {taskStatus} (1 expected)", enemyInstance.Actor);
 

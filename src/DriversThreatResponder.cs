@@ -52,7 +52,7 @@ public static class DriversThreatResponder
                 || IgnoredVehicles.Contains((VehicleHash)ped.CurrentVehicle.Model.Hash)) continue;
             // Random.Next's upper bound is exclusive, so the roll is 1..99. A config value of 30
             // gives rolls 1..29, about 29% of drivers.
-            if (!pedChances.ContainsKey(ped)) pedChances[ped] = new Random().Next(1, 100);
+            if (!pedChances.ContainsKey(ped)) pedChances[ped] = Util.RandomInt(1, 100);
             // Vehicles faster than 50 are skipped, but pedChances keeps the roll for a later pass.
             if (pedChances[ped] >= Config.General.PedChanceToSurrenderVehicle 
                 || ped.CurrentVehicle.Speed > 50) continue;
@@ -102,7 +102,7 @@ public static class DriversThreatResponder
                     ped.CurrentVehicle.Speed = 0;
                 // Skipped once a later stage has started, so the cower animation does not replace
                 // the exit or flee task.
-                if (pedsProcessStage[ped] >= 1) return;
+                if (!pedsProcessStage.TryGetValue(ped, out int stage) || stage >= 1) return;
                 pedsProcessStage[ped] = 1;
                 ped.Task.PlayAnimation("veh@busted_truck", "stay_in_car_crim", 8, -1, AnimationFlags.UpperBodyOnly | AnimationFlags.Secondary);
             },
@@ -119,7 +119,7 @@ public static class DriversThreatResponder
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
             () => IsPedThreatened(ped),
             () => {
-                if (pedsProcessStage[ped] >= 2) return;
+                if (!pedsProcessStage.TryGetValue(ped, out int stage) || stage >= 2) return;
                 pedsProcessStage[ped] = 2;
                 ped.Task.LeaveVehicle(LeaveVehicleFlags.None);
             },
@@ -134,7 +134,7 @@ public static class DriversThreatResponder
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
             () => IsPedThreatened(ped),
             () => {
-                if (pedsProcessStage[ped] >= 3) return;
+                if (!pedsProcessStage.TryGetValue(ped, out int stage) || stage >= 3) return;
                 pedsProcessStage[ped] = 3;
                 ped.Task.ReactAndFlee(Game.Player.Character);
             },

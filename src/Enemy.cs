@@ -428,7 +428,7 @@ public class Enemy
         // here.
         bool hasMeleWeaponInHand = Actor.Weapons.Current?.Group == WeaponGroup.Unarmed || Actor.Weapons.Current?.Group == WeaponGroup.Melee;
         bool playerMoreLikelyToBeMelee = Game.Player.Character.IsInVehicle() || Game.Player.Character.Weapons.Current?.Group == WeaponGroup.Unarmed || Game.Player.Character.Weapons.Current?.Group == WeaponGroup.Melee;
-        bool isPlayerInMeleeVehicle = Game.Player.Character.IsInVehicle() && Function.Call<bool>(Hash.IS_PED_IN_ANY_PUBLIC_TRANSPORT, Game.Player);
+        bool isPlayerInMeleeVehicle = Game.Player.Character.IsInVehicle() && Function.Call<bool>(Hash.IS_PED_IN_ANY_PUBLIC_TRANSPORT, Game.Player.Character);
 
         // && binds tighter than ||, so this reads as (melee-armed and player in public transport)
         // or (player likely melee and the ped sees the player or the player is shooting).
@@ -440,12 +440,12 @@ public class Enemy
             OutputArgument selectedWeaponHash = new OutputArgument();
             Function.Call(Hash.GET_CURRENT_PED_WEAPON, Actor, selectedWeaponHash, false);
 
-            Weapon selectedWeapon = this.Actor.Weapons[selectedWeaponHash.GetResult<WeaponHash>()];
+            Weapon selectedWeapon = this.Actor.Weapons.BestWeapon;
 
             if (selectedWeapon != null && !(selectedWeapon.Group == WeaponGroup.Unarmed || selectedWeapon.Group == WeaponGroup.Melee))
             {
                 DebugService.Log($"[EnemiesProcessor] Enemy has firearm: {selectedWeapon} | Equipping!", Actor);
-                Function.Call(Hash.SET_CURRENT_PED_WEAPON, Actor, selectedWeaponHash.GetResult<WeaponHash>(), true);
+                Function.Call(Hash.SET_CURRENT_PED_WEAPON, Actor, selectedWeapon.Hash, true);
             }
             else if ((selectedWeapon is null || selectedWeapon.Group == WeaponGroup.Unarmed) || selectedWeapon.Group == WeaponGroup.Melee)
             {
@@ -635,10 +635,8 @@ public class Enemy
                 new KeyValuePair<int, Action>(34, () => { if (!Actor.IsInVehicle()) Actor.Task.RunTo(randomPointNearPlayer, false, -1); }),
             };
 
-            // The roll spans 0 to 100 while the path weights add up to 100, so a roll of exactly
-            // 100 runs no path. The tasks were already cleared above, so the ped then has no
-            // movement task.
-            int randomPathChance = Util.RandomInt(0, 101);
+            // The roll spans 0 to 99 and the path weights add up to 100, so every roll runs a path.
+            int randomPathChance = Util.RandomInt(0, 100);
             int totalChance = 0;
             foreach (KeyValuePair<int, Action> path in paths)
             {
@@ -666,7 +664,7 @@ public class Enemy
         if (Actor.CanSeePlayer() && CanEnemiesBeAlerted && PlayerVehicleHasBeenMade)
         {
             //eg. do not alert enemies if at night, and player is not close
-            if (World.CurrentTimeOfDay.Hours <= 21 || Actor.Position.DistanceTo(Game.Player.Character.Position) <= 25f)
+            if ((World.CurrentTimeOfDay.Hours >= 6 && World.CurrentTimeOfDay.Hours <= 21) || Actor.Position.DistanceTo(Game.Player.Character.Position) <= 25f)
             {
                 DebugService.Log("[EnemiesProcessor] [PS] Seeing player in fov, alerting!", Actor);
 

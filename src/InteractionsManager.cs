@@ -137,6 +137,7 @@ public static class InteractionsManager
 
         if (CurrentInterlocutor?.Actor != null && CurrentInterlocutor.Actor.Exists() && CurrentInterlocutor.Actor.IsInCombat)
         {
+            CurrentInterlocutor.EndInteraction();
             CurrentInterlocutor = null;
             IsFocusedOnInterlocutor = false;
         }
@@ -331,6 +332,7 @@ public static class InteractionsManager
                 if (CurrentInterlocutor == null)
                 {
                     CurrentInterlocutor = new Interlocutor(targettedPed);
+                    CurrentInterlocutor.CanBeTargetted = targettedPed.CanBeTargetted;
                     Interlocutors.Add(CurrentInterlocutor);
                 }
 

@@ -376,8 +376,9 @@ public class Interlocutor
                 PrevPlayerReplica = ReplicaType.ChatResponse;
                 var chatStates = GetDynamicPlayerResponses();
                 Game.Player.Character.PlaySpeechWithDelayedQueue(chatStates[0], "SPEECH_PARAMS_FORCE", chatStates.ToArray());
+                LastPlayerResponse = chatStates[0];
                 // On the roughly 50% branch PlayerGreeted is never set, and the turn simply passes
-                // back to the player for a new statement.
+                // back to the player for a new statement; on the other the queued reply clears it.
                 if(Util.RandomInt(0, 101) <= 50)
                 {
                     NextPlayerReplica = ReplicaType.ChatStatement;
@@ -385,6 +386,7 @@ public class Interlocutor
                 }
                 else
                 {
+                    PlayerGreeted = true;
                     GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
                         () => Game.Player.Character.IsAmbientSpeechPlaying,//Origin
                         () =>
@@ -454,7 +456,7 @@ public class Interlocutor
                 PlayerInsulted = true;
                 WasAntagonizedCount++;
                 // On the third insult the ped is sent to fight or flee. The reply event below is
-                // still queued afterward.
+                // still queued afterward, and leaves a fighting ped to its fight.
                 if(WasAntagonizedCount == 3)
                     EndInteraction(true);
                 GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
@@ -476,7 +478,7 @@ public class Interlocutor
                             }
                             else
                             {
-                                if(!Actor.IsInVehicle())
+                                if(!Actor.IsInVehicle() && !Actor.IsInCombat)
                                     Actor.Task.TurnTo(Game.Player.Character);
                                 Actor.PlaySpeechWithDelayedQueue("GENERIC_INSULT_HIGH", "SPEECH_PARAMS_FORCE", "GENERIC_INSULT_MED", "GENERIC_WHATEVER");
                             }

@@ -134,6 +134,7 @@ public class PedWeaponsManager
         // Scans a 50-unit radius around the player each call, so the cost grows with the number of
         // peds nearby.
         var nearbyPeds = World.GetNearbyPeds(Game.Player.Character, CheckRadius);
+        processedNPCs.RemoveAll(ped => !ped.Exists());
 
         foreach (var ped in nearbyPeds)
         {

@@ -401,8 +401,7 @@ public static class ReinforcementsManager
                         reinforcementVehicle.Mods.PrimaryColor = randomColor;
                         reinforcementVehicle.Mods.SecondaryColor = randomColor;
 
-                        // The seat count includes the driver's seat and caps the crew at 1..3;
-                        // reaching it hands the car over to cleanup.
+                        // The seat count includes the driver's seat and caps the crew at 1..3.
                         var maxPedCount = Math.Min(GetPassengerSeatsCount(reinforcementVehicle), rnd.Next(1, 4));
 
                         HashSet<VehicleSeat> freeSeats = new HashSet<VehicleSeat>();
@@ -419,24 +418,25 @@ public static class ReinforcementsManager
                         if (!freeSeats.Contains(VehicleSeat.Driver))
                         {
                             DebugService.Log($"[ReinforcementsManager] No free driver seat in vehicle {reinforcementVehicle.Model}. Cannot spawn reinforcements.", null, true);
+                            reinforcementVehicle.MarkAsNoLongerNeeded();
                             return;
                         }
 
-                        // This second 1..4 roll limits the seat loop on its own terms, and
-                        // spawnedPeds is also raised inside the async callbacks, so the loop may
-                        // queue more peds than this number.
+                        // This second 1..4 roll limits the seat loop together with the crew cap;
+                        // queuedPeds counts the peds the loop creates, spawnedPeds the ones seated
+                        // by the async callbacks.
                         int totalPeds = rnd.Next(1, 5);
                         int spawnedPeds = 0;
+                        int queuedPeds = 0;
 
                         foreach (VehicleSeat seat in freeSeats)
                         {
-                            // spawnedPeds only goes up in the delayed callbacks, so this break
-                            // rarely stops the loop during the pass.
-                            if (!(spawnedPeds < totalPeds)) break;
+                            if (!(queuedPeds < totalPeds && queuedPeds < maxPedCount)) break;
 
                             if (enemyGang.MembersPool.Count == 0)
                             {
                                 GTA.UI.Notification.Show($"No members in {enemyGang.Name} to spawn!");
+                                reinforcementVehicle.MarkAsNoLongerNeeded();
                                 return;
                             }
 
@@ -454,6 +454,7 @@ public static class ReinforcementsManager
                             pedModel.Request(10000);
 
                             Ped spawnedGangMember = World.CreatePed(pedModel, reinforcementVehicle.Position, 0);
+                            queuedPeds++;
                             var spawnTime = Game.GameTime;
 
                             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
@@ -485,9 +486,8 @@ public static class ReinforcementsManager
 
                                 spawnedGangMember.SetIntoVehicle(reinforcementVehicle, seat);
                                 spawnedPeds++;
-                                // Only an exact match releases the car; if the count passes or
-                                // never reaches maxPedCount, the car stays persistent.
-                                if (spawnedPeds == maxPedCount)
+                                // The car is released once every ped the loop created is seated.
+                                if (spawnedPeds == queuedPeds)
                                 {
                                     reinforcementVehicle.MarkAsNoLongerNeeded();
                                     GarbageCleaner.AddPersistentEntity(reinforcementVehicle);

@@ -33,8 +33,8 @@ public class ThreatenedPerson
 
     public void ProcessThreatTick()
     {
-        // Quickdraw peds are sent to fight on every tick, before any other check.
-        if (Temperament == TemperamentType.Quickdraw)
+        // Quickdraw peds that exist and are not yet fighting the player are sent to fight.
+        if (Temperament == TemperamentType.Quickdraw && Actor.Exists() && Actor.IsAlive && !Actor.IsInCombatAgainst(Game.Player.Character))
         {
             Actor.Task.FightAgainst(Game.Player.Character);
             Actor.BlockPermanentEvents = false;
@@ -146,7 +146,7 @@ public class ThreatenedPerson
                     GlobalAsync.AddAsyncEvent(new DelayedAsyncEvent(1000, () =>
                     {
                         Actor.PlaySpeechWithDelayedQueue("GUN_BEG", "SPEECH_PARAMS_FORCE",
-                                    "GENERIC_SHOKED_HIGH", "GENERIC_SHOKED_MED");
+                                    "GENERIC_SHOCKED_HIGH", "GENERIC_SHOCKED_MED");
                     }));
                 }
             }

@@ -73,6 +73,7 @@ namespace GTA.Native
                 case Hash.GET_ENTITY_SCRIPT: return EntityArg(args, 0)?.OwnerScript ?? "";
                 case Hash.DOES_ENTITY_EXIST: return EntityArg(args, 0)?.Exists() == true;
                 case Hash.GET_HASH_KEY: return Game.GenerateHash(args[0] as string);
+                case Hash.GET_SCRIPT_TASK_STATUS: return (EntityArg(args, 0) as Ped)?.Task.Current == "FightAgainst" ? 1 : 7; // performing, or finished
                 case Hash.IS_MODEL_VALID:
                 case Hash.IS_MODEL_IN_CDIMAGE: return ModelArg(args, 0).IsPed || ModelArg(args, 0).IsVehicle;
                 case Hash.IS_MODEL_LOADED: return ModelArg(args, 0).IsValid;

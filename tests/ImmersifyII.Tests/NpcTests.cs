@@ -45,11 +45,13 @@ public class NpcTests
             Assert.Contains(buttons.Calls, c => c.StartsWith("DRAW_INSTRUCTIONAL_BUTTONS"));
             Assert.Contains("LookAt", ped.Task.History);
 
+            ((IEnumerable<Interlocutor>)Harness.Static(typeof(InteractionsManager), "Interlocutors")).Single(i => i.Actor == ped).IsCoward = false;
+            ped.Weapons.Give(WeaponHash.Pistol, 10, true, true);
             HoldAim(h, 30, Control.Talk);
             Assert.Contains("GENERIC_HI", h.Player.Speech);
             for (int insult = 0; insult < 3; insult++) HoldAim(h, 30, Control.Enter);
             Assert.Equal(3, h.Player.Speech.Count(s => s == "GENERIC_INSULT_HIGH") / 3);
-            Assert.True(ped.Task.History.Contains("FightAgainst") || ped.Task.History.Contains("FleeFrom"));
+            Assert.Equal("FightAgainst", ped.Task.Current);
         }
     }
 
@@ -158,6 +160,22 @@ public class NpcTests
     }
 
     [Fact]
+    public void DriverSurrender_AimHeldPastTheStagesKeepsTheCarHalted()
+    {
+        using (var h = new Harness("General.PED_CHANCE_TO_SURRENDER_VEHICLE=100"))
+        {
+            var car = AimAt(h, Driver(new Vector3(0, 15, 0), VehicleHash.Emperor2)).CurrentVehicle;
+            h.Start();
+            h.Frames(2);
+            Config.General.PedChanceToSurrenderVehicle = 0;
+            h.Frames(85);
+            car.Speed = 10f;
+            h.Frames(2);
+            Assert.Equal(0f, car.Speed);
+        }
+    }
+
+    [Fact]
     public void DriverSurrender_ArmedDriverFightsAndGangsCopsAndTanksAreLeftAlone()
     {
         using (var h = new Harness("General.PED_CHANCE_TO_SURRENDER_VEHICLE=100"))
@@ -204,7 +222,15 @@ public class NpcTests
             h.Start();
             h.Frames(2);
             ped.Heading = 0f;
-            h.Frames(90);
+            h.Frames(10);
+            Assert.Equal(global::Enemy.ActionState.LostVisual, Combat.Enemies.Single().State);
+            int fights = ped.Task.History.Count(t => t == "FightAgainst");
+            h.Frames(5);
+            Assert.Equal(fights, ped.Task.History.Count(t => t == "FightAgainst"));
+            ped.Task.ClearAll();
+            h.Frames(1);
+            Assert.Equal("FightAgainst", ped.Task.Current);
+            h.Frames(75);
             var enemy = Combat.Enemies.Single();
             Assert.Equal(global::Enemy.ActionState.Search, enemy.State);
             Assert.NotEqual(-1, enemy.SearchTime);
@@ -255,6 +281,20 @@ public class NpcTests
             Assert.Contains("Help: ~p~Enemy~s~ reinforcements incoming!", Harness.Shown);
             h.Frames(20);
             Assert.True(World.GetAllPeds().Count(p => p.RelationshipGroup == RelationshipGroups.AmbientGangBallas) > 5);
+        }
+    }
+
+    [Fact]
+    public void Reinforcements_VehicleCrewsKeepToTheirCapAndTheCarIsReleased()
+    {
+        using (var h = new Harness("NpcCombat.REINFORCEMENTS_SPAWN_CHANCE_PERCENT=100", "NpcCombat.REINFORCEMENT_VEHICLES_ONLY=true"))
+        {
+            FightCutToThree(h);
+            h.Frames(145);
+            var cars = World.GetAllVehicles().Where(v => v.Occupants.Any(p => p.RelationshipGroup == RelationshipGroups.AmbientGangBallas)).ToList();
+            Assert.NotEmpty(cars);
+            Assert.All(cars, car => Assert.InRange(car.Occupants.Length, 1, 3));
+            Assert.All(cars, car => Assert.False(car.IsPersistent));
         }
     }
 
