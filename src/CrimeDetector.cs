@@ -87,9 +87,9 @@ public static class CrimeDetector
             }
         }
 
-        // Aiming a weapon at a person who holds no non-melee weapon counts as a gunpoint threat;
-        // an armed target does not.
-        if (GTA.Game.Player.TargetedEntity != null && GTA.Game.Player.TargetedEntity is GTA.Ped targetedEntity && targetedEntity.IsAlive && SafeNative.Call<bool>(GTA.Native.Hash.IS_PLAYER_FREE_AIMING_AT_ENTITY, GTA.Game.Player, GTA.Game.Player.TargetedEntity)
+        // Aiming a weapon without firing at a person who holds no non-melee weapon counts as a
+        // gunpoint threat; an armed target does not.
+        if (GTA.Game.Player.TargetedEntity != null && !GTA.Game.Player.Character.IsShooting && GTA.Game.Player.TargetedEntity is GTA.Ped targetedEntity && targetedEntity.IsAlive && SafeNative.Call<bool>(GTA.Native.Hash.IS_PLAYER_FREE_AIMING_AT_ENTITY, GTA.Game.Player, GTA.Game.Player.TargetedEntity)
             && targetedEntity.IsHuman && !targetedEntity.GetConfigFlag(DontInfluenceWantedLevelFlag)
             && !PedWeaponsManager.HasNonMeleeWeapon(targetedEntity)
             && GTA.Game.Player.Character.Weapons.Current.Group != GTA.WeaponGroup.Unarmed

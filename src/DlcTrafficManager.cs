@@ -117,7 +117,7 @@ public static class DlcTrafficManager
           newHash = ModelsByClassCache[vcls].GetRandomElement();
           candidateValue = Function.Call<int>((Hash)6373650422620963382, (int)newHash);
           retries++;
-          if (retries == MaxRetries) failedToFind = true;
+          failedToFind = candidateValue < minValue || candidateValue > maxValue;
         }
 
         if (failedToFind)
@@ -129,13 +129,19 @@ public static class DlcTrafficManager
         DebugService.Log($"[DlcTraffic] Scum={scumminess} (${minValue}-${maxValue}): {v.Model} -> {newHash} (${candidateValue})");
       }
 
+      // Create the DLC vehicle //   ↓↓↓↓
+      Model mdl = newHash;
+      // Both model checks must pass before Request, or a bad hash would stall the frame for up to
+      // 150 ms.
+      if (!mdl.IsInCdImage || !mdl.IsVehicle) continue;
+      if (!mdl.Request(150)) continue;
       // Context for new vehicle
       Dictionary<Ped, VehicleSeat> passengers = [];
-      // Passengers are hidden, frozen and made persistent so they survive the old car's deletion
-      // and can be seated again in the new one.
-      if (v.Passengers.Count() > 0)
+      // The driver and passengers are hidden, frozen and made persistent so they survive the old
+      // car's deletion and can be seated again in the new one.
+      if (v.Occupants.Count() > 0)
       {
-        foreach (Ped p in v.Passengers)
+        foreach (Ped p in v.Occupants)
         {
           passengers.Add(p, p.SeatIndex);
           p.Task.WarpOutOfVehicle(v);
@@ -159,25 +165,28 @@ public static class DlcTrafficManager
       bool isEngineOn = v.IsEngineRunning;
       bool areLightsOn = v.AreLightsOn;
       VehicleLockStatus oriLockStatus = v.LockStatus;
-      // Create the DLC vehicle //   ↓↓↓↓
-      Model mdl = newHash;
-      // Both model checks must pass before Request, or a bad hash would stall the frame for up to
-      // 150 ms.
-      if (!mdl.IsInCdImage || !mdl.IsVehicle) continue;
-      if (!mdl.Request(150)) continue;
       // The old car is hidden and made non-solid so the new car can spawn in the same place
       // without colliding with it.
       v.IsPositionFrozen = true;
       v.IsCollisionEnabled = false;
       v.IsVisible = false;
       Vehicle newV = World.CreateVehicle(mdl, oriPos, oriHeading);
-      // If spawning fails, the old car is restored and kept, and the model is released.
+      // If spawning fails, the old car and its occupants are restored and kept, and the model is
+      // released.
       if (newV == null || !newV.Exists())
       {
         mdl.MarkAsNoLongerNeeded();
         v.IsPositionFrozen = false;
         v.IsCollisionEnabled = true;
         v.IsVisible = true;
+        foreach (var passenger in passengers)
+        {
+          passenger.Key.Task.WarpIntoVehicle(v, passenger.Value);
+          passenger.Key.SetIsPersistentNoClearTask(false);
+          passenger.Key.IsVisible = true;
+          passenger.Key.IsPositionFrozen = false;
+          passenger.Key.IsCollisionEnabled = true;
+        }
         continue;
       }
       v.Delete();
@@ -211,10 +220,10 @@ public static class DlcTrafficManager
           }));
         }
       }
-      // A running engine with no driver needs a new driver. The starting hash is blacklisted on
-      // purpose, so the loop always draws at least once from nearby humans and rejects gang and
-      // player models.
-      if (newV.IsEngineRunning && newV.Driver == null)
+      // A running engine with no driver carried over needs a new driver. The starting hash is
+      // blacklisted on purpose, so the loop always draws at least once from nearby humans and
+      // rejects gang and player models.
+      if (newV.IsEngineRunning && !passengers.ContainsValue(VehicleSeat.Driver))
       {
         int retries = 0;
         bool failedToFind = false;
@@ -225,7 +234,7 @@ public static class DlcTrafficManager
           var nearbyPeds = World.GetNearbyPeds(newV.Position, 100).Where(p => p.IsHuman).ToList();
           if (nearbyPeds.Count > 0) randomPedHash = (PedHash)nearbyPeds.GetRandomElement().Model;
           retries++;
-          if (retries == MaxRetries) failedToFind = true;
+          failedToFind = Blacklist.Contains(randomPedHash) || GangData.Gangs.Any(g => g.MembersPool.Contains(randomPedHash));
         }
         // When no usable ped is found, the new car is deleted and the whole pass ends.
         if (failedToFind)

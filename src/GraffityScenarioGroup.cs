@@ -98,8 +98,16 @@ public class GraffityScenarioGroup : ScenarioGroupBase, IScenarioGroup
             base.Tick();
         }
 
+        public override void Cleanup()
+        {
+            if (Artist != null && Artist.Exists()) Artist.Task.ClearAll();
+            base.Cleanup();
+        }
+
         public override void Start()
         {
+            // An artist of an earlier run is not reused.
+            Artist = null;
             // First looks for a matching ped within 40 m of the scene location itself.
             foreach (var ped in World.GetNearbyPeds(Location, 40f))
             {
@@ -135,13 +143,14 @@ public class GraffityScenarioGroup : ScenarioGroupBase, IScenarioGroup
                 return;
             }
 
-            // The ped is made persistent and registered so it is not despawned mid-animation; the
-            // base Cleanup only releases SpawnedEntities, and the artist is never added there.
+            // The ped is made persistent and registered so it is not despawned mid-animation; it
+            // joins SpawnedEntities, so the base Cleanup releases it.
             Artist.Position = Location;
             Artist.Heading = Heading;
             Artist.IsPersistent = true;
             Artist.SetOwnedByImmersify(true);
             GarbageCleaner.AddPersistentEntity(Artist);        
+            SpawnedEntities.Add(Artist);
 
             // Loop flag with duration -1 keeps the spray animation running until the ped is
             // changed.

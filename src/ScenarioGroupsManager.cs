@@ -47,6 +47,8 @@ public static class ScenarioGroupsManager
             return;
         }
 
+        // A scene that ran before starts again unfinished.
+        CurrentScenario.IsFinished = false;
         CurrentScenario.Start();
 
     }

@@ -236,12 +236,13 @@ public class SecurityCameras
 
                                 DebugService.Log($"Security camera detected a homicide!");
                                 if (!Config.General.DisableNotifications) Screen.ShowHelpText($"Security camera detected a homicide!", -1);
+                                this.CurrentlyReportedCrime = currentCrime;
 
-                                // Unlike the branch above, CurrentlyReportedCrime is neither set
-                                // nor reset here, so this branch can queue a new report on every
-                                // frame in which a body stays in view.
+                                // As in the branch above, one delayed report is queued until the
+                                // delay resets CurrentlyReportedCrime.
                                 GlobalAsync.AddAsyncEvent(new DelayedAsyncEvent(Config.SecurityCameras.CrimeReportSeconds * 1000, () =>
                                 {
+                                    CurrentlyReportedCrime = CrimeKind.None;
                                     if (Config.SecurityCameras.CanStopReport == true && camera.CameraProp.HasBeenDamagedBy(Game.Player.Character))
                                     {
                                         CrimeDetector.StopCrimeSupressionByCamera = false;

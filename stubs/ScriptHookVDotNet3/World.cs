@@ -40,6 +40,7 @@ namespace GTA
             Entities.Clear();
             Blips.Clear();
             Pickups.Clear();
+            PedCapacity = VehicleCapacity = 256;
         }
 
         public static Ped CreatePed(Model model, Vector3 position, float heading = 0f)
@@ -49,8 +50,10 @@ namespace GTA
             return ped;
         }
 
+        /// <summary>Fails, as the game does, when the vehicle pool is full.</summary>
         public static Vehicle CreateVehicle(Model model, Vector3 position, float heading = 0f)
         {
+            if (VehicleCount >= VehicleCapacity) return null;
             var vehicle = new Vehicle(NextHandle(), model, position, heading);
             Entities.Add(vehicle);
             return vehicle;

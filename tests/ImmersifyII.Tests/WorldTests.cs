@@ -39,6 +39,43 @@ public class WorldTests
     }
 
     [Fact]
+    public void Cameras_FiringAtAnUnarmedPersonIsAnAssaultNotAGunpointThreat()
+    {
+        using (var h = new Harness())
+        {
+            var camera = World.CreateProp(new Model(unchecked((int)0x4DE126A4)), new Vector3(0, 10, 3), new Vector3(0, 0, -10f), false, false);
+            var victim = World.CreatePed(PedHash.Tramp01AMM, new Vector3(0, 4, 0));
+            h.Start();
+            h.Frames(1);
+            h.Player.Weapons.Give(WeaponHash.Pistol, 50, true, true);
+            Game.Player.IsFreeAiming = true;
+            Game.Player.TargetedEntity = victim;
+            h.Player.IsShooting = true;
+            h.Frames(2);
+            Assert.Contains("Help: Security camera detected you commiting an assault with a deadly weapon!", Harness.Shown);
+        }
+    }
+
+    [Fact]
+    public void Cameras_ReportAKillOfABodyInViewOnce()
+    {
+        using (var h = new Harness())
+        {
+            World.CreateProp(new Model(unchecked((int)0x4DE126A4)), new Vector3(0, 10, 3), new Vector3(0, 0, -10f), false, false);
+            var victim = World.CreatePed(PedHash.Tramp01AMM, new Vector3(0, 2, 0));
+            h.Player.Position = new Vector3(30, 10, 0);
+            h.Start();
+            h.Frames(1);
+            victim.Killer = h.Player;
+            victim.Kill();
+            h.Frames(15);
+            Assert.Single(Harness.Shown, s => s == "Help: Security camera detected a homicide!");
+            h.Frames(30);
+            Assert.Equal(50, Function.CallLog.Count(c => c.Key == Hash.REPORT_CRIME && (int)c.Value[1] == (int)CrimeKind.KillPed));
+        }
+    }
+
+    [Fact]
     public void Cameras_ShotDuringTheDelayIsDestroyedAndReportsNothing()
     {
         using (var h = new Harness())
@@ -101,6 +138,12 @@ public class WorldTests
             Assert.Equal(5000 - Game.Player.Money, driver.Money);
             Assert.Contains("Subtitle: That should cover things", Harness.Shown);
             Assert.Equal(0, Game.Player.WantedLevel);
+            int paid = Game.Player.Money;
+            ScriptHost.PressControl(Control.Context);
+            h.Frames(40);
+            Assert.Equal(paid, Game.Player.Money);
+            Assert.Contains("EnterVehicle", driver.Task.History);
+            Assert.True(World.GetAllVehicles(VehicleHash.Emperor2).Single().IsDriveable);
         }
     }
 
@@ -116,6 +159,29 @@ public class WorldTests
             Assert.Contains("Subtitle: That's it! You've asked for it", Harness.Shown);
             Assert.Contains("UseMobilePhone", driver.Task.History);
             Assert.Equal(1, Game.Player.WantedLevel);
+            Game.Player.Money = 5000;
+            h.Player.Position = driver.Position + new Vector3(2, 0, 0);
+            ScriptHost.PressControl(Control.Context);
+            h.Frames(2);
+            Assert.Equal(5000, Game.Player.Money);
+        }
+    }
+
+    [Fact]
+    public void TrafficAccident_WithNoRecordedSideTheDriverInspectsWhereItStands()
+    {
+        using (var h = new Harness("General.TRAFFIC_ACCIDENT_REPORT_CHANCE=100"))
+        {
+            var driver = Collision(h, 10);
+            h.Frames(25);
+            driver.CurrentVehicle.RemovePassenger(driver);
+            h.Player.CurrentVehicle.Touching.Clear();
+            h.Player.CurrentVehicle.RemovePassenger(h.Player);
+            var accidents = typeof(ImmersifyII).GetField("TrafficAccidentsMgr", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(h.Script);
+            ((Dictionary<Ped, string>)accidents.GetType().GetField("collisionPoints", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(accidents)).Clear();
+            h.Frames(80);
+            Assert.DoesNotContain("RunTo", driver.Task.History);
+            Assert.Contains("Subtitle: My ride! You're either paying or I'm calling the cops!", Harness.Shown);
         }
     }
 
@@ -182,7 +248,31 @@ public class WorldTests
             Assert.Equal(90f, swapped.Heading);
             Assert.Equal(VehicleLockStatus.Locked, swapped.LockStatus);
             Assert.True(swapped.GetCustomDataAsBool("DlcReplaced"));
-            Assert.Equal(oldDriver.Model, swapped.Driver.Model);
+            Assert.Same(oldDriver, swapped.Driver);
+            Assert.Single(World.GetAllPeds(), p => p.Model == oldDriver.Model);
+        }
+    }
+
+    [Fact]
+    public void DlcTraffic_FailedSpawnKeepsTheOldCarWithItsPeopleSeated()
+    {
+        using (var h = new Harness())
+        {
+            ScriptHost.SetVehicleClass(VehicleHash.Comet4, VehicleClass.Sports);
+            ScriptHost.SetVehicleClass(VehicleHash.Emperor2, VehicleClass.Sports);
+            ScriptHost.SetModelValue(VehicleHash.Comet4, 100000);
+            var old = World.CreateVehicle(VehicleHash.Emperor2, new Vector3(0, -50, 0), 90f);
+            old.CreatePedOnSeat(VehicleSeat.Driver, PedHash.Tramp01AMM);
+            var passenger = old.CreatePedOnSeat(VehicleSeat.Passenger, PedHash.Tramp01AMM);
+            h.Start();
+            h.Frames(1);
+            World.VehicleCapacity = World.VehicleCount;
+            ImmersifyII.AdvancedEdition = true;
+            h.Frames(2);
+            Assert.True(old.Exists());
+            Assert.Same(old, passenger.CurrentVehicle);
+            Assert.True(passenger.IsVisible);
+            Assert.False(passenger.IsPositionFrozen);
         }
     }
 
@@ -218,6 +308,23 @@ public class WorldTests
             Assert.Equal(new Vector3(-19.84057f, -1397.343f, 29.36553f), artist.Position);
             Assert.True(artist.IsPersistent);
             Assert.Contains("PlayAnimation:spray_can_var_01_male", artist.Task.History);
+
+            h.Player.Position = new Vector3(300, -1367.4f, 29.4f);
+            h.Frames(2);
+            artist.Kill();
+            artist.Position = new Vector3(-10, -1390, 29);
+            h.Frames(610);
+            h.Player.Position = new Vector3(2.713379f, -1352.049f, 29.32578f);
+            h.Frames(1);
+            h.Player.Position = new Vector3(300, -1367.4f, 29.4f);
+            h.Frames(610);
+            var next = World.CreatePed(PedHash.BallaEast01GMY, new Vector3(52, -1367, 29.4f));
+            next.RelationshipGroup = RelationshipGroups.AmbientGangBallas;
+            h.Player.Position = new Vector3(49.7f, -1367.4f, 29.4f);
+            h.Frames(3);
+            Assert.Equal(new Vector3(-10, -1390, 29), artist.Position);
+            Assert.Equal(new Vector3(-19.84057f, -1397.343f, 29.36553f), next.Position);
+            Assert.True(next.IsPersistent);
         }
     }
 }

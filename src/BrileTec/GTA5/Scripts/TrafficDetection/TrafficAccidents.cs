@@ -42,8 +42,9 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                     .FirstOrDefault(d => d.Position.DistanceTo(Game.Player.Character.Position) <= 5.0f);
 
                 // Prerequisites is called without a vehicle here, so only the driver's own state
-                // and the player's aim are checked, not the 50 m limit.
-                if (amountOwedToDrivers != null && driverForSettlement != null && amountOwedToDrivers.ContainsKey(driverForSettlement) && Prerequisites(driverForSettlement))
+                // and the player's aim are checked, not the 50 m limit. Only a driver still
+                // negotiating and not yet paid takes the money.
+                if (amountOwedToDrivers != null && driverForSettlement != null && amountOwedToDrivers.ContainsKey(driverForSettlement) && GetAccidentStage(driverForSettlement) == AccidentStage.Negotiation && amountOwedToDrivers[driverForSettlement] != -1 && Prerequisites(driverForSettlement))
                 {
                     // The money is taken without checking the balance, so paying can leave the
                     // player at zero or below. The thank-you branch further down checks the
@@ -271,9 +272,9 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                 {
                     if (!Prerequisites(driver, vehicle)) return;
                     
-                    // If no side was recorded, the point stays at the zero vector and the driver
-                    // is not given a run task toward it.
-                    var colPoint = new Vector3(0.0f, 0.0f, 0.0f);
+                    // If no side was recorded, the point is where the driver stands and the
+                    // driver is not given a run task.
+                    var colPoint = driver.Position;
                     if (collisionPoints.ContainsKey(driver))
                     {
                         // The vehicle's direction vectors are unit length, so the inspection point
@@ -286,9 +287,9 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                         () => driver.Position.DistanceTo(colPoint) >= 2.0f,
                         () => 
                         {
-                            // If the run task ends before the driver arrives within 2 m, the run
+                            // If the driver stops running before arriving within 2 m, the run
                             // is reissued.
-                            if(driver.TaskSequenceProgress == -1) driver.Task.RunTo(colPoint);
+                            if(!driver.IsRunning) driver.Task.RunTo(colPoint);
                         },
                         () =>
                         {
@@ -525,6 +526,7 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                     if (!Prerequisites(driver, vehicle)) return;
 
                     vehicle.LockStatus = VehicleLockStatus.Unlocked;
+                    vehicle.IsDriveable = true;
                     driver.Task.EnterVehicle(vehicle, VehicleSeat.Driver);
 
                     // The attention blip is removed as the driver heads back to the car.
@@ -585,12 +587,17 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                 condition = condition && vehicle.Exists() && IsAllowedToProceed(vehicle);
             }
 
-            // Aiming at the driver makes them flee and fails the check. CleanHashSets then drops
-            // the fleeing driver, which ends the accident.
+            // Aiming at the driver makes them flee and fails the check, and the car is made usable
+            // again. CleanHashSets then drops the fleeing driver, which ends the accident.
             if (condition && Game.Player != null && Game.Player.Character != null && Game.Player.Character.Exists() && driver != null && driver.Exists() && SafeNative.Call<bool>(Hash.IS_PLAYER_FREE_AIMING_AT_ENTITY, Game.Player, driver))
             {
                 driver.Task.ClearAll();
                 driver.Task.ReactAndFlee(Game.Player.Character);
+                if (vehicle != null)
+                {
+                    vehicle.LockStatus = VehicleLockStatus.Unlocked;
+                    vehicle.IsDriveable = true;
+                }
 
                 return false;
             }
