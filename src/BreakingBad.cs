@@ -316,12 +316,14 @@ public class BreakingBad : DynamicEventBase
             },
             1000
         ));
+        // The scene spawns once the player first comes within 150 units, unless the event has
+        // ended by then.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-            () => Game.Player.Character.Position.DistanceTo(location) >= 150f,
+            () => InProgress && Game.Player.Character.Position.DistanceTo(location) >= 150f,
             delegate { },
             delegate
             {
-                Scenario(context);
+                if (InProgress) Scenario(context);
             },
             1000
         ));
@@ -393,8 +395,8 @@ public class BreakingBad : DynamicEventBase
             delegate { },
             delegate
             {
-                Jesse.AttachedBlip.Delete();
-                Heis.AttachedBlip.Delete();
+                Jesse.AttachedBlip?.Delete();
+                Heis.AttachedBlip?.Delete();
                 // Past this point both allies are used, so the wind-down stops if either one has
                 // been removed from the world.
                 if (!Jesse.Exists() || !Heis.Exists()) return;
@@ -416,7 +418,7 @@ public class BreakingBad : DynamicEventBase
                             // The cruise order waits on Jesse's in-vehicle state so Walter does
                             // not leave before his passenger is handled.
                             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                                () => !Jesse.IsInVehicle(),
+                                () => Jesse.IsAlive && !Jesse.IsInVehicle(),
                                 delegate { },
                                 delegate
                                 {

@@ -236,10 +236,11 @@ public class DriveBy : DynamicEventBase
                                        if (v.AttachedBlip != null)
                                            v.AttachedBlip.Delete();
                                    });
-                                   // The set is replaced rather than cleared so the next Perform
-                                   // starts with no vehicles. The gang member sets are not reset
-                                   // here.
+                                   // The sets are replaced rather than cleared so the next Perform
+                                   // starts with no vehicles and no gang members.
                                    spawnedVehicles = [];
+                                   gang1Members = [];
+                                   gang2Members = [];
                                    // Completion is keyed by the single encounter's Id, and the
                                    // whole dictionary is replaced.
                                    Completed = new Dictionary<string, bool>()
@@ -362,13 +363,12 @@ public class DriveBy : DynamicEventBase
     }
 
     /// <summary>
-    /// A new Random is created on every call. Calls close together, as for the four peds above, can
-    /// share a seed on .NET Framework and return the same hash.
+    /// Draws from Util's shared random source, so calls close together, as for the four peds above,
+    /// still pick independently.
     /// </summary>
     PedHash GetRandomPedHash(HashSet<PedHash> membersPool)
     {
-        Random random = new Random();
-        return membersPool.ElementAt(random.Next(membersPool.Count));
+        return membersPool.ElementAt(Util.RandomInt(membersPool.Count));
     }
 
     VehicleColor GetRandomVehicleColor(Random random, HashSet<VehicleColor> colors)
@@ -385,16 +385,15 @@ public class DriveBy : DynamicEventBase
     /// </summary>
     Vector3 GetRandomPositionAroundPlayer(Ped player, float radius)
     {
-        Random random = new Random();
         Vector3 randomPosition;
         int index = 0;
         do
         {
             DebugService.Log($"Getting random pos around player | ATTEMPT: {index}");
-            float randomAngle = (float)(random.NextDouble() * 2 * Math.PI);
+            float randomAngle = Util.RandomFloat(0f, 1f) * 2 * (float)Math.PI;
             // Distance is uniform in [0, radius), so points cluster toward the player rather than
             // spreading evenly over the area.
-            float randomDistance = (float)(random.NextDouble() * radius);
+            float randomDistance = Util.RandomFloat(0f, 1f) * radius;
             randomPosition = new Vector3(
                 player.Position.X + randomDistance * (float)Math.Cos(randomAngle),
                 player.Position.Y + randomDistance * (float)Math.Sin(randomAngle),

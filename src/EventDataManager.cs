@@ -156,7 +156,7 @@ public static class EventDataManager
             {
                 // Every stamp is shifted by the same offset, which preserves elapsed times for the
                 // cooldown check. The extra 500 ms makes records look half a second older.
-                e.GameTimeAtLastExecution -= ogGmeTime - 500;
+                e.GameTimeAtLastExecution -= ogGmeTime + 500;
             }
         }
         // The file is rewritten on every 5-second check tick, so play time is kept even without a

@@ -208,6 +208,11 @@ public class HostageSituation : DynamicEventBase
 
     private void Scenario(EventContext context)
     {
+        // Peds and props of an earlier encounter are not carried into this one.
+        attackers.Clear();
+        swatMembers.Clear();
+        hostages.Clear();
+        props.Clear();
         // Security cameras are suppressed as soon as the scenario spawns. Nothing in this class
         // sets them back.
         SecurityCameras.Supress = true;
@@ -494,13 +499,13 @@ public class HostageSituation : DynamicEventBase
         {
             // Each hostage is taken near a randomly chosen attacker. attackers must be non-empty,
             // because Next(0) returns 0 and ElementAt(0) on an empty set throws.
-            Ped attacker = attackers.ElementAt(new Random().Next(attackers.Count));
+            Ped attacker = attackers.ElementAt(Util.RandomInt(attackers.Count));
             // Ambient peds are reused as hostages first. A new ped is created from
             // PossibleHostageModels only when none qualify within 30 units.
             Ped ped = World.GetNearbyPeds(attacker, 30).FirstOrDefault(h => !hostages.Contains(h) && !attackers.Contains(h) && h.IsAlive && h.IsHuman && h != Game.Player.Character && !swatMembers.Contains(h));
             if (ped == null)
             {
-                PedHash randomPedHash = PossibleHostageModels.ElementAt(new Random().Next(PossibleHostageModels.Count));
+                PedHash randomPedHash = PossibleHostageModels.ElementAt(Util.RandomInt(PossibleHostageModels.Count));
                 ped = ImmersifyII.CreatePed(randomPedHash, hostagePosition, 0f);
             }
 

@@ -224,13 +224,13 @@ public class PedPickup : DynamicEventBase
 
 
         // The passenger is spawned only after the player first comes within 150 units of the
-        // encounter location, not when the event starts.
-        GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(() => Game.Player.Character.Position.DistanceTo(location) >= 150,
+        // encounter location, not when the event starts, and not after it has ended.
+        GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(() => InProgress && Game.Player.Character.Position.DistanceTo(location) >= 150,
             () =>
             { },
             () =>
             {
-                Scenario();
+                if (InProgress) Scenario();
             }, 1000));
         // Cleanup runs once InProgress turns false, whatever path ended the event: delivery,
         // refusal, death or leaving the area.
@@ -349,20 +349,20 @@ public class PedPickup : DynamicEventBase
                 Game.Player.Character.PlayAmbientSpeech("GENERIC_FRIGHTENED_HIGH");
             }, 500));
         //interact check
-        GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(() => !currentPassenger.GetCustomDataAsBool("playerInteracted"),
+        GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(() => InProgress && !currentPassenger.GetCustomDataAsBool("playerInteracted"),
             () => 
             { }, 
             () =>
             {
-                AgreeForPickup();
+                if (InProgress) AgreeForPickup();
             }, 200));
         // Same pattern for "playerDeclined": the refusal path runs once that flag becomes true.
-        GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(() => !currentPassenger.GetCustomDataAsBool("playerDeclined"),
+        GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(() => InProgress && !currentPassenger.GetCustomDataAsBool("playerDeclined"),
             () =>
             { },
             () => 
             {
-                DeclinePickup();
+                if (InProgress) DeclinePickup();
             }, 200));
 
         // Between 50 and 10 units the passenger calls out every 500 ms; inside 50 the subtitle

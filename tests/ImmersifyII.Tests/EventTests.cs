@@ -199,6 +199,25 @@ public class EventTests
     }
 
     [Fact]
+    public void PedPickup_EndedBeforeThePlayerCameNearSpawnsNothingLater()
+    {
+        using (var h = Scene(Pickup + new Vector3(0, -250, 0), "PedPickup"))
+        {
+            var car = World.CreateVehicle(VehicleHash.Granger, h.Player.Position);
+            h.Player.SetIntoVehicle(car, VehicleSeat.Driver);
+            h.Start();
+            h.Frames(60);
+            Assert.True(Event("PedPickup").InProgress);
+            car.Position = h.Player.Position = Pickup + new Vector3(0, -400, 0);
+            h.Frames(20);
+            Assert.False(Event("PedPickup").InProgress);
+            car.Position = h.Player.Position = Pickup + new Vector3(0, -100, 0);
+            h.Frames(20);
+            Assert.DoesNotContain(World.GetAllPeds(), p => p.GetCustomDataAsBool("scenario_dummy_ped"));
+        }
+    }
+
+    [Fact]
     public void BreakingBad_CooksFightAGangAndWinWhenItDies()
     {
         var lab = new Vector3(1307.372f, 2850.014f, 45.58065f);
@@ -212,9 +231,23 @@ public class EventTests
             var gang = World.GetAllPeds().Where(p => p.Task.History.Contains("FightAgainst") && p != walter && p.Weapons.Current.Hash != WeaponHash.RevolverMk2).ToList();
             Assert.Equal(6, gang.Count);
 
+            World.GetAllBlips().Single(b => b.Name == "Jesse Pinkman").Entity.Delete();
             gang.ForEach(p => p.Kill());
             h.Frames(20);
             Assert.True(Event("BreakingBad").Completed["BreakingBad-1"]);
+            Assert.DoesNotContain(World.GetAllBlips(), b => b.Name == "Walter White");
+        }
+        using (var h = Scene(lab + new Vector3(0, -250, 0), "BreakingBad"))
+        {
+            h.Start();
+            h.Frames(60);
+            Assert.True(Event("BreakingBad").InProgress);
+            h.Player.Position = lab + new Vector3(0, -400, 0);
+            h.Frames(20);
+            Assert.False(Event("BreakingBad").InProgress);
+            h.Player.Position = lab + new Vector3(0, -100, 0);
+            h.Frames(20);
+            Assert.DoesNotContain(World.GetAllVehicles(), v => v.Model == VehicleHash.Journey);
         }
     }
 
@@ -242,7 +275,8 @@ public class EventTests
     [Fact]
     public void Hostages_AttackersHoldHostagesAndTheSwatTeamStandsWithThePolice()
     {
-        using (var h = Scene(new Vector3(-289.7927f, -431.9193f, 18.3f), "HostageSituation"))
+        using (var h = Scene(new Vector3(-289.7927f, -431.9193f, 18.3f), "HostageSituation",
+            "DynamicEvents.MINUTES_BETWEEN_EVENTS_OF_SAME_KIND=0", "DynamicEvents.MINUTES_BETWEEN_EVENTS_AT_SAME_PLACE=0"))
         {
             h.Start();
             h.Frames(60);
@@ -254,6 +288,16 @@ public class EventTests
             Assert.All(swat, s => Assert.Equal(RelationshipGroups.COP, s.RelationshipGroup));
             Assert.Contains(World.GetAllVehicles(), v => v.Model == VehicleHash.Riot);
             Assert.Contains(World.GetAllPeds(), p => p.Task.History.Any(t => t.StartsWith("PlayAnimation:idle_")));
+
+            attackers.ForEach(a => a.Kill());
+            h.Frames(20);
+            Assert.False(Event("HostageSituation").InProgress);
+            h.Player.Position = new Vector3(-1188.16f, -602.0535f, 36.4f);
+            h.Frames(100);
+            Assert.True(Event("HostageSituation").InProgress);
+            var tracked = (HashSet<Ped>)typeof(HostageSituation).GetField("attackers", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Event("HostageSituation"));
+            Assert.Equal(6, tracked.Count);
+            Assert.All(tracked, a => Assert.True(a.IsAlive));
         }
     }
 

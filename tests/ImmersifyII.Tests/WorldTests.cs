@@ -179,7 +179,7 @@ public class WorldTests
             h.Player.CurrentVehicle.RemovePassenger(h.Player);
             var accidents = typeof(ImmersifyII).GetField("TrafficAccidentsMgr", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(h.Script);
             ((Dictionary<Ped, string>)accidents.GetType().GetField("collisionPoints", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(accidents)).Clear();
-            h.Frames(80);
+            h.Frames(120);
             Assert.DoesNotContain("RunTo", driver.Task.History);
             Assert.Contains("Subtitle: My ride! You're either paying or I'm calling the cops!", Harness.Shown);
         }
