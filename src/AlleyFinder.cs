@@ -296,7 +296,7 @@ public static class AlleyFinderSidewalk
                 break;
 
             // persistence: allow a bit of variance, but stop if we drift a lot
-            if (Math.Abs(widthCheck - seedWidth) > PersistSlack && (widthCheck < MinWidth || widthCheck > MaxWidth))
+            if (Math.Abs(widthCheck - seedWidth) > PersistSlack || (widthCheck < MinWidth || widthCheck > MaxWidth))
                 break;
 
             if (DebugDraw) DrawMarker(cur, Color.FromArgb(80, 255, 255), 0.08f);

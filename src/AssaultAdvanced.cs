@@ -105,6 +105,7 @@ public class AssaultAdvanced : DynamicEventBase
 
         // Start logic & despawn/cleanup
         InProgress = true;
+        PlayerIntruded = false;
         LastLocation = CurrentEncounter.Location;
 
         if (!Config.DynamicEvents.DisableBlips)
@@ -176,10 +177,12 @@ public class AssaultAdvanced : DynamicEventBase
 
         // Spawn thug
         thug = ImmersifyII.CreatePed(unchecked((PedHash)(-459818001)), CurrentEncounter.ThugPosition, 0f);
-        // If the thug fails to spawn the victim has already been taken over but is not yet in
-        // Spawned, so cleanup will not release it.
+        // If the thug fails to spawn the victim has already been taken over, so it is released
+        // here.
         if (thug == null || !thug.Exists())
         {
+            victim.BlockPermanentEvents = false;
+            victim.MarkAsNoLongerNeeded();
             InProgress = false;
             return;
         }
@@ -224,7 +227,8 @@ public class AssaultAdvanced : DynamicEventBase
                 victim.Health = 200;
                 victim.RequestAndPlayAnim("random@mugging4", "flee_backward_loop_shopkeeper",
                     1f, 1f, -1, 1, 0f);
-                thug.Task.FightAgainst(victim);
+                // Once the player has intruded the thug keeps the reaction he was given.
+                if (!PlayerIntruded) thug.Task.FightAgainst(victim);
                 ApplyTapDamage(victim, minPerSecond: 2, maxPerSecond: 6);
                 thug.Task.LookAt(victim, 500);
                 victim.Task.LookAt(thug, 500);
@@ -319,11 +323,11 @@ public class AssaultAdvanced : DynamicEventBase
         thug.SetCustomData("PlayingAnim", true);
 
         thug.RequestAndPlayAnim("melee@unarmed@streamed_core", "light_punch", 1f, 1f, -1, 0);
-        // Each punch is scheduled by its own delay from now, not chained, so they start at 1, 2, 2
-        // and 3 seconds; the two heavy punches share a start time.
+        // Each punch is scheduled by its own delay from now, not chained, so they start at 1, 2,
+        // 2.5 and 3 seconds.
         PlayNextPunch("light_punch", thug, victim, 1000);
         PlayNextPunch("heavy_punch_a", thug, victim, 2000);
-        PlayNextPunch("heavy_punch_b", thug, victim, 2000);
+        PlayNextPunch("heavy_punch_b", thug, victim, 2500);
         PlayNextPunch("ground_attack_on_spot", thug, victim, 3000);
 
         // After last punch (approx + buffer), reset flag

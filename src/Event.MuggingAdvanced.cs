@@ -127,6 +127,7 @@ public class MuggingAdvanced : DynamicEventBase
 
 // Mark event active as soon as we have a location
         InProgress = true;
+        PlayerIntruded = false;
         LastLocation = CurrentEncounter.Location;
 
         if (!Config.DynamicEvents.DisableBlips)
@@ -230,16 +231,19 @@ public class MuggingAdvanced : DynamicEventBase
                 () => { },
                 () => { ReturnWallet(); }, 200));
 
-        // If the teleport did not land within 10 units of Location, the start counts as a failure,
-        // and after the fourth failure the event ends.
+        // If the teleport did not land within 10 units of Location, the start counts as a failure:
+        // the victim is released and this run ends, to be tried again later.
         if (victim == null || victim.Position.DistanceTo(CurrentEncounter.Location) > 10f)
         {
             FailuresToStart++;
             if (FailuresToStart > 3)
             {
                 DebugService.Log($"[DynamicEvent | Mugging] FailuresToStart > 5! Aborting event", force: true);
-                InProgress = false;
             }
+            victim.SetIsPersistentNoClearTask(false);
+            victim.BlockPermanentEvents = false;
+            victim.SetCustomData("scenario_dummy_ped", false);
+            InProgress = false;
             return;
         }
         SpawnedEntities.Add(victim);
@@ -310,13 +314,13 @@ public class MuggingAdvanced : DynamicEventBase
                 () => { }, 1000));
 
         // The wallet drops at the mugger's position once the mugger is fleeing with health below
-        // 200, or once the mugger is dead.
+        // 200, or once the mugger is dead, while the event still runs.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                () => (!mugger.IsFleeing || mugger.Health >= 200) && !mugger.IsDead,
+                () => (!mugger.IsFleeing || mugger.Health >= 200) && !mugger.IsDead && InProgress,
                 () => { },
                 () =>
                 {
-                    if (!mugger.Exists()) return;
+                    if (!mugger.Exists() || !InProgress) return;
 
                     var walletModel = new Model("prop_ld_wallet_01");
 
@@ -356,6 +360,8 @@ public class MuggingAdvanced : DynamicEventBase
                 () => { },
                 () =>
                 {
+                    // An event that ended without the player coming close is no intrusion.
+                    if (!InProgress) return;
                     PlayerIntruded = true;
 
                     if (!mugger.IsInCombat && !mugger.IsRunning && InProgress)

@@ -138,8 +138,8 @@ public class GangWar : DynamicEventBase
         Random rnd = new Random();
         // The upper bound of Random.Next is exclusive, so MaxMembers 5 gives 1 to 4 members per
         // side.
-        int gangOneAlive = new Random().Next(1, CurrentEncounter.MaxMembers);
-        int gangTwoAlive = new Random().Next(1, CurrentEncounter.MaxMembers);
+        int gangOneAlive = Util.RandomInt(1, CurrentEncounter.MaxMembers);
+        int gangTwoAlive = Util.RandomInt(1, CurrentEncounter.MaxMembers);
         HashSet<Ped> gang1Members = new HashSet<Ped>();
         HashSet<Ped> gang2Members = new HashSet<Ped>();
 
@@ -332,9 +332,9 @@ public class GangWar : DynamicEventBase
                     Gang currentGang = GangData.FindGangBy(GangAttribute.Hash, member.RelationshipGroup);
                     if (CurrentEncounter.GangVehicles.TryGetValue(currentGang, out var vehicles))
                     {
-                        // Takes the first vehicle not yet claimed by this gang. When all are
-                        // claimed the default key is null and the member wanders.
-                        Vehicle vehicle = vehicles.FirstOrDefault(v => !v.Value).Key;
+                        // Takes the first vehicle still there and not yet claimed by this gang. When
+                        // none is left the default key is null and the member wanders.
+                        Vehicle vehicle = vehicles.FirstOrDefault(v => !v.Value && v.Key.Exists()).Key;
                         if (vehicle != null && vehicle.Exists())
                         {
                             // Claimed before tasking, so the next survivor of this gang picks a
@@ -352,9 +352,10 @@ public class GangWar : DynamicEventBase
                                 member.Task.EnterVehicle(vehicle, VehicleSeat.Any, -1, 1.0f, EnterVehicleFlags.None);
                             }
 
-                            // Drives to a random point around 200 units from the vehicle.
+                            // Once seated, drives to a random point around 200 units from the vehicle.
                             Vector3 destination = vehicle.Position.Around(200);
-                            member.Task.DriveTo(vehicle, destination, 10f, 20f, DrivingStyle.Normal);
+                            GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(() => member.Exists() && !member.IsDead && !member.IsInVehicle(vehicle), () => { },
+                                () => { if (member.IsInVehicle(vehicle)) member.Task.DriveTo(vehicle, destination, 10f, 20f, DrivingStyle.Normal); }, 500));
                         }
                         else
                         {
@@ -378,8 +379,7 @@ public class GangWar : DynamicEventBase
     /// </summary>
     private PedHash GetRandomPedHash(HashSet<PedHash> membersPool)
     {
-        var random = new Random();
-        return membersPool.ElementAt(random.Next(membersPool.Count));
+        return membersPool.ElementAt(Util.RandomInt(membersPool.Count));
     }
 
     private void SpawnVehicles(Random rnd)

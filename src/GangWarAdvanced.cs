@@ -133,13 +133,14 @@ public class GangWarAdvanced : DynamicEventBase
 
         // The fight is only staged once the player is at least 150 from the location, so the
         // spawning happens out of the player's close view.
+        // A run that has ended by then stages nothing.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-            () => Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) >= 150,
+            () => InProgress && Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) >= 150,
             () => { },
-            () => Scenario(context, eventBlip)
+            () => { if (InProgress) Scenario(context, eventBlip); }
         ));
 
-        // This watcher ends the event once the player is within DespawnDistance (180); that also
+        // This watcher ends the event once the player is beyond DespawnDistance (180); that also
         // stops the melee watchers and triggers the cleanup watcher.
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
             () => Game.Player.Character.Position.DistanceTo(CurrentEncounter.Location) <= DespawnDistance,
@@ -402,7 +403,7 @@ public class GangWarAdvanced : DynamicEventBase
                 // False marks a vehicle as unclaimed. Claiming it straight away keeps two
                 // survivors from being assigned the same car; further survivors wander once none
                 // are left.
-                var availableVehicleEntry = gangVehicles.FirstOrDefault(v => v.Value == false);
+                var availableVehicleEntry = gangVehicles.FirstOrDefault(v => v.Value == false && v.Key.Exists());
                 var availableVehicle = availableVehicleEntry.Key;
 
                 if (availableVehicle != null && availableVehicle.Exists())
@@ -415,8 +416,10 @@ public class GangWarAdvanced : DynamicEventBase
                     else
                         member.Task.EnterVehicle(availableVehicle, VehicleSeat.Any);
 
+                    // Once seated, the ped drives off.
                     var destination = availableVehicle.Position.Around(200f);
-                    member.Task.DriveTo(availableVehicle, destination, 10f, 20f, DrivingStyle.Normal);
+                    GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(() => member.Exists() && !member.IsDead && !member.IsInVehicle(availableVehicle), () => { },
+                        () => { if (member.IsInVehicle(availableVehicle)) member.Task.DriveTo(availableVehicle, destination, 10f, 20f, DrivingStyle.Normal); }, 500));
                 }
                 else
                 {

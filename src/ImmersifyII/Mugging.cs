@@ -68,6 +68,7 @@ using GTA.Native;
             }
 
             InProgress = true;
+            PlayerIntruded = false;
             LastLocation = location; // technically this is for background event processing
 
             // if config setting to disable blips is true, skip this.
@@ -130,7 +131,7 @@ using GTA.Native;
             victim.Heading = CurrentEncounter.VictimHeading;
 
             // Freezing is delayed so the teleport can settle before the position is locked.
-            GlobalAsync.AddAsyncEvent(new DelayedAsyncEvent(500, () => { victim.IsPositionFrozen = true; }));
+            GlobalAsync.AddAsyncEvent(new DelayedAsyncEvent(500, () => { if (InProgress) victim.IsPositionFrozen = true; }));
 
             // Fires ReturnWallet once the player interacts with the victim; ReturnWallet itself
             // checks distance, state and that the wallet was taken.
@@ -143,16 +144,16 @@ using GTA.Native;
                 },
                 200));
 
-            // A victim that ended up more than 10 units from the spot leaves the event in progress
-            // for a retry. Only after the fourth such failure is the event given up.
+            // A victim that ended up more than 10 units from the spot is released and this run
+            // ends, to be tried again later.
             if (victim == null || victim.Position.DistanceTo(CurrentEncounter.Location) > 10.0f)
             {
                 FailuresToStart++;
 
-                if (FailuresToStart > 3)
-                {
-                    InProgress = false; // task failed successfully
-                }
+                victim.SetIsPersistentNoClearTask(false);
+                victim.BlockPermanentEvents = false;
+                victim.SetCustomData("scenario_dummy_ped", false);
+                InProgress = false; // task failed successfully
                 return;
             }
 
@@ -252,6 +253,8 @@ using GTA.Native;
             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(() => { return mugger.Position.DistanceTo(Game.Player.Character.Position) >= 15.0f && InProgress; }, () => { },
                 () =>
                 {
+                    // An event that ended without the player coming close is no intrusion.
+                    if (!InProgress) return;
                     PlayerIntruded = true;
                     if (!mugger.IsInCombat && !mugger.IsRunning && InProgress)
                     {
@@ -314,7 +317,7 @@ using GTA.Native;
                     blip.Delete();
                 }, 1000));
             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                () => { return InProgress && Game.Player.Character.Position.DistanceTo(mugger.Position) <= 70.0f; }, () => { },
+                () => { return InProgress && (!mugger.IsFleeing || Game.Player.Character.Position.DistanceTo(mugger.Position) <= 70.0f); }, () => { },
                 () =>
                 {
                     // A mugger who gets away without the wallet being picked up ends the event. It

@@ -255,7 +255,7 @@ public class EventTests
     public void Mugging_MuggerHoldsUpAPasserByOnceThePlayerIsNear()
     {
         var spot = new Vector3(-427.0522f, 63.23532f, 57.60587f);
-        using (var h = Scene(spot + new Vector3(0, -100, 0), "Mugging"))
+        using (var h = Scene(spot + new Vector3(0, -100, 0), "Mugging", "DynamicEvents.MINUTES_BETWEEN_EVENTS_OF_SAME_KIND=0"))
         {
             Civilians(h.Player.Position);
             h.Start();
@@ -269,6 +269,25 @@ public class EventTests
             h.Frames(20);
             Assert.Equal("AimAt", mugger.Task.Current);
             Assert.Equal("HandsUp", victim.Task.Current);
+
+            // The player steps in, then leaves; on the next mugging the mugger gets away and that ends it.
+            h.Player.Position = mugger.Position + new Vector3(0, -5, 0);
+            h.Frames(20);
+            h.Player.Position = spot + new Vector3(0, -1000, 0);
+            h.Frames(20);
+            Assert.False(Event("Mugging").InProgress);
+            var spot2 = new Vector3(-1152.889f, -1562.426f, 4.343529f);
+            h.Player.Position = spot2 + new Vector3(0, -100, 0);
+            Civilians(h.Player.Position);
+            for (int i = 0; i < 150 && !Event("Mugging").InProgress; i++) h.Frames(1);
+            h.Frames(20);
+            h.Player.Position = spot2 + new Vector3(0, -40, 0);
+            h.Frames(170);
+            var mugger2 = World.GetNearbyPeds(spot2, 3f).Single(p => p.Weapons.Current.Hash == WeaponHash.Pistol);
+            Assert.Equal("FleeFrom", mugger2.Task.Current);
+            mugger2.Position = spot2 + new Vector3(0, 200, 0);
+            h.Frames(10);
+            Assert.False(Event("Mugging").InProgress);
         }
     }
 
@@ -330,6 +349,17 @@ public class EventTests
             Assert.Contains(fighters, p => p.RelationshipGroup == RelationshipGroups.AmbientGangBallas);
             Assert.Contains(fighters, p => p.RelationshipGroup == RelationshipGroups.AmbientGangFamily);
             Assert.All(fighters, p => Assert.Equal("FightAgainst", p.Task.Current));
+
+            // The side with a car wins; a survivor boards it first and drives off once seated.
+            var encounter = (GangWar.EventEncounter)typeof(GangWar).GetField("CurrentEncounter", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(Event("GangWar"));
+            var cars = encounter.GangVehicles.First(g => g.Value.Count > 0);
+            fighters.Where(p => p.RelationshipGroup != cars.Key.Hash).ToList().ForEach(p => p.Kill());
+            h.Frames(15);
+            var survivor = fighters.First(p => p.Task.History.Contains("EnterVehicle"));
+            Assert.Equal("EnterVehicle", survivor.Task.Current);
+            survivor.SetIntoVehicle(cars.Value.First(v => v.Value).Key, VehicleSeat.Driver);
+            h.Frames(10);
+            Assert.Equal("DriveTo", survivor.Task.Current);
         }
     }
 
@@ -350,6 +380,12 @@ public class EventTests
             var mugger = World.GetAllPeds().Single(p => p.Model == PedHash.AmmuCity01SMM);
             Assert.Equal(WeaponHash.Pistol, mugger.Weapons.Current.Hash);
             Assert.Contains("AimAt", mugger.Task.History);
+
+            h.Player.Position = ev.LastLocation + new Vector3(0, -1000, 0);
+            h.Frames(30);
+            Assert.False(ev.InProgress);
+            Assert.False((bool)typeof(MuggingAdvanced).GetField("PlayerIntruded", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(ev));
+            Assert.Contains("GENERIC_INSULT_MED", victim.Speech);
         }
     }
 
@@ -383,8 +419,12 @@ public class EventTests
             h.Player.Position = ev.LastLocation + new Vector3(0, -10, 0);
             h.Frames(10);
             Assert.True((bool)intruded.GetValue(ev));
+            var thug = World.GetAllPeds().Single(p => p.Task.History.Contains("PlayAnimation:light_punch"));
+            int reactedAt = thug.Task.History.Count;
+            h.Frames(10);
+            Assert.DoesNotContain("FightAgainst", thug.Task.History.Skip(reactedAt));
 
-            World.GetAllPeds().Single(p => p.Task.History.Contains("PlayAnimation:light_punch")).Kill();
+            thug.Kill();
             h.Frames(60);
             Assert.False(ev.InProgress);
             Assert.Single(ev.Completed, c => c.Value);
