@@ -343,7 +343,6 @@ public class ConfigSettings
                 };
 
             // A required key counts as present if a line of the file holds that key.
-            var content = File.ReadAllText(path);
             var lines = File.ReadAllLines(path); // Read all lines
                                                  // Find the index of the [GangFirearmsPool] section
             int sectionIndex = Array.FindIndex(lines,

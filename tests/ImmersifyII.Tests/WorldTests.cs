@@ -224,6 +224,17 @@ public class WorldTests
         }
     }
 
+    /// <summary>A sports car with a driver, unseen by the player, and a cached DLC sports car whose value fits the band.</summary>
+    private static Vehicle DrivenSportsCar(out Ped driver)
+    {
+        ScriptHost.SetVehicleClass(VehicleHash.Comet4, VehicleClass.Sports);
+        ScriptHost.SetVehicleClass(VehicleHash.Emperor2, VehicleClass.Sports);
+        ScriptHost.SetModelValue(VehicleHash.Comet4, 100000);
+        var car = World.CreateVehicle(VehicleHash.Emperor2, new Vector3(0, -50, 0), 90f);
+        driver = car.CreatePedOnSeat(VehicleSeat.Driver, PedHash.Tramp01AMM);
+        return car;
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
@@ -231,12 +242,8 @@ public class WorldTests
     {
         using (var h = new Harness("General.DLC_VEHICLES_IN_TRAFFIC=" + enabled))
         {
-            ScriptHost.SetVehicleClass(VehicleHash.Comet4, VehicleClass.Sports);
-            ScriptHost.SetVehicleClass(VehicleHash.Emperor2, VehicleClass.Sports);
-            ScriptHost.SetModelValue(VehicleHash.Comet4, 100000);
-            var old = World.CreateVehicle(VehicleHash.Emperor2, new Vector3(0, -50, 0), 90f);
+            var old = DrivenSportsCar(out var oldDriver);
             old.LockStatus = VehicleLockStatus.Locked;
-            var oldDriver = old.CreatePedOnSeat(VehicleSeat.Driver, PedHash.Tramp01AMM);
             h.Start();
             h.Frames(1);
             ImmersifyII.AdvancedEdition = true;
@@ -258,11 +265,7 @@ public class WorldTests
     {
         using (var h = new Harness())
         {
-            ScriptHost.SetVehicleClass(VehicleHash.Comet4, VehicleClass.Sports);
-            ScriptHost.SetVehicleClass(VehicleHash.Emperor2, VehicleClass.Sports);
-            ScriptHost.SetModelValue(VehicleHash.Comet4, 100000);
-            var old = World.CreateVehicle(VehicleHash.Emperor2, new Vector3(0, -50, 0), 90f);
-            old.CreatePedOnSeat(VehicleSeat.Driver, PedHash.Tramp01AMM);
+            var old = DrivenSportsCar(out _);
             var passenger = old.CreatePedOnSeat(VehicleSeat.Passenger, PedHash.Tramp01AMM);
             h.Start();
             h.Frames(1);
