@@ -65,7 +65,7 @@ public class ImmersifyII : Script
     /// The mod refuses to run while either of these older DLLs sits beside it in the game
     /// directory.
     /// </summary>
-    private bool DepreactedFilesFound()
+    private bool DeprecatedFilesFound()
     {
         string basePath = AppDomain.CurrentDomain.BaseDirectory;
 
@@ -258,7 +258,7 @@ public class ImmersifyII : Script
     {
         GlobalAsync.Update();
 
-        if (DepreactedFilesFound())
+        if (DeprecatedFilesFound())
         {
             // BuzzId guards the sound so it plays only once. The sound is stopped and released
             // after 2 s.
