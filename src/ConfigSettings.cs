@@ -173,28 +173,24 @@ public class ConfigSettings
         {
             foreach (var gang in GangData.Gangs)
             {
-                // Each change below is made through this variable, so it reaches the stored entry
-                // only if Gang is a reference type; for a struct the copy would be discarded.
-                Gang converted = gang;
-
                 // The default of 85 is applied as a BlipColor whenever a gang has no entry; values
                 // are cast without a range check.
-                int blipColor = config.GetValue("GangBlipColors", converted.Name, 85);
-                converted.blipColor = (BlipColor)blipColor;
+                int blipColor = config.GetValue("GangBlipColors", gang.Name, 85);
+                gang.blipColor = (BlipColor)blipColor;
 
-                string gangAlias = config.GetValue("GangAliases", converted.Name, converted.Name);
-                converted.Alias = gangAlias;
+                string gangAlias = config.GetValue("GangAliases", gang.Name, gang.Name);
+                gang.Alias = gangAlias;
 
                 // This reads through the static Config instance's RawScriptSettings rather than
                 // the local config, so both must refer to the same loaded settings.
-                var colorStr = Config.RawScriptSettings.GetValue<string>("GangVehicleColors", converted.Name, "0");
+                var colorStr = Config.RawScriptSettings.GetValue<string>("GangVehicleColors", gang.Name, "0");
                 if (string.IsNullOrWhiteSpace(colorStr))
-                    converted.VehicleColors = new List<VehicleColor>();
+                    gang.VehicleColors = new List<VehicleColor>();
                 else
                 {
                     // Entries that are not integers are silently dropped, e.g. "12, x,,27" gives
                     // colours 12 and 27; an entry of only commas gives an empty list.
-                    converted.VehicleColors = colorStr
+                    gang.VehicleColors = colorStr
                         .Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                         .Select(s => s.Trim())
                         .Where(s => int.TryParse(s, out _))

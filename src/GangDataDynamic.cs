@@ -157,8 +157,8 @@ public static class GangDataDynamic
         // A character counts as police when sitting in any police vehicle or belonging to the COP
         // or ARMY relationship group.
         return SafeNative.Call<bool>(Hash.IS_PED_IN_ANY_POLICE_VEHICLE, npc)
-        || npc.RelationshipGroup == (RelationshipGroup)SafeNative.Call<int>(Hash.GET_HASH_KEY, "COP")
-        || npc.RelationshipGroup == (RelationshipGroup)SafeNative.Call<int>(Hash.GET_HASH_KEY, "ARMY");
+        || npc.RelationshipGroup == SafeNative.Call<int>(Hash.GET_HASH_KEY, "COP")
+        || npc.RelationshipGroup == SafeNative.Call<int>(Hash.GET_HASH_KEY, "ARMY");
     }
     /// <summary>
     /// Unlike FindGangBy, this name comparison is case-sensitive; on no match it returns a default

@@ -130,9 +130,8 @@ public static class GarbageCleaner
             if (persistent.IsAlive && persistent.Exists())
                 continue;
 
-            if(persistent is Ped && persistent != null)
+            if(persistent is Ped ped)
             {
-                var ped = (Ped)persistent;
                 DebugService.Log($"[GarbageCleaner | CleanPersistentEntities] Unpersisting ped!", ped);
                 ped.SetOwnedByImmersify(false);
                 ped.SetIsPersistentNoClearTask(false);
@@ -149,9 +148,8 @@ public static class GarbageCleaner
     {
         foreach (var persistent in PersistentEntities)
         {
-            if(persistent is Ped)
+            if(persistent is Ped ped)
             {
-                var ped = (Ped)persistent;
                 ped.SetOwnedByImmersify(false);
                 ped.SetIsPersistentNoClearTask(false);
             }
