@@ -97,10 +97,10 @@ public static class DebugService
     /// </summary>
     public static void LogOnce(string message)
     {
-        var prev_debug = DEBUG_MODE;
+        var wasDebugMode = DEBUG_MODE;
         ToggleDebugMode(1);
         PlainLog(message);
-        if (!prev_debug) ToggleDebugMode(0);
+        if (!wasDebugMode) ToggleDebugMode(0);
     }
 
     public static void PlainLog(string message, bool timestamp = true)

@@ -20,10 +20,10 @@ public static class PlayerExtensions
         Vector3 cameraPosition = GameplayCamera.Position;
         Vector3 cameraDirection = GameplayCamera.Direction;
 
-        Vector3 pedPosition = ped.Position - cameraPosition;
-        pedPosition.Normalize();
+        Vector3 toPed = ped.Position - cameraPosition;
+        toPed.Normalize();
 
-        float angle = Vector3.Angle(cameraDirection, pedPosition);
+        float angle = Vector3.Angle(cameraDirection, toPed);
         float fov = GameplayCamera.FieldOfView;
         // Field of view spans the whole view, so the half angle is compared: with a 50 degree FOV
         // a ped counts up to 25 degrees off centre.
@@ -49,10 +49,10 @@ public static class PlayerExtensions
         Vector3 cameraPosition = GameplayCamera.Position;
         Vector3 cameraDirection = GameplayCamera.Direction;
 
-        Vector3 entityPosition = ent.Position - cameraPosition;
-        entityPosition.Normalize();
+        Vector3 toEntity = ent.Position - cameraPosition;
+        toEntity.Normalize();
 
-        float angle = Vector3.Angle(cameraDirection, entityPosition);
+        float angle = Vector3.Angle(cameraDirection, toEntity);
         float fov = GameplayCamera.FieldOfView;
         // Same cone test as IsPedInFov; flags lets callers choose which kinds of geometry can
         // block the ray.
