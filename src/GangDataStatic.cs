@@ -11,8 +11,7 @@ using GTA;
 public static class GangDataStatic
 {
     /// <summary>
-    /// Selects which Gang field FindGangBy compares against; Alias has no case there, so searching
-    /// by it always returns null.
+    /// Selects which Gang field FindGangBy compares against.
     /// </summary>
     public enum GangAttribute
     {
