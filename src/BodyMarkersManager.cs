@@ -147,27 +147,27 @@ public class BodyMarkersManager
         }
 
 
-        Blip blip_ = deadBody.AddBlip();
-        GarbageCleaner.AddBlip(blip_, GarbageCleaner.BlipTypes.Default);
+        Blip marker = deadBody.AddBlip();
+        GarbageCleaner.AddBlip(marker, GarbageCleaner.BlipTypes.Default);
 
         if (deadBody.IsHuman)
         {
-            blip_.Sprite = (BlipSprite)274;
-            blip_.Name = "Dead Body";
+            marker.Sprite = (BlipSprite)274;
+            marker.Name = "Dead Body";
         }
         else
         {
-            blip_.Sprite = (BlipSprite)442;
-            blip_.Name = "Dead Animal";
-            blip_.Color = (BlipColor)40;
+            marker.Sprite = (BlipSprite)442;
+            marker.Name = "Dead Animal";
+            marker.Color = (BlipColor)40;
             // This scale is overridden by the 0.6 set below for every body.
-            blip_.Scale = 0.4f;
+            marker.Scale = 0.4f;
         }
 
-        blip_.IsShortRange = true;
-        blip_.Alpha = 80;
-        blip_.Scale = 0.6f;
-        _deadBodies[deadBody] = blip_;
+        marker.IsShortRange = true;
+        marker.Alpha = 80;
+        marker.Scale = 0.6f;
+        _deadBodies[deadBody] = marker;
     }
 
     private void RemoveBlipForDeadBody(Ped deadBody)

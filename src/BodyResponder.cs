@@ -93,7 +93,7 @@ public static class BodyResponder
         return !body.IsInVehicle()
             && body.IsHuman
             && body.Exists()
-            && ReactingPeople.Count(ReactingPeople => ReactingPeople.Body.Handle == body.Handle) < 2
+            && ReactingPeople.Count(rp => rp.Body.Handle == body.Handle) < 2
             && body.GetRelationshipWithPed(Game.Player.Character) != Relationship.Companion;
     }
 

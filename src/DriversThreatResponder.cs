@@ -85,8 +85,8 @@ public static class DriversThreatResponder
         SafeNative.Call(Hash.REQUEST_ANIM_SET, "veh@busted_truck");
         // Captured once, so the 2-second BringToHalt window counts from the first threat, not from
         // re-aims.
-        int ThreatenedAt = Game.GameTime;
-        if (!lastThreatenedAt.ContainsKey(ped)) lastThreatenedAt[ped] = ThreatenedAt;
+        int threatenedAt = Game.GameTime;
+        if (!lastThreatenedAt.ContainsKey(ped)) lastThreatenedAt[ped] = threatenedAt;
 
         // The key is per handle, so Ensure keeps a single halt loop per ped even if this is
         // reached again.
@@ -96,7 +96,7 @@ public static class DriversThreatResponder
             () => {
                 if (IsPedThreatened(ped)) lastThreatenedAt[ped] = Game.GameTime;
                 // Brakes gently for the first 2000 ms, then pins speed to 0 every tick.
-                if (ped.IsInVehicle() && (Game.GameTime - ThreatenedAt <= 2000))
+                if (ped.IsInVehicle() && (Game.GameTime - threatenedAt <= 2000))
                     ped.CurrentVehicle.BringToHalt(3f);
                 else if (ped.IsInVehicle())
                     ped.CurrentVehicle.Speed = 0;

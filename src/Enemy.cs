@@ -426,13 +426,13 @@ public class Enemy
 
         // A null current weapon makes both checks false, so an empty hand counts as not melee
         // here.
-        bool hasMeleWeaponInHand = Actor.Weapons.Current?.Group == WeaponGroup.Unarmed || Actor.Weapons.Current?.Group == WeaponGroup.Melee;
+        bool hasMeleeWeaponInHand = Actor.Weapons.Current?.Group == WeaponGroup.Unarmed || Actor.Weapons.Current?.Group == WeaponGroup.Melee;
         bool playerMoreLikelyToBeMelee = Game.Player.Character.IsInVehicle() || Game.Player.Character.Weapons.Current?.Group == WeaponGroup.Unarmed || Game.Player.Character.Weapons.Current?.Group == WeaponGroup.Melee;
         bool isPlayerInMeleeVehicle = Game.Player.Character.IsInVehicle() && Function.Call<bool>(Hash.IS_PED_IN_ANY_PUBLIC_TRANSPORT, Game.Player.Character);
 
         // && binds tighter than ||, so this reads as (melee-armed and player in public transport)
         // or (player likely melee and the ped sees the player or the player is shooting).
-        if (hasMeleWeaponInHand && isPlayerInMeleeVehicle || playerMoreLikelyToBeMelee && (Actor.CanSeePlayer() || Game.Player.Character.IsShooting))
+        if (hasMeleeWeaponInHand && isPlayerInMeleeVehicle || playerMoreLikelyToBeMelee && (Actor.CanSeePlayer() || Game.Player.Character.IsShooting))
         {
             //dont react on flee
             if (Actor.IsFleeing) return;
@@ -498,11 +498,11 @@ public class Enemy
             Actor.PlayAmbientSpeech(speech.GetRandomElement());
         }
 
-        PeformSearch(LastKnownPlayerLocation, CanEnemiesBeAlerted, PlayerVehicleHasBeenMade, NotifyEnemies);
+        PerformSearch(LastKnownPlayerLocation, CanEnemiesBeAlerted, PlayerVehicleHasBeenMade, NotifyEnemies);
         SearchTickTime = Game.GameTime;
     }
 
-    private void PeformSearch(Vector3 LastKnownPlayerLocation, bool CanEnemiesBeAlerted, bool PlayerVehicleHasBeenMade, Action NotifyEnemies)
+    private void PerformSearch(Vector3 LastKnownPlayerLocation, bool CanEnemiesBeAlerted, bool PlayerVehicleHasBeenMade, Action NotifyEnemies)
     {
         // StealthModeChance is reset to 0 by SetActiveCombat, so a new roll happens only when it
         // was set to -1; with 0 the ped always takes the stealth branch.

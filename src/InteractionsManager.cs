@@ -52,11 +52,9 @@ public static class InteractionsManager
 
     public static void Process()
     {
-        var hkInt = Control.Aim;
-
         // Holding aim and pressing VehicleDuck toggles the whole feature. This check comes before
         // the disabled early return, so the feature can be switched back on.
-        if (Game.IsControlPressed(hkInt) && Game.IsControlJustPressed(Control.VehicleDuck))
+        if (Game.IsControlPressed(Control.Aim) && Game.IsControlJustPressed(Control.VehicleDuck))
         {
             InteractionsDisabled = !InteractionsDisabled;
             string state = InteractionsDisabled ? "disabled" : "enabled";
@@ -318,8 +316,8 @@ public static class InteractionsManager
             }
         }
 
-        var trigerrControl = Game.Player.Character.IsInVehicle() ? Control.VehicleAim : Control.Aim;
-        if (Game.IsControlPressed(trigerrControl))
+        var triggerControl = Game.Player.Character.IsInVehicle() ? Control.VehicleAim : Control.Aim;
+        if (Game.IsControlPressed(triggerControl))
         {
             
 

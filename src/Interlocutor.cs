@@ -138,9 +138,9 @@ public class Interlocutor
     /// </summary>
     public static bool IsPedSuitable(Ped ped)
     {
-        bool doesHaveAmbientSpeech = ped.GetCustomDataAsBool("scenario_dummy_ped");
-        bool doesHaveDefaultVoice = ped.GetCustomDataAsBool("ableToInteract");
-        if(doesHaveAmbientSpeech && doesHaveDefaultVoice)
+        bool isEventActor = ped.GetCustomDataAsBool("scenario_dummy_ped");
+        bool isAbleToInteract = ped.GetCustomDataAsBool("ableToInteract");
+        if(isEventActor && isAbleToInteract)
         {
             return true;
         }

@@ -192,12 +192,12 @@ public static class PedExtensions
 
         // Waits at most about one second, yielding each frame; on timeout the clipset is left
         // unchanged.
-        DateTime start = DateTime.Now + TimeSpan.FromSeconds(1.0);
+        DateTime deadline = DateTime.Now + TimeSpan.FromSeconds(1.0);
         while (!SafeNative.Call<bool>(Hash.HAS_CLIP_SET_LOADED, clipSet))
         {
             DebugService.Log($"[While] PedIntmanager - HAS_CLIP_SET_LOADED");
             Script.Yield();
-            if (DateTime.Now > start)
+            if (DateTime.Now > deadline)
                 return;
         }
 

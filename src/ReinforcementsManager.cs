@@ -269,11 +269,11 @@ public static class ReinforcementsManager
                 position = randomPed.Position;
             }
 
-            var PedModel = enemyGang.MembersPool.ElementAt(rnd.Next(enemyGang.MembersPool.Count));
+            var memberHash = enemyGang.MembersPool.ElementAt(rnd.Next(enemyGang.MembersPool.Count));
             // The offset is -10..9 metres on each axis and keeps the base height.
             var spawnPos = position + new Vector3(rnd.Next(-10, 10), rnd.Next(-10, 10), 0);
 
-            var reinforcement = ImmersifyII.CreatePed(PedModel, spawnPos, 0f);
+            var reinforcement = ImmersifyII.CreatePed(memberHash, spawnPos, 0f);
 
 
             reinforcement.SetCustomData("FreshReinforcement", true);
@@ -440,7 +440,7 @@ public static class ReinforcementsManager
                                 return;
                             }
 
-                            var ped = enemyGang.MembersPool.ElementAt(rnd.Next(enemyGang.MembersPool.Count));
+                            var memberHash = enemyGang.MembersPool.ElementAt(rnd.Next(enemyGang.MembersPool.Count));
 
                             if (!reinforcementVehicle.IsSeatFree(seat))
                             {
@@ -448,7 +448,7 @@ public static class ReinforcementsManager
                             }
 
 
-                            var pedModel = new Model(ped);
+                            var pedModel = new Model(memberHash);
                             // Blocks for up to 10 seconds while the model loads before the ped is
                             // created.
                             pedModel.Request(10000);
@@ -459,17 +459,17 @@ public static class ReinforcementsManager
 
                             GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
                             () => spawnedGangMember == null && Game.GameTime - spawnTime <= 60000,
-                            () => {GTA.UI.Notification.Show($"Waiting for {ped} (Seat #{seat}) to be spawned..."); DebugService.Log($"Waiting for {ped} (Seat #{seat}) to be spawned... m.IsLoaded? {pedModel.IsLoaded}", null, true);},
+                            () => {GTA.UI.Notification.Show($"Waiting for {memberHash} (Seat #{seat}) to be spawned..."); DebugService.Log($"Waiting for {memberHash} (Seat #{seat}) to be spawned... m.IsLoaded? {pedModel.IsLoaded}", null, true);},
                             delegate ()
                             {
                                 
                                 if (spawnedGangMember == null)
                                 {
-                                    var is_model_loaded = Function.Call<bool>(Hash.IS_MODEL_LOADED, (int)ped);
-                                    var is_model_valid = Function.Call<bool>(Hash.IS_MODEL_VALID, (int)ped);
-                                    var is_model_a_ped = Function.Call<bool>(Hash.IS_MODEL_A_PED, (int)ped);
+                                    var is_model_loaded = Function.Call<bool>(Hash.IS_MODEL_LOADED, (int)memberHash);
+                                    var is_model_valid = Function.Call<bool>(Hash.IS_MODEL_VALID, (int)memberHash);
+                                    var is_model_a_ped = Function.Call<bool>(Hash.IS_MODEL_A_PED, (int)memberHash);
 
-                                    DebugService.Log($"Failed to spawn ped {ped} in seat {seat} of vehicle {reinforcementVehicle.Model}. \n " +
+                                    DebugService.Log($"Failed to spawn ped {memberHash} in seat {seat} of vehicle {reinforcementVehicle.Model}. \n " +
                                         $"Has model loaded? {is_model_loaded}. Valid? {is_model_valid}. Is model ped? {is_model_a_ped}. \n" +
                                         $"Ped limit: {World.PedCapacity}. Peds count: {World.PedCount}\n" +
                                         $"Is vehicle null? {reinforcementVehicle == null}. Exists? {reinforcementVehicle.Exists()}. Is seat free ({seat})? {reinforcementVehicle.IsSeatFree(seat)}", null, true);

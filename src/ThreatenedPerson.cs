@@ -104,10 +104,9 @@ public class ThreatenedPerson
                                 // Waits 1.5 s so the wallet spawns while the toss animation plays.
                                 GlobalAsync.AddAsyncEvent(new DelayedAsyncEvent(1500, () =>
                                 {
-                                    Model weapon = new Model("prop_ld_wallet_01");
-                                    var bone = Actor.Bones[Bone.PH_L_Hand];
+                                    Model walletModel = new Model("prop_ld_wallet_01");
                                     Prop prop = World.CreateAmbientPickup(PickupType.MoneyWallet,
-                                        Actor.Position + Actor.ForwardVector * 0.5f, weapon, Actor.Money);
+                                        Actor.Position + Actor.ForwardVector * 0.5f, walletModel, Actor.Money);
                                     prop.HasGravity = true;
                                     prop.IsCollisionEnabled = true;
                                     prop.IsPositionFrozen = false;
