@@ -128,9 +128,10 @@ public class BodyMarkersManager
         foreach (var blip in blips)
         {
             var sprite = blip.Sprite;
-            // Blips with sprite 270 or 472, and this manager's own marker, are deleted and replaced.
+            // Enemy blips, blips with sprite 472, and this manager's own marker, are deleted and
+            // replaced.
             // Any other attached blip marks the body as owned elsewhere, so it is skipped.
-            if (sprite == (BlipSprite)270 || sprite == (BlipSprite)472 || (_deadBodies.TryGetValue(deadBody, out Blip own) && own == blip))
+            if (sprite == BlipSprite.Enemy || sprite == (BlipSprite)472 || (_deadBodies.TryGetValue(deadBody, out Blip own) && own == blip))
             {
                 blip.Delete();
             }

@@ -25,7 +25,7 @@ public static class Combat
     {
         foreach (Blip blip in World.GetAllBlips())
         {
-            if (blip.Exists() && ((int)blip.Sprite == 270 || (int)blip.Sprite == 472) && (blip.Entity == null || !blip.Entity.Exists() || blip.Entity.IsDead))
+            if (blip.Exists() && (blip.Sprite == BlipSprite.Enemy || (int)blip.Sprite == 472) && (blip.Entity == null || !blip.Entity.Exists() || blip.Entity.IsDead))
             {
                 DebugService.Log("[OrphanedBlipsCleaner] Found orphaned blip, removing...");
                 blip.Delete();

@@ -203,7 +203,7 @@ public static class DriversThreatResponder
         // Accepts the player within 130° of the ped's facing, so it covers a 260° arc and only
         // excludes directly behind.
         bool isInFOV = angleToPlayer <= 130;
-        bool isLineOfSightClear = SafeNative.Call<bool>(Hash.HAS_ENTITY_CLEAR_LOS_TO_ENTITY, (Entity)npc, (Entity)Game.Player.Character, 17);
+        bool isLineOfSightClear = SafeNative.Call<bool>(Hash.HAS_ENTITY_CLEAR_LOS_TO_ENTITY, npc, Game.Player.Character, 17);
 
         return isInFOV && isLineOfSightClear;
     }

@@ -176,7 +176,7 @@ public class Enemy
             Blip vehicleBlip = Actor.CurrentVehicle.AddBlip();
             GarbageCleaner.AddBlip(vehicleBlip);
 
-            vehicleBlip.Sprite = (BlipSprite)ImmersifyII.EnemyBlipSprite;
+            vehicleBlip.Sprite = ImmersifyII.EnemyBlipSprite;
             vehicleBlip.ShowsHeadingIndicator = true;
 
             vehicleBlip.Priority = 255;
@@ -197,7 +197,7 @@ public class Enemy
 
                    foreach (var blip in Actor.CurrentVehicle.AttachedBlips)
                    {
-                       if (!blip.Sprite.Equals((BlipSprite)ImmersifyII.EnemyBlipSprite) && !blip.Sprite.Equals(HeistBlipSprite))
+                       if (!blip.Sprite.Equals(ImmersifyII.EnemyBlipSprite) && !blip.Sprite.Equals(HeistBlipSprite))
                        {
                            blip.Alpha = 0;
                        }
@@ -274,7 +274,7 @@ public class Enemy
             Blip actorBlip = Actor.AddBlip();
             GarbageCleaner.AddBlip(actorBlip);
 
-            actorBlip.Sprite = (BlipSprite)ImmersifyII.EnemyBlipSprite;
+            actorBlip.Sprite = ImmersifyII.EnemyBlipSprite;
 
             if (!colorHolder.Equals(BlipColor.Red))
                 actorBlip.Color = colorHolder;
@@ -581,12 +581,12 @@ public class Enemy
             // random point 15 to 30 m from itself instead of heading toward the player.
             if (Util.RandomInt(0, 101) < 30 && LastWrongDirectionTime != -1 && Destination != Vector3.Zero)
             {
-                randomPointNearPlayer = Actor.Position.Around((float)Util.RandomInt(15, 31));
+                randomPointNearPlayer = Actor.Position.Around(Util.RandomInt(15, 31));
                 LastWrongDirectionTime = Game.GameTime;
             }
             else if (LastWrongDirectionTime != -1 && ((Game.GameTime - LastWrongDirectionTime) / 1000) > Config.EnemiesSearch.WrongDirectionDurationSeconds)
             {
-                randomPointNearPlayer = Actor.Position.Around((float)Util.RandomInt(10, 30));
+                randomPointNearPlayer = Actor.Position.Around(Util.RandomInt(10, 30));
                 LastWrongDirectionTime = -1;
             }
             else if (LastWrongDirectionTime == -1)

@@ -294,9 +294,7 @@ public static class InteractionsManager
                     }
                 }
 
-                WeaponHash weapon = bestPistol == currentWeapon ? currentWeapon : bestPistol;
-
-                Game.Player.Character.Weapons.Select(weapon);
+                Game.Player.Character.Weapons.Select(bestPistol);
 
                 Game.DisableControlThisFrame(Control.Attack);
                 WeaponSelectedAt = Game.GameTime;

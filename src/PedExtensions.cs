@@ -131,8 +131,7 @@ public static class PedExtensions
     public static string OwnerScriptName(this Entity entity)
     {
         if (entity == null || !entity.Exists()) return "";
-        string res = Function.Call<string>(Hash.GET_ENTITY_SCRIPT, entity.Handle);
-        return res;
+        return Function.Call<string>(Hash.GET_ENTITY_SCRIPT, entity.Handle);
     }
 
     /// <summary>
@@ -143,7 +142,7 @@ public static class PedExtensions
     public static bool IsCop(this Ped ped)
     {
         // Police vehicle occupants count as cops even outside the COP or ARMY groups.
-        return SafeNative.Call<bool>(Hash.IS_PED_IN_ANY_POLICE_VEHICLE, ped) || ped.RelationshipGroup == (RelationshipGroup)SafeNative.Call<int>(Hash.GET_HASH_KEY, "COP") || ped.RelationshipGroup == (RelationshipGroup)SafeNative.Call<int>(Hash.GET_HASH_KEY, "ARMY");
+        return SafeNative.Call<bool>(Hash.IS_PED_IN_ANY_POLICE_VEHICLE, ped) || ped.RelationshipGroup == SafeNative.Call<int>(Hash.GET_HASH_KEY, "COP") || ped.RelationshipGroup == SafeNative.Call<int>(Hash.GET_HASH_KEY, "ARMY");
 
     }
 

@@ -506,7 +506,7 @@ public static class ReinforcementsManager
 
                                 // The driver is given a drive task and tracked in enemyDrivers;
                                 // passengers go straight into combat.
-                                if ((int)seat == (int)VehicleSeat.Driver)
+                                if (seat == VehicleSeat.Driver)
                                 {
                                     spawnedGangMember.Task.DriveTo(
                                         reinforcementVehicle,
