@@ -87,42 +87,42 @@ public static class DlcTrafficManager
         Game.Player.Character.DistanceTo(v.Position) < 20 || v.AttachedBlips.Count() > 0
       ) continue;
       // Class fallback to vanilla
-      VehicleClass vcls = v.ClassType;
+      VehicleClass vehicleClass = v.ClassType;
       // Classes with no cached models keep their vanilla car.
-      if (!ModelsByClassCache.ContainsKey(vcls)) continue;
-      VehicleHash newHash = ModelsByClassCache[vcls].GetRandomElement();
+      if (!ModelsByClassCache.ContainsKey(vehicleClass)) continue;
+      VehicleHash newHash = ModelsByClassCache[vehicleClass].GetRandomElement();
 
       // Scumminess-based value filtering
-      if (vcls is VehicleClass.Compacts or VehicleClass.Sedans or VehicleClass.SUVs
+      if (vehicleClass is VehicleClass.Compacts or VehicleClass.Sedans or VehicleClass.SUVs
         or VehicleClass.Coupes or VehicleClass.Muscle or VehicleClass.SportsClassics
         or VehicleClass.Sports or VehicleClass.Super)
       {
         bool failedToFind = false;
         int retries = 0;
         const int MaxRetries = 50;
-        int influenceType = Function.Call<int>((Hash)2811385424171021044,
+        int influenceType = Function.Call<int>(Hash.GET_ZONE_AT_COORDS,
           v.Position.X, v.Position.Y, v.Position.Z);
-        int scumminess = Function.Call<int>((Hash)6880135243135321913, influenceType);
+        int scumminess = Function.Call<int>(Hash.GET_ZONE_SCUMMINESS, influenceType);
 
         // An unknown scumminess result falls back to band 3, which allows values from 25000 to
         // 80000.
         if (!ScumminessValueBands.ContainsKey(scumminess)) scumminess = 3;
         var (minValue, maxValue) = ScumminessValueBands[scumminess];
 
-        int candidateValue = Function.Call<int>((Hash)6373650422620963382, (int)newHash);
+        int candidateValue = Function.Call<int>(Hash.GET_VEHICLE_MODEL_VALUE, (int)newHash);
         // Keeps drawing random models until the value fits the band. If none fits after the retry
         // limit, this car is skipped and the loop moves on to the next one.
         while (retries <= MaxRetries && (candidateValue < minValue || candidateValue > maxValue))
         {
-          newHash = ModelsByClassCache[vcls].GetRandomElement();
-          candidateValue = Function.Call<int>((Hash)6373650422620963382, (int)newHash);
+          newHash = ModelsByClassCache[vehicleClass].GetRandomElement();
+          candidateValue = Function.Call<int>(Hash.GET_VEHICLE_MODEL_VALUE, (int)newHash);
           retries++;
           failedToFind = candidateValue < minValue || candidateValue > maxValue;
         }
 
         if (failedToFind)
         {
-          DebugService.Log($"[DlcTraffic] Failed to find {vcls} in value range ${minValue}-${maxValue} for scum={scumminess}");
+          DebugService.Log($"[DlcTraffic] Failed to find {vehicleClass} in value range ${minValue}-${maxValue} for scum={scumminess}");
           continue; // Try the next vehicle instead of breaking
         }
 
@@ -152,7 +152,7 @@ public static class DlcTrafficManager
           p.IsCollisionEnabled = false;
         }
       }
-      DebugService.Log($"Monetary value: {v.Model}: {SafeNative.Call<int>((Hash)6373650422620963382, new InputArgument[] { (int)v.Model })}");
+      DebugService.Log($"Monetary value: {v.Model}: {SafeNative.Call<int>(Hash.GET_VEHICLE_MODEL_VALUE, (int)v.Model)}");
 
       // The old car's state is captured before it is hidden and deleted, so the new car can copy
       // it.
