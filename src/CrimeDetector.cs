@@ -19,7 +19,7 @@ public static class CrimeDetector
     /// <summary>
     /// Runs every 60000 ms, dropping entries whose ped no longer exists.
     /// </summary>
-    public static PeriodicExecutor reportedKillsCleaner = new PeriodicExecutor(cleanReportedKills, 60000);
+    public static PeriodicExecutor reportedKillsCleaner = new PeriodicExecutor(CleanReportedKills, 60000);
 
     /// <summary>
     /// Checks run from most to least serious and return on the first match, so a frame with both a
@@ -39,7 +39,7 @@ public static class CrimeDetector
 
             // A kill counts as already reported once more than 8.5 s have passed since it was
             // first recorded, so the same body is never reported again after that window.
-            var isKillReported = reportedKills.ContainsKey(ped) && !(GTA.Game.GameTime - reportedKills![ped] < 8500);
+            var isKillReported = reportedKills.ContainsKey(ped) && !(GTA.Game.GameTime - reportedKills[ped] < 8500);
 
             // Only deaths caused by the player within the last 2 s are considered; older corpses
             // are ignored even if never reported.
@@ -98,9 +98,9 @@ public static class CrimeDetector
             return CrimeKind.ShootNonLethalPed;
         }
 
-        if (GTA.Game.Player.TargetedEntity != null && GTA.Game.Player.Character.IsShooting && GTA.Game.Player.TargetedEntity is GTA.Ped ped2 )
+        if (GTA.Game.Player.TargetedEntity != null && GTA.Game.Player.Character.IsShooting && GTA.Game.Player.TargetedEntity is GTA.Ped shotPed )
         {
-            if (ped2.IsHuman && !ped2.GetConfigFlag(DontInfluenceWantedLevelFlag))
+            if (shotPed.IsHuman && !shotPed.GetConfigFlag(DontInfluenceWantedLevelFlag))
                 return CrimeKind.ShootPed;
         }
 
@@ -156,7 +156,7 @@ public static class CrimeDetector
     /// Keys are copied first because removing from the dictionary while enumerating its live key
     /// collection would throw.
     /// </summary>
-    private static void cleanReportedKills()
+    private static void CleanReportedKills()
     {
         foreach (var key in reportedKills.Keys.ToHashSet())
         {

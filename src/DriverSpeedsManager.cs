@@ -12,46 +12,46 @@ public static class DriverSpeedsManager
   {
     Ped player = Game.Player.Character;
     // Ordinary vehicles
-    foreach (Ped d in World.GetNearbyPeds(player, 300))
+    foreach (Ped driver in World.GetNearbyPeds(player, 300))
     {
       // Main conditions
       if (!
           (
-            d.IsInVehicle() && d.CurrentVehicle != null && !d.CurrentVehicle.IsWanted &&
-            !d.CurrentVehicle.IsConsideredDestroyed && d.CurrentVehicle.Type == VehicleType.Automobile &&
-            !d.CurrentVehicle.IsSirenActive && !(d.CurrentVehicle.Driver != d) && d.IsAlive
-            && !d.IsFleeing && !d.IsInCombat && d != Game.Player.Character
-          ) || (d.IsPersistent || d.IsOwnedByAnyScript())
+            driver.IsInVehicle() && driver.CurrentVehicle != null && !driver.CurrentVehicle.IsWanted &&
+            !driver.CurrentVehicle.IsConsideredDestroyed && driver.CurrentVehicle.Type == VehicleType.Automobile &&
+            !driver.CurrentVehicle.IsSirenActive && !(driver.CurrentVehicle.Driver != driver) && driver.IsAlive
+            && !driver.IsFleeing && !driver.IsInCombat && driver != Game.Player.Character
+          ) || (driver.IsPersistent || driver.IsOwnedByAnyScript())
          ) continue;
-      string newStreetName = World.GetStreetName(d.Position);
+      string newStreetName = World.GetStreetName(driver.Position);
       Vector3 destination =
-        (d.GetCustomData("Destination") as Vector3?) ?? Vector3.Zero;
+        (driver.GetCustomData("Destination") as Vector3?) ?? Vector3.Zero;
       // A driver is only re-tasked when it changes street or gets within 30 units of its stored
       // destination.
-      if (newStreetName == (d.GetCustomData("DriverStreetNameCache") as string)
-        && destination != Vector3.Zero && d.DistanceTo(destination) >= 30) continue;
-      Streets.Street strt = Streets.All.FirstOrDefault(s => s.Name.Equals(newStreetName, System.StringComparison.OrdinalIgnoreCase));
-      if (strt == null) continue;
-      float limit = strt.SpeedLimit;
-      d.Task.ClearAll();
+      if (newStreetName == (driver.GetCustomData("DriverStreetNameCache") as string)
+        && destination != Vector3.Zero && driver.DistanceTo(destination) >= 30) continue;
+      Streets.Street street = Streets.All.FirstOrDefault(s => s.Name.Equals(newStreetName, System.StringComparison.OrdinalIgnoreCase));
+      if (street == null) continue;
+      float limit = street.SpeedLimit;
+      driver.Task.ClearAll();
       Vector3 dest = destination;
-      if (destination == Vector3.Zero || d.DistanceTo(destination) < 30)
-        dest = (d.Position + (d.CurrentVehicle.ForwardVector * 500)).Around(300);
+      if (destination == Vector3.Zero || driver.DistanceTo(destination) < 30)
+        dest = (driver.Position + (driver.CurrentVehicle.ForwardVector * 500)).Around(300);
       // Drivers go at 70–100% of the limit. Limits are in mph, and 0.44704 converts them to m/s.
       // For example, 30 × 0.85 × 0.44704 ≈ 11.4 m/s.
       float randomFactor = Util.RandomFloat(0.7f, 1);
-      d.Task.StartVehicleMission(
-        d.CurrentVehicle,
+      driver.Task.StartVehicleMission(
+        driver.CurrentVehicle,
         dest,
         VehicleMissionType.Cruise,
         limit * randomFactor * 0.44704f,
-        (VehicleDrivingFlags)786603,
+        (VehicleDrivingFlags)DrivingStyle.Normal,
         5,
         5,
         false);
       // Both keys are stored so the check above can skip this driver on later calls.
-      d.SetCustomData("DriverStreetNameCache", newStreetName);
-      d.SetCustomData("Destination", dest);
+      driver.SetCustomData("DriverStreetNameCache", newStreetName);
+      driver.SetCustomData("Destination", dest);
     }
   }
 }

@@ -459,8 +459,8 @@ public class SecurityCameras
     {
         if (camera.Position.DistanceTo(Game.Player.Character.Position) > visionDistance) return false;
 
-        var directionToPlayer = target.Position - camera.Position;
-        directionToPlayer.Normalize();
+        var directionToTarget = target.Position - camera.Position;
+        directionToTarget.Normalize();
 
         var adjustedHeading = camera.AdjustedHeading;
 
@@ -474,28 +474,28 @@ public class SecurityCameras
         Vector3 viewDirectionTilted = RotateVectorVertically(viewDirection, -30 * (float)(Math.PI / 180.0));
 
         // Both vectors are flattened to the XY plane, so the tilt has no effect on this angle.
-        float angleHorizontal = Vector3.Angle(new Vector3(viewDirectionTilted.X, viewDirectionTilted.Y, 0), new Vector3(directionToPlayer.X, directionToPlayer.Y, 0));
+        float angleHorizontal = Vector3.Angle(new Vector3(viewDirectionTilted.X, viewDirectionTilted.Y, 0), new Vector3(directionToTarget.X, directionToTarget.Y, 0));
         bool isInsideHorizontalFOV = angleHorizontal <= 75.0f;
 
-        bool _hasLineOfSightToPlayer = false;
+        bool hasLineOfSight = false;
 
         Vector3 viewDirectionHorizontal = new Vector3(viewDirectionTilted.X, viewDirectionTilted.Y, 0).Normalized;
-        Vector3 directionToPlayerHorizontal = new Vector3(directionToPlayer.X, directionToPlayer.Y, 0).Normalized;
+        Vector3 directionToTargetHorizontal = new Vector3(directionToTarget.X, directionToTarget.Y, 0).Normalized;
 
         // This uses the same flattened vectors as the horizontal test, so it measures the same
         // angle, and with limits of 75 and 45 degrees the effective horizontal limit is 45
         // degrees.
-        float angleVertical = Vector3.Angle(viewDirectionHorizontal, directionToPlayerHorizontal);
+        float angleVertical = Vector3.Angle(viewDirectionHorizontal, directionToTargetHorizontal);
 
         bool isInsideVerticalFOV = angleVertical <= 45.0f;
 
         // Line of sight is tested from the camera prop to the target; the 17 is the trace flag
         // value passed to the native.
-        _hasLineOfSightToPlayer = SafeNative.Call<bool>(Hash.HAS_ENTITY_CLEAR_LOS_TO_ENTITY, camera.CameraProp, target, 17);
+        hasLineOfSight = SafeNative.Call<bool>(Hash.HAS_ENTITY_CLEAR_LOS_TO_ENTITY, camera.CameraProp, target, 17);
 
         // Every frame each tracked camera runs a native line-of-sight test, and the result is
         // needed only when both angle tests pass.
-        return isInsideHorizontalFOV && isInsideVerticalFOV && _hasLineOfSightToPlayer;
+        return isInsideHorizontalFOV && isInsideVerticalFOV && hasLineOfSight;
     }
 
 }
@@ -556,25 +556,25 @@ public class SecurityCamera
         if (this.CameraProp.Exists())
         {
 
-            HashSet<(string, string)> propEntities = new HashSet<(string, string)>
+            HashSet<(string, string)> particleEffects = new HashSet<(string, string)>
             {
                 ( "core", "ent_dst_electrical" )
             };
 
-            foreach (var (Asset, fxName) in propEntities)
+            foreach (var (asset, fxName) in particleEffects)
             {
-                SafeNative.Call(Hash.REQUEST_NAMED_PTFX_ASSET, Asset);
+                SafeNative.Call(Hash.REQUEST_NAMED_PTFX_ASSET, asset);
 
                 // Blocks the script with Wait(0) until the particle asset is loaded, so this must
                 // only run from the script's own thread.
-                while (!SafeNative.Call<bool>(Hash.HAS_NAMED_PTFX_ASSET_LOADED, Asset))
+                while (!SafeNative.Call<bool>(Hash.HAS_NAMED_PTFX_ASSET_LOADED, asset))
                 {
                     DebugService.Log("[While] CCTV Manager - HAS_NAMED_PTFX_ASSET_LOADED");
 
                     GTA.Script.Wait(0);
                 }
 
-                SafeNative.Call(Hash.USE_PARTICLE_FX_ASSET, Asset);
+                SafeNative.Call(Hash.USE_PARTICLE_FX_ASSET, asset);
                 SafeNative.Call<int>(Hash.START_PARTICLE_FX_NON_LOOPED_ON_ENTITY, fxName, this.CameraProp.Handle, 0f, 0f, 0f, 0f, 0f, 0f, 1.0f, false, false, false);
 
                 // The set has a single entry, so this break never skips anything.

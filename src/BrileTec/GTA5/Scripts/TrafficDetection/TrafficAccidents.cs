@@ -10,7 +10,7 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
 {
     public class TrafficAccidents
     {
-        private PeriodicExecutor listsCleaner;
+        private PeriodicExecutor dictionariesCleaner;
         private bool hasCheckedForCollision = false;
 
         private Dictionary<Ped, AccidentStage?> driversInAction = new Dictionary<Ped, AccidentStage?>();
@@ -25,7 +25,7 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
         {
             // Stale entries for peds that have despawned, died or fled are purged every 30000 ms.
             // Prerequisites also calls Update, so purging can happen in the middle of a stage.
-            listsCleaner = new PeriodicExecutor(CleanHashSets, 30000);
+            dictionariesCleaner = new PeriodicExecutor(CleanDictionaries, 30000);
         }
 
         public void Process()
@@ -59,7 +59,7 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                 }                    
             }
 
-            listsCleaner.Update();
+            dictionariesCleaner.Update();
 
             if (!Game.Player.Character.IsInVehicle() || Game.Player.Character != Game.Player.Character.CurrentVehicle.Driver) return;
 
@@ -81,7 +81,7 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                         }
                         
                         // At most two drivers can be in an accident at once. A slot is freed only
-                        // when CleanHashSets drops a dead, missing or fleeing driver.
+                        // when CleanDictionaries drops a dead, missing or fleeing driver.
                         if (driversInAction.Count >= 2) return;
                         
                         if (!pedChances.ContainsKey(collidedVehicle.Driver))
@@ -203,13 +203,13 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                 {
                     if (!Config.General.DisableNotifications) Screen.ShowHelpText(helpText, 5000, false, false);
 
-                    var attentionBlip = new AttentionBlip(driver, 0.6f, 1);
+                    new AttentionBlip(driver, 0.6f, 1);
                 }
             }));
 
-            // The first declared stage is ExitingVehicle. This assignment starts the chain: each
-            // polling event below waits for its own stage, and its handler writes the next stage.
-            driversInAction[driver] = (AccidentStage)Enum.GetValues(typeof(AccidentStage)).GetValue(0);
+            // This assignment starts the chain: each polling event below waits for its own stage,
+            // and its handler writes the next stage.
+            driversInAction[driver] = AccidentStage.ExitingVehicle;
             driver.SetConfigFlag(64, false);
             driver.Task.ClearAll();
 
@@ -338,7 +338,7 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
                     
                     // The next stage is chosen from the earlier report roll, not from the action
                     // roll.
-                    var nextStage = (AccidentStage)(goesThroughNegotiation ? AccidentStage.Negotiation : AccidentStage.CallingCops);
+                    var nextStage = goesThroughNegotiation ? AccidentStage.Negotiation : AccidentStage.CallingCops;
 
                     if (actionChances[driver] <= 33)
                     {
@@ -578,7 +578,7 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
         {
             // Any check can trigger a purge, so a dead or vanished driver may already be gone from
             // driversInAction when a later stage reads it.
-            listsCleaner.Update();
+            dictionariesCleaner.Update();
 
             bool condition = driver.Exists() && !driver.IsFleeing && !driver.IsDead;
 
@@ -588,7 +588,7 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
             }
 
             // Aiming at the driver makes them flee and fails the check, and the car is made usable
-            // again. CleanHashSets then drops the fleeing driver, which ends the accident.
+            // again. CleanDictionaries then drops the fleeing driver, which ends the accident.
             if (condition && Game.Player != null && Game.Player.Character != null && Game.Player.Character.Exists() && driver != null && driver.Exists() && SafeNative.Call<bool>(Hash.IS_PLAYER_FREE_AIMING_AT_ENTITY, Game.Player, driver))
             {
                 driver.Task.ClearAll();
@@ -670,7 +670,7 @@ namespace BrileTec.GTA5.Scripts.TrafficDetection
             }
         }
 
-        private void CleanHashSets()
+        private void CleanDictionaries()
         {
             // Each loop iterates over a copy of the keys so that entries can be removed during the
             // loop.
