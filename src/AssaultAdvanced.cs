@@ -51,7 +51,7 @@ public class AssaultAdvanced : DynamicEventBase
         return Game.Player.Character.Position.Around(100f);
     }
 
-    public override void Perform(EventContext context, Vector3 a)
+    public override void Perform(EventContext context, Vector3 location)
     {
         // _encounters only serves as a pool of encounter objects; position data is rewritten on
         // each run.
@@ -304,13 +304,13 @@ public class AssaultAdvanced : DynamicEventBase
     private bool IsAnyMeleeAnimPlaying(Ped p)
     {
         return SafeNative.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM,
-                       (InputArgument)p, (InputArgument)"melee@unarmed@streamed_core", (InputArgument)"heavy_punch_a") ||
+                       p, "melee@unarmed@streamed_core", "heavy_punch_a") ||
                SafeNative.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM,
-                       (InputArgument)p, (InputArgument)"melee@unarmed@streamed_core", (InputArgument)"heavy_punch_b") ||
+                       p, "melee@unarmed@streamed_core", "heavy_punch_b") ||
                SafeNative.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM,
-                       (InputArgument)p, (InputArgument)"melee@unarmed@streamed_core", (InputArgument)"light_punch") ||
+                       p, "melee@unarmed@streamed_core", "light_punch") ||
                SafeNative.Call<bool>(Hash.IS_ENTITY_PLAYING_ANIM,
-                       (InputArgument)p, (InputArgument)"melee@unarmed@streamed_core", (InputArgument)"ground_attack_on_spot");
+                       p, "melee@unarmed@streamed_core", "ground_attack_on_spot");
     }
 
     private void PlayThugCombo(Ped thug, Ped victim)
@@ -376,7 +376,7 @@ public class AssaultAdvanced : DynamicEventBase
         // one second. Example: 5 per second gives 2 per tick, about 4 per second. Math.Max keeps
         // at least 1 when the rate is 1.
         int perTick = Math.Max(1, dmgPerSec / 2);
-        SafeNative.Call(Hash.APPLY_DAMAGE_TO_PED, (InputArgument)ped, (InputArgument)perTick, (InputArgument)true, (InputArgument)true, (InputArgument)true);
+        SafeNative.Call(Hash.APPLY_DAMAGE_TO_PED, ped, perTick, true, true, true);
     }
 
     private Alley ResolveAlley(Vector3 playerPos)

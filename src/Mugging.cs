@@ -228,15 +228,11 @@ using GTA.Native;
                     Model walletModel = new Model("prop_ld_wallet_01");
                     walletPickup = World.CreatePickup(PickupType.MoneyMedBag, mugger.Position, walletModel, 0);
                     PlayerIntruded = true;
-                    Action delegateLogic = () =>
-                    {
-                    };
-
                     // Pickup is detected by the wallet object disappearing; only then is the money
                     // paid and the victim made interactive.
                     GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
                         () => { return walletPickup != null && walletPickup.ObjectExists(); },
-                            delegateLogic,
+                            () => { },
                             () =>
                             {
                                 if (walletPickup == null) return;

@@ -73,7 +73,7 @@ public class MuggingAdvanced : DynamicEventBase
     /// </summary>
     public override Vector3 GetClosestLocation(Vector3 playerPosition) => Game.Player.Character.Position.Around(100f);
 
-    public override void Perform(EventContext context, Vector3 a)
+    public override void Perform(EventContext context, Vector3 location)
     {
         CurrentEncounter = (EventEncounter)_encounters.GetRandomElement();
 
@@ -86,7 +86,6 @@ public class MuggingAdvanced : DynamicEventBase
 
         _context = context;
 
-// >>> Alley-aware placement (graph alleys only) <<<
         CurrentEncounter.SelectedAlley = ResolveAlleyForEncounter(Game.Player.Character.Position);
 
         // With no alley or an alley without stretches, the scene is built at the player's position
@@ -105,7 +104,7 @@ public class MuggingAdvanced : DynamicEventBase
             Vector3 p = CurrentEncounter.SelectedAlley.RandomPoint(Rng);
             // Location is set from the sampled point, so the watchdogs below measure distance to
             // the alley spot.
-            CurrentEncounter.Location = new Vector3(p.X, p.Y, p.Z);
+            CurrentEncounter.Location = p;
 
             // Use the nearest stretch around the encounter.
             AlleyStretch seg = NearestStretch(CurrentEncounter.SelectedAlley, CurrentEncounter.Location, out _, out _);
@@ -259,10 +258,10 @@ public class MuggingAdvanced : DynamicEventBase
                     InProgress = false;
                 }, 1000));
 
-        Blip neutralVictims = victim.AddBlip();
-        GarbageCleaner.AddBlip(neutralVictims);
-        neutralVictims.Color = BlipColor.Grey;
-        neutralVictims.Scale = 0.5f;
+        Blip victimBlip = victim.AddBlip();
+        GarbageCleaner.AddBlip(victimBlip);
+        victimBlip.Color = BlipColor.Grey;
+        victimBlip.Scale = 0.5f;
 
         // Spawn Mugger
         var mugger = ImmersifyII.CreatePed(PedHash.AmmuCity01SMM, CurrentEncounter.Location, 0f);
@@ -331,10 +330,9 @@ public class MuggingAdvanced : DynamicEventBase
                     PlayerIntruded = true;
 
                     // Player to pick  up the wallet
-                    Action pickupWallet = () => { };
                     GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
                             () => walletPickup != null && walletPickup.ObjectExists(),
-                            pickupWallet,
+                            () => { },
                             () =>
                             {
                                 if (walletBlip != null && walletBlip.Exists())
@@ -425,7 +423,7 @@ public class MuggingAdvanced : DynamicEventBase
                     foreach (Entity entity in SpawnedEntities)
                         entity.MarkAsNoLongerNeeded();
 
-                    neutralVictims.Delete();
+                    victimBlip.Delete();
                 }, 1000));
 
         // Failsafe to end the event when the mugger got away
