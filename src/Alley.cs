@@ -32,9 +32,9 @@ public class Alley {
 
     public float TotalLength {
         get {
-            float L = 0f;
-            foreach (var s in Stretches) L += s.Length;
-            return L;
+            float totalLength = 0f;
+            foreach (var s in Stretches) totalLength += s.Length;
+            return totalLength;
         }
     }
 
@@ -57,11 +57,11 @@ public class Alley {
 
     public Vector3 RandomPoint(System.Random rng) {
         if (Stretches.Count == 0) return Vector3.Zero;
-        float L = TotalLength;
-        if (L <= 0.1f) return Stretches[0].Midpoint;
+        float totalLength = TotalLength;
+        if (totalLength <= 0.1f) return Stretches[0].Midpoint;
         // Picks a distance along the whole alley so longer stretches are chosen in proportion to
         // length; the point within the stretch is uniform.
-        float pick = (float)(rng.NextDouble() * L);
+        float pick = (float)(rng.NextDouble() * totalLength);
         float acc = 0f;
         foreach (var s in Stretches) {
             acc += s.Length;

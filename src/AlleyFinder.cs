@@ -93,15 +93,15 @@ public static class AlleyFinderSidewalk
         r.ProbeCenter = center;
 
         // The ?? fallback means an empty result and a null result both give zero counts.
-        Vehicle[] vs = World.GetNearbyVehicles(center, radius, Array.Empty<Model>()) ?? Array.Empty<Vehicle>();
-        Ped[] ps = World.GetNearbyPeds(center, radius, Array.Empty<Model>()) ?? Array.Empty<Ped>();
+        Vehicle[] vehicles = World.GetNearbyVehicles(center, radius, Array.Empty<Model>()) ?? Array.Empty<Vehicle>();
+        Ped[] peds = World.GetNearbyPeds(center, radius, Array.Empty<Model>()) ?? Array.Empty<Ped>();
 
         int maxVehicleDots = 20;
         int maxPedDots = 20;
-        int vd = 0, pdcount = 0;
+        int vehicleDots = 0, pedDots = 0;
 
         // vehicles
-        foreach (var v in vs)
+        foreach (var v in vehicles)
         {
             // Non-driveable vehicles (wrecks) are left out of every vehicle count, including the
             // total.
@@ -113,16 +113,16 @@ public static class AlleyFinderSidewalk
             if (v.Speed > 0.6f) r.VehicleMoving++;
             else r.VehicleParked++;
 
-            if (DebugDraw && drawMarkers && vd < maxVehicleDots)
+            if (DebugDraw && drawMarkers && vehicleDots < maxVehicleDots)
             {
                 World.DrawMarker(MarkerType.VerticalCylinder, v.Position, Vector3.Zero, Vector3.Zero,
                                   new Vector3(0.18f, 0.18f, 0.18f), Color.FromArgb(200, 180, 60));
-                vd++;
+                vehicleDots++;
             }
         }
 
         // peds
-        foreach (var p in ps)
+        foreach (var p in peds)
         {
             // The player is never counted, so PedTotal reflects only other peds.
             if (p == null || !p.Exists() || p == Game.Player.Character) continue;
@@ -133,11 +133,11 @@ public static class AlleyFinderSidewalk
             try { if (p.RelationshipGroup == Game.GenerateHash("COP")) r.PedCops++; } catch { }
             try { if (p.Weapons != null && p.Weapons.Current.Hash != WeaponHash.Unarmed) r.PedArmed++; } catch { }
 
-            if (DebugDraw && drawMarkers && pdcount < maxPedDots)
+            if (DebugDraw && drawMarkers && pedDots < maxPedDots)
             {
                 World.DrawMarker(MarkerType.VerticalCylinder, p.Position, Vector3.Zero, Vector3.Zero,
                                   new Vector3(0.14f, 0.14f, 0.14f), Color.FromArgb(90, 210, 255));
-                pdcount++;
+                pedDots++;
             }
         }
 

@@ -388,10 +388,10 @@ public class GangWar : DynamicEventBase
         int numVehicles = rnd.Next(2, 4);
         for (int i = 0; i < numVehicles; i++)
         {
-            int getVehicle = rnd.Next(10);
+            int gangChoice = rnd.Next(10);
             // Five of the ten values are even, so each vehicle goes to either gang with equal
             // odds.
-            var gang = getVehicle % 2 == 0 ? CurrentEncounter.Gang1 : CurrentEncounter.Gang2;
+            var gang = gangChoice % 2 == 0 ? CurrentEncounter.Gang1 : CurrentEncounter.Gang2;
             VehicleHash randomVehicle = gang.VehiclesPool.ElementAt(rnd.Next(gang.VehiclesPool.Count));
             Vector3 location = CurrentEncounter.Location.Around(CurrentEncounter.Radius);
             Vehicle vehicle = World.CreateVehicle(randomVehicle, location, 0f);

@@ -89,7 +89,7 @@ public class GangWarAdvanced : DynamicEventBase
         );
     }
 
-    public override void Perform(EventContext context, Vector3 a)
+    public override void Perform(EventContext context, Vector3 location)
     {
         // Perform picks any encounter at random, so the encounter's gangs, sizes and flags vary
         // per run.
@@ -116,7 +116,7 @@ public class GangWarAdvanced : DynamicEventBase
             // pick a random point along the alley
             Vector3 alleyPoint = CurrentEncounter.SelectedAlley.RandomPoint(Rng);
             DebugService.Log($"[DynamicEvent | GangWarAdvanced] Chose alley '{CurrentEncounter.SelectedAlley.Name}' for encounter at {alleyPoint}.");
-            CurrentEncounter.Location = new Vector3(alleyPoint.X, alleyPoint.Y, alleyPoint.Z);
+            CurrentEncounter.Location = alleyPoint;
         }
         else
         {
@@ -173,50 +173,49 @@ public class GangWarAdvanced : DynamicEventBase
     {
         SecurityCameras.Supress = true;
 
-        Vector3 a = CurrentEncounter.Location; // center of the event (alley point or fallback)
-        var rnd = Rng;
+        Vector3 center = CurrentEncounter.Location; // center of the event (alley point or fallback)
         // Random.Next's upper bound is exclusive, so each side gets 1 to MaxMembers-1 fighters,
         // e.g. MaxMembers 5 gives 1 to 4 members per gang.
-        int g1Count = rnd.Next(1, CurrentEncounter.MaxMembers);
-        int g2Count = rnd.Next(1, CurrentEncounter.MaxMembers);
+        int g1Count = Rng.Next(1, CurrentEncounter.MaxMembers);
+        int g2Count = Rng.Next(1, CurrentEncounter.MaxMembers);
 
         HashSet<Ped> gang1Members = new HashSet<Ped>();
         HashSet<Ped> gang2Members = new HashSet<Ped>();
 
         // Prepare spawn sample points along the chosen alley (if any),
-        // otherwise we'll sample around `a`.
+        // otherwise we'll sample around `center`.
         var spawnSamples = BuildSpawnSamples(CurrentEncounter.SelectedAlley, Math.Max(2f, CurrentEncounter.Radius)).ToList();
         if (spawnSamples.Count == 0)
         {
             // ensure fallback single-point sampling
-            spawnSamples.Add(a);
+            spawnSamples.Add(center);
         }
         else
         {
-            // ensure `a` is prepended as the center
-            spawnSamples.Insert(0, a);
+            // ensure the center is prepended
+            spawnSamples.Insert(0, center);
         }
 
         // spawn gang 1
         for (int i = 0; i < g1Count; i++)
         {
-            Vector3 spawnPos = PickSpawn(spawnSamples, rnd, CurrentEncounter.Radius);
-            PedHash modelberry = GetRandomPedHash(CurrentEncounter.Gang1.MembersPool.ToHashSet());
-            Ped f = ImmersifyII.CreatePed(modelberry, spawnPos);
+            Vector3 spawnPos = PickSpawn(spawnSamples, Rng, CurrentEncounter.Radius);
+            PedHash memberModel = GetRandomPedHash(CurrentEncounter.Gang1.MembersPool.ToHashSet());
+            Ped person = ImmersifyII.CreatePed(memberModel, spawnPos);
             
             // The ped is handed to GarbageCleaner before the null check, so a failed creation is
             // also passed in.
-            GarbageCleaner.AddEntity(f);
-            if (f == null) continue;
+            GarbageCleaner.AddEntity(person);
+            if (person == null) continue;
 
-            f.SetConfigFlag((int)CustomPedFlags.EventPed, true);
-            f.RelationshipGroup = CurrentEncounter.Gang1.Hash;
-            f.Health = 300;
-            f.Armor = 200;
+            person.SetConfigFlag((int)CustomPedFlags.EventPed, true);
+            person.RelationshipGroup = CurrentEncounter.Gang1.Hash;
+            person.Health = 300;
+            person.Armor = 200;
 
             if (Config.DynamicEvents.GangWarParticipantBlips)
             {
-                var blip = f.AddBlip();
+                var blip = person.AddBlip();
                 {
                     blip.Scale = 0.5f;
                     blip.IsShortRange = true;
@@ -226,45 +225,45 @@ public class GangWarAdvanced : DynamicEventBase
                 };
             }
 
-            f.Money = rnd.Next(100, 2500);
+            person.Money = Rng.Next(100, 2500);
 
             if (CurrentEncounter.MeleeOnly)
             {
-                PedWeaponsManager.Instance.ForceGiveMeleeToPed(f);
-                f.CanSwitchWeapons = false;
+                PedWeaponsManager.Instance.ForceGiveMeleeToPed(person);
+                person.CanSwitchWeapons = false;
                 GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                    () => f.IsAlive && InProgress && f.Weapons.Current.Group != WeaponGroup.Melee,
-                    () => { f.Weapons.RemoveAll(); PedWeaponsManager.Instance.ForceGiveMeleeToPed(f); },
+                    () => person.IsAlive && InProgress && person.Weapons.Current.Group != WeaponGroup.Melee,
+                    () => { person.Weapons.RemoveAll(); PedWeaponsManager.Instance.ForceGiveMeleeToPed(person); },
                     () => { },
                     200
             ));
             }
             else
             {
-                PedWeaponsManager.Instance.ForceGiveWeaponToPed(f);
+                PedWeaponsManager.Instance.ForceGiveWeaponToPed(person);
             }
 
-            gang1Members.Add(f);
+            gang1Members.Add(person);
         }
 
         // spawn gang 2
         for (int i = 0; i < g2Count; i++)
         {
-            Vector3 spawnPos = PickSpawn(spawnSamples, rnd, CurrentEncounter.Radius);
-            PedHash modelberry = GetRandomPedHash(CurrentEncounter.Gang2.MembersPool.ToHashSet());
-            Ped f = ImmersifyII.CreatePed(modelberry, spawnPos);
-            if (f == null) continue;
-            f.SetConfigFlag((int)CustomPedFlags.EventPed, true);
+            Vector3 spawnPos = PickSpawn(spawnSamples, Rng, CurrentEncounter.Radius);
+            PedHash memberModel = GetRandomPedHash(CurrentEncounter.Gang2.MembersPool.ToHashSet());
+            Ped person = ImmersifyII.CreatePed(memberModel, spawnPos);
+            if (person == null) continue;
+            person.SetConfigFlag((int)CustomPedFlags.EventPed, true);
             // Unlike gang one, registration here happens only after the null check.
-            GarbageCleaner.AddEntity(f);
-            f.RelationshipGroup = CurrentEncounter.Gang2.Hash;
-            f.Money = rnd.Next(100, 2500);
-            f.Health = 300;
-            f.Armor = 200;
+            GarbageCleaner.AddEntity(person);
+            person.RelationshipGroup = CurrentEncounter.Gang2.Hash;
+            person.Money = Rng.Next(100, 2500);
+            person.Health = 300;
+            person.Armor = 200;
 
             if (Config.DynamicEvents.GangWarParticipantBlips)
             {
-                var blip = f.AddBlip();
+                var blip = person.AddBlip();
                 {
                     blip.Scale = 0.5f;
                     blip.IsShortRange = true;
@@ -276,21 +275,21 @@ public class GangWarAdvanced : DynamicEventBase
 
             if (CurrentEncounter.MeleeOnly)
             {
-                PedWeaponsManager.Instance.ForceGiveMeleeToPed(f);
-                f.CanSwitchWeapons = false;
+                PedWeaponsManager.Instance.ForceGiveMeleeToPed(person);
+                person.CanSwitchWeapons = false;
                 GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(
-                    () => f.IsAlive && InProgress && f.Weapons.Current.Group != WeaponGroup.Melee,
-                    () => { f.Weapons.RemoveAll(); PedWeaponsManager.Instance.ForceGiveMeleeToPed(f); },
+                    () => person.IsAlive && InProgress && person.Weapons.Current.Group != WeaponGroup.Melee,
+                    () => { person.Weapons.RemoveAll(); PedWeaponsManager.Instance.ForceGiveMeleeToPed(person); },
                     () => { },
                     200
             ));
             }
             else
             {
-                PedWeaponsManager.Instance.ForceGiveWeaponToPed(f);
+                PedWeaponsManager.Instance.ForceGiveWeaponToPed(person);
             }
 
-            gang2Members.Add(f);
+            gang2Members.Add(person);
         }
 
         // make them fight cross-group
@@ -335,7 +334,7 @@ public class GangWarAdvanced : DynamicEventBase
         {
             // A null alley passes width 0, the enum's default value, to the width check.
             if (IsVehicleAllowedWidth(CurrentEncounter.SelectedAlley?.Width ?? 0))
-                SpawnVehicles(rnd);
+                SpawnVehicles(Rng);
             else
                 DebugService.Log($"[DynamicEvent | GangWar] Skipping vehicles due to alley width: {CurrentEncounter.SelectedAlley?.Width}");
         }
@@ -368,7 +367,7 @@ public class GangWarAdvanced : DynamicEventBase
             {
                 float t = (float)i / steps;
                 Vector3 p = s.Start + (s.End - s.Start) * t;
-                yield return new Vector3(p.X, p.Y, p.Z);
+                yield return p;
             }
         }
     }
@@ -533,9 +532,9 @@ public class GangWarAdvanced : DynamicEventBase
 
         // Gives 2 or 3 vehicles in total, not per gang; each one goes to a gang by random parity,
         // so one gang may get all of them or none.
-        int vehiclesPerGang = rnd.Next(2, 4);
+        int vehicleCount = rnd.Next(2, 4);
 
-        for (int i = 0; i < vehiclesPerGang; i++)
+        for (int i = 0; i < vehicleCount; i++)
         {
             int gangChoice = rnd.Next(10);
             Gang currentGang = gangChoice % 2 == 0 ? CurrentEncounter.Gang1 : CurrentEncounter.Gang2;
