@@ -242,7 +242,7 @@ public abstract class DynamicEventBase : IDynamicEventWithEncounter
 		public const string playerInteracted = "playerInteracted";
 		public const string playerDeclined = "playerDeclined";
 		public const string playerCanDecline = "playerCanDecline";
-		public const string cutsomInteractionLabel = "cutsomInteractionLabel";
+		public const string customInteractionLabel = "customInteractionLabel";
 		public const string customDeclineLabel = "customDeclineLabel";
 		public const string ableToInteract = "ableToInteract";
 

@@ -330,7 +330,7 @@ public class HostageSituation : DynamicEventBase
                 swat.SetCustomData("playerInteracted", false);
                 swat.SetCustomData("playerDeclined", false);
                 swat.SetCustomData("playerCanDecline", true);
-                swat.SetCustomData("cutsomInteractionLabel", "Join the team");
+                swat.SetCustomData("customInteractionLabel", "Join the team");
                 swat.SetCustomData("customDeclineLabel", "Go alone");
                 swat.SetCustomData("ableToInteract", true);
                 swat.Voice = "S_M_Y_SWAT_01_FULL_01";

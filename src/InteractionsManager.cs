@@ -448,7 +448,7 @@ public static class InteractionsManager
             // data. Accept and Decline are the fallbacks.
             if (CurrentInterlocutor.Actor.GetCustomDataAsBool("scenario_dummy_ped"))
             {
-                greetingLabel = CurrentInterlocutor.Actor.GetCustomData("cutsomInteractionLabel") != null ? (string)CurrentInterlocutor.Actor.GetCustomData("cutsomInteractionLabel") : "Accept";
+                greetingLabel = CurrentInterlocutor.Actor.GetCustomData("customInteractionLabel") != null ? (string)CurrentInterlocutor.Actor.GetCustomData("customInteractionLabel") : "Accept";
             }
 
             string insultLabel = "Antagonize";

@@ -124,7 +124,7 @@ using GTA.Native;
             victim.SetCustomData("playerInteracted", false);
             victim.SetCustomData("playerDeclined", false);
             victim.SetCustomData("playerCanDecline", false);
-            victim.SetCustomData("cutsomInteractionLabel", "Return wallet");
+            victim.SetCustomData("customInteractionLabel", "Return wallet");
             victim.SetCustomData("ableToInteract", false);
 
             victim.Position = CurrentEncounter.VictimPosition;

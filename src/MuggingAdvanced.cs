@@ -216,8 +216,8 @@ public class MuggingAdvanced : DynamicEventBase
         victim.SetCustomData("playerInteracted", false);
         victim.SetCustomData("playerDeclined", false);
         victim.SetCustomData("playerCanDecline", false);
-        // This key name is kept exactly as written, because other code reads it by that spelling.
-        victim.SetCustomData("cutsomInteractionLabel", "Return wallet");
+        // The interaction prompt shows this label in place of its default.
+        victim.SetCustomData("customInteractionLabel", "Return wallet");
         // Interaction stays off until the wallet has been picked up.
         victim.SetCustomData("ableToInteract", false);
 
