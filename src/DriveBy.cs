@@ -267,22 +267,22 @@ public class DriveBy : DynamicEventBase
 
         // Redirect driver one when it gets close to the other vehicle
 
-        int Redirects = 0;
+        int redirects = 0;
         // Both counters are locals captured by the closures below, so each Perform call gets its
         // own redirect budget.
-        int LastRedirectionTime = 0;
+        int lastRedirectionTime = 0;
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(() =>
         InProgress,
         () =>
         {
             // A redirect needs the lead car within 30 units of car two and more than 10 s since
-            // the last one. The guard Redirects <= 2 lets up to three redirects through, counted
+            // the last one. The guard redirects <= 2 lets up to three redirects through, counted
             // 0, 1 and 2.
             if (driver.IsInVehicle()
             && driver.IsAlive
             && driver.CurrentVehicle.Position.DistanceTo(veh2.Position) <= 30f
-            && Game.GameTime - LastRedirectionTime > 10000
-            && Redirects <= 2)
+            && Game.GameTime - lastRedirectionTime > 10000
+            && redirects <= 2)
             {
 
                 // The target is any point within 300 units of the player, not of the driver, so
@@ -293,8 +293,8 @@ public class DriveBy : DynamicEventBase
                 // react to gunfire. The delayed event lifts this after 10 s.
                 driver.BlockPermanentEvents = true;
                 driver.Task.DriveTo(veh, to, 0f, 60f, DrivingStyle.Rushed);
-                LastRedirectionTime = Game.GameTime;
-                Redirects++;
+                lastRedirectionTime = Game.GameTime;
+                redirects++;
 
                 // After 10 seconds, allow them to chase the driver
                 GlobalAsync.AddAsyncEvent(new DelayedAsyncEvent(10000, () =>
@@ -303,7 +303,7 @@ public class DriveBy : DynamicEventBase
                     // The check runs 10 s after the redirect. From the second redirect on, driver
                     // one turns and chases car two, and every occupant of both cars may leave
                     // their vehicle.
-                    if (Redirects >= 2)
+                    if (redirects >= 2)
                     {
                         driver.Task.VehicleChase(driver2);
                         foreach (Ped m in veh.Occupants)
@@ -386,10 +386,10 @@ public class DriveBy : DynamicEventBase
     Vector3 GetRandomPositionAroundPlayer(Ped player, float radius)
     {
         Vector3 randomPosition;
-        int index = 0;
+        int attempt = 0;
         do
         {
-            DebugService.Log($"Getting random pos around player | ATTEMPT: {index}");
+            DebugService.Log($"Getting random pos around player | ATTEMPT: {attempt}");
             float randomAngle = Util.RandomFloat(0f, 1f) * 2 * (float)Math.PI;
             // Distance is uniform in [0, radius), so points cluster toward the player rather than
             // spreading evenly over the area.
@@ -401,8 +401,8 @@ public class DriveBy : DynamicEventBase
             );
             DebugService.Log("[While] Driveby - Spawn Position");
             randomPosition.Z = World.GetGroundHeight(randomPosition);
-            index++;
-        } while ((IsPlayerLookingAtLocation(player, randomPosition) || World.GetGroundHeight(randomPosition) <= 0f) && index < 10);
+            attempt++;
+        } while ((IsPlayerLookingAtLocation(player, randomPosition) || World.GetGroundHeight(randomPosition) <= 0f) && attempt < 10);
 
         return randomPosition;
     }

@@ -204,19 +204,19 @@ public abstract class DynamicEventBase : IDynamicEventWithEncounter
 		}
 
 		var encounterId = encounter.Id;
-		EventData p = EventDataManager.GetEncounterData(encounterId);
-		if (p == null) {
+		EventData eventData = EventDataManager.GetEncounterData(encounterId);
+		if (eventData == null) {
 			DebugService.Log($"[DynamicEventBase] {{CanBeTriggered?}} Yes | Reason: no previous record");
 			return true;
 		} // No record, always possible
 
-		var gameTimePassedSinceLastExec = (EventDataManager.lastGameTime) - (p.GameTimeAtLastExecution);
+		var gameTimePassedSinceLastExec = (EventDataManager.lastGameTime) - (eventData.GameTimeAtLastExecution);
 		// For example, 30 minutes gives 30 * 60 * 1000 = 1,800,000 ms.
-		var intervalMiliseconds = (Config.DynamicEvents.MinutesBetweenEventsAtSamePlace * 1000) * 60;
+		var intervalMilliseconds = (Config.DynamicEvents.MinutesBetweenEventsAtSamePlace * 1000) * 60;
 
-		var res = gameTimePassedSinceLastExec >= 0 ? gameTimePassedSinceLastExec >= intervalMiliseconds : (true); // negative after a time rollover: always allowed
+		var res = gameTimePassedSinceLastExec >= 0 ? gameTimePassedSinceLastExec >= intervalMilliseconds : (true); // negative after a time rollover: always allowed
 
-		DebugService.Log($"[DynamicEventBase | {p.EncounterId}] {{CanBeTriggered?}} {res} | Reason: elapsed time: {gameTimePassedSinceLastExec / 1000 / 60} min | gameTimePassedSinceLastExec: {gameTimePassedSinceLastExec} | intervalMiliseconds: {intervalMiliseconds} | gt > iM: {gameTimePassedSinceLastExec >= intervalMiliseconds} ");
+		DebugService.Log($"[DynamicEventBase | {eventData.EncounterId}] {{CanBeTriggered?}} {res} | Reason: elapsed time: {gameTimePassedSinceLastExec / 1000 / 60} min | gameTimePassedSinceLastExec: {gameTimePassedSinceLastExec} | intervalMilliseconds: {intervalMilliseconds} | gt > iM: {gameTimePassedSinceLastExec >= intervalMilliseconds} ");
 		return res;
       
 	}

@@ -139,9 +139,9 @@ public static class DynamicEventManager
 
                 // An event that has never run ignores its own interval.
                 bool dynamicTimesUp = dynamicEvent.PrevExecutionTime > 0 ? Game.GameTime >= dynamicEvent.NextExecutionTime : true; // dynamic events only
-                bool petty = dynamicTimesUp && IsPlayerNearEventLocation(dynamicEvent, out Vector3 event_location) && dynamicEvent.CanEventBeTriggered();
+                bool canTrigger = dynamicTimesUp && IsPlayerNearEventLocation(dynamicEvent, out _) && dynamicEvent.CanEventBeTriggered();
 
-				DebugService.Log($"[DynamicEventManager] HERE 0 {dynamicEvent.Name} | dynamicTimesUp: {dynamicTimesUp} | IsPlNear?: {IsPlayerNearEventLocation(dynamicEvent, out Vector3 _etrash1)} | CanBeTriggered?: {dynamicEvent.CanEventBeTriggered()}");
+				DebugService.Log($"[DynamicEventManager] HERE 0 {dynamicEvent.Name} | dynamicTimesUp: {dynamicTimesUp} | IsPlNear?: {IsPlayerNearEventLocation(dynamicEvent, out _)} | CanBeTriggered?: {dynamicEvent.CanEventBeTriggered()}");
 
                 // if all of the above do
                 if (dynamicTimesUp && IsPlayerNearEventLocation(dynamicEvent, out Vector3 eventLocation) && dynamicEvent.CanEventBeTriggered())

@@ -143,20 +143,20 @@ public static class EventDataManager
     {
         int gameTimeNow = Game.GameTime;
         // For example, a baseline of 10000 and a current time of 15000 adds 5000 ms.
-        var gametimeelaspsed = gameTimeNow - lastTimeUpdatedAt;
-        lastGameTime += gametimeelaspsed;
+        var elapsed = gameTimeNow - lastTimeUpdatedAt;
+        lastGameTime += elapsed;
         lastTimeUpdatedAt = gameTimeNow;
 
         // underflow prevention on next reload
         if (lastGameTime >= RolloverThreshold)
         {
-            var ogGmeTime = lastGameTime;
+            var originalGameTime = lastGameTime;
             lastGameTime = 0;
             foreach (EventData e in eventDataHashSet)
             {
                 // Every stamp is shifted by the same offset, which preserves elapsed times for the
                 // cooldown check. The extra 500 ms makes records look half a second older.
-                e.GameTimeAtLastExecution -= ogGmeTime + 500;
+                e.GameTimeAtLastExecution -= originalGameTime + 500;
             }
         }
         // The file is rewritten on every 5-second check tick, so play time is kept even without a

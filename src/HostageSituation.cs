@@ -166,11 +166,11 @@ public class HostageSituation : DynamicEventBase
 
         InProgress = true;
         LastLocation = location;
-        Blip b = null;
+        Blip eventBlip = null;
 
         if (!Config.DynamicEvents.DisableBlips)
         {
-            b = HandleEventBlip(location, context, BlipSprite.Hostage);
+            eventBlip = HandleEventBlip(location, context, BlipSprite.Hostage);
         }
 
         // Dynamic Event Cancel -> distance out of range
@@ -235,12 +235,12 @@ public class HostageSituation : DynamicEventBase
             // The first suitable live human within 30 units is moved to a random point within 10
             // units of the attacker and killed. The hostage set is still empty here, so the
             // hostage exclusion has no effect yet.
-            Ped NearbyPed = World.GetNearbyPeds(attacker, 30).FirstOrDefault(h => !hostages.Contains(h) && !attackers.Contains(h) && h.IsAlive && h.IsHuman && h != Game.Player.Character && !swatMembers.Contains(h));
-            if (NearbyPed != null)
+            Ped nearbyPed = World.GetNearbyPeds(attacker, 30).FirstOrDefault(h => !hostages.Contains(h) && !attackers.Contains(h) && h.IsAlive && h.IsHuman && h != Game.Player.Character && !swatMembers.Contains(h));
+            if (nearbyPed != null)
             {
-                NearbyPed.Position = attacker.Position.Around(10f);
-                NearbyPed.Kill();
-                SafeNative.Call(Hash.APPLY_PED_DAMAGE_PACK, NearbyPed, "Fall", 100, 100);
+                nearbyPed.Position = attacker.Position.Around(10f);
+                nearbyPed.Kill();
+                SafeNative.Call(Hash.APPLY_PED_DAMAGE_PACK, nearbyPed, "Fall", 100, 100);
             }
             if (attackerInfo.UseCover)
             {
