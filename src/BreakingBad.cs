@@ -335,11 +335,11 @@ public class BreakingBad : DynamicEventBase
         var random = new Random();
         // Reuses a Journey van only if it sits exactly on the encounter point, so an earlier van
         // left in place is not duplicated; any offset, however small, makes a new one.
-        var EventVehicle = World.GetAllVehicles().FirstOrDefault(v => v.Model == (Model)VehicleHash.Journey && v.Position == CurrentEncounter.Location);
-        if (EventVehicle == null)
-            Van = World.CreateVehicle((Model)VehicleHash.Journey, CurrentEncounter.Location, CurrentEncounter.VehicleHeading);
+        var existingVan = World.GetAllVehicles().FirstOrDefault(v => v.Model == (Model)VehicleHash.Journey && v.Position == CurrentEncounter.Location);
+        if (existingVan == null)
+            Van = World.CreateVehicle(VehicleHash.Journey, CurrentEncounter.Location, CurrentEncounter.VehicleHeading);
         else
-            Van = EventVehicle;
+            Van = existingVan;
         GarbageCleaner.AddEntity(Van);
         Van.LockStatus = VehicleLockStatus.LockedForPlayer;
         Ped Heis = SpawnPedFromXml(HeisenbergData);
@@ -521,7 +521,7 @@ public class BreakingBad : DynamicEventBase
         var briefcasePosition = position.Around(1f);
         Model briefcaseModel = new Model("prop_security_case_01");
         // The pickup holds 5000 of cash.
-        var briefcase = World.CreatePickup(PickupType.MoneySecurityCase, briefcasePosition, briefcaseModel, 5000);
+        World.CreatePickup(PickupType.MoneySecurityCase, briefcasePosition, briefcaseModel, 5000);
     }
 
     private PedHash GetRandomPedHash(HashSet<PedHash> membersPool, Random rnd)
@@ -585,7 +585,7 @@ public class BreakingBad : DynamicEventBase
         // Sharing the player's relationship group keeps the allies from turning on the player.
         ped.RelationshipGroup = Game.Player.Character.RelationshipGroup;
         var pedProperties = doc.Root.Element("PedProperties");
-        // Устанавливаем компоненты
+        // Set the components
         var components = pedProperties.Element("PedComps").Elements();
         foreach (var comp in components)
         {
@@ -597,7 +597,7 @@ public class BreakingBad : DynamicEventBase
             SafeNative.Call(Hash.SET_PED_COMPONENT_VARIATION, ped.Handle, componentId, drawableId, textureId, 0);
         }
 
-        // Устанавливаем пропсы
+        // Set the props
         var propsElements = pedProperties.Element("PedProps").Elements();
         foreach (var prop in propsElements)
         {

@@ -176,14 +176,11 @@ public class PedPickup : DynamicEventBase
             { }, 
             () =>
             {
-                Action scenario = delegate
-                {
-                };
                 // Nested watcher created once the passenger exists: if the player drifts past 150
                 // units or the event stops, the passenger is checked for still being in
                 // customGroup, which counts as a completed run.
                 GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(() => InProgress && Game.Player.Character.Position.DistanceTo(currentPassenger.Position) <= 150,
-                    scenario,
+                    delegate { },
                 delegate
                 {
                     if (currentPassenger == null || !currentPassenger.Exists() || !currentPassenger.IsAlive) return;
@@ -282,8 +279,8 @@ public class PedPickup : DynamicEventBase
         Vector3 loc = CurrentEncounter.Location;
         Random random = new Random();
         // Picks a uniformly random ped model from the pool; an empty pool would throw here.
-        PedHash Pass = CurrentEncounter.PassengersPool.ElementAt(random.Next(CurrentEncounter.PassengersPool.Count));
-        currentPassenger = ImmersifyII.CreatePed(Pass, loc, CurrentEncounter.PassengerHeading);
+        PedHash passengerModel = CurrentEncounter.PassengersPool.ElementAt(random.Next(CurrentEncounter.PassengersPool.Count));
+        currentPassenger = ImmersifyII.CreatePed(passengerModel, loc, CurrentEncounter.PassengerHeading);
         currentPassenger.SetCustomData("scenario_dummy_ped", true);
         currentPassenger.SetCustomData("ableToInteract", true);
         currentPassenger.SetCustomData("playerInteracted", false);
@@ -309,8 +306,8 @@ public class PedPickup : DynamicEventBase
         // entry is ever read, so VehiclesPool is needed only when that key is non-zero.
         if (CurrentEncounter.VehicleSpawnPosition.First().Key != new Vector3(0,0,0))
         {
-            VehicleHash Veh = CurrentEncounter.VehiclesPool.ElementAt(random.Next(CurrentEncounter.VehiclesPool.Count));
-            spawnedVehicle = World.CreateVehicle(Veh, CurrentEncounter.VehicleSpawnPosition.First().Key, CurrentEncounter.VehicleSpawnPosition.First().Value);
+            VehicleHash vehicleModel = CurrentEncounter.VehiclesPool.ElementAt(random.Next(CurrentEncounter.VehiclesPool.Count));
+            spawnedVehicle = World.CreateVehicle(vehicleModel, CurrentEncounter.VehicleSpawnPosition.First().Key, CurrentEncounter.VehicleSpawnPosition.First().Value);
             GarbageCleaner.AddEntity(spawnedVehicle);
 
             // Negative engine health and zero body health together with the damage calls and burst
@@ -432,9 +429,9 @@ public class PedPickup : DynamicEventBase
                 currentEventBlip.Alpha = 0;
                 currentEventBlip.Delete();
             }
-            var hashKey = SafeNative.Call<int>(Hash.GET_PLAYER_GROUP, Game.Player);
+            var playerGroupId = SafeNative.Call<int>(Hash.GET_PLAYER_GROUP, Game.Player);
 
-            SafeNative.Call(Hash.SET_PED_AS_GROUP_MEMBER, currentPassenger, hashKey);
+            SafeNative.Call(Hash.SET_PED_AS_GROUP_MEMBER, currentPassenger, playerGroupId);
             PedGroup playerGroup = Game.Player.Character.PedGroup;
             playerGroup.Add(currentPassenger, false);
             currentPassenger.CanWrithe = false;

@@ -152,11 +152,11 @@ public class ShopRobbery : DynamicEventBase
     {
         SecurityCameras.Supress = true;
 
-        Vector3 RobberLocation = CurrentEncounter.Location;
+        Vector3 robberLocation = CurrentEncounter.Location;
 
         // Use ImmersifyII.CreatePed to make robber
         Ped robber = ImmersifyII.CreatePed(
-            PedHash.Dealer01SMY, RobberLocation);
+            PedHash.Dealer01SMY, robberLocation);
 
         GlobalAsync.AddAsyncEvent(new ContinuousAsyncEvent(() => robber == null, () => { }, () =>
         {
@@ -238,7 +238,6 @@ public class ShopRobbery : DynamicEventBase
 
         }, () =>
         {
-            int numOfExtrasSpawned = World.GetAllPeds().Count(p => DebugService.GetPedModelName(p) == "ShopKeep01" && p.Handle != shopkeeper.Handle);
             World.GetAllPeds().Where(p => DebugService.GetPedModelName(p) == "ShopKeep01" && p.Handle != shopkeeper.Handle).First().Position = new Vector3(0, 0, 0);
         }, 1000));
 
