@@ -178,7 +178,7 @@ public static class Combat
                             // back on below.
                             if(Enemies.ToHashSet().LastOrDefault(e => e.State == Enemy.ActionState.Search) == enemyInstance)
                             {
-                                ReinforcementsManager.Supress = true;
+                                ReinforcementsManager.Suppress = true;
                                 // Iterates over a copy because Enemies is changed inside the loop.
                                 foreach (Enemy e in Enemies.Where(e => e.State == Enemy.ActionState.Search).ToHashSet())
                                 {
@@ -189,7 +189,7 @@ public static class Combat
 
                             enemyInstance.Release();
                             Enemies.Remove(enemyInstance);
-                            ReinforcementsManager.Supress = false;
+                            ReinforcementsManager.Suppress = false;
                             continue;
                         }
                     }

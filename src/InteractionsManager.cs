@@ -23,7 +23,7 @@ public static class InteractionsManager
     /// while interactions are disabled.
     /// </summary>
     private static PeriodicExecutor Cleaner = new PeriodicExecutor(CleanUp, 5000);
-    private static bool Supressed = false;
+    private static bool Suppressed = false;
     private static bool InteractionsDisabled = false;
     private static WeaponHash[] pistolWeapons = new WeaponHash[]
 {
@@ -95,7 +95,7 @@ public static class InteractionsManager
 
         if (InteractionsDisabled) return;
 
-        Supressed = Game.Player.Character.IsInStealthMode;
+        Suppressed = Game.Player.Character.IsInStealthMode;
 
         Cleaner.Update();
 
@@ -151,10 +151,10 @@ public static class InteractionsManager
 
             // In stealth mode every nearby ped becomes targetable, and no new interlocutors are
             // registered.
-            if (Supressed && !ped.CanBeTargetted)
+            if (Suppressed && !ped.CanBeTargetted)
                 ped.CanBeTargetted = true;
 
-            if (Supressed) continue;
+            if (Suppressed) continue;
 
             if (!Interlocutor.IsPedSuitable(ped)) continue;
 
@@ -171,7 +171,7 @@ public static class InteractionsManager
         }
 
         // No prompts or unprompted lines while the player is in melee or in stealth.
-        if (Game.Player.Character.IsInMeleeCombat || Supressed) return;
+        if (Game.Player.Character.IsInMeleeCombat || Suppressed) return;
 
         if (!IsFocusedOnInterlocutor)
         {

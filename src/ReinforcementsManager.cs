@@ -21,7 +21,7 @@ public static class ReinforcementsManager
     private static int lastReinforcementSpawn = 0;
     private static int initialEnemyPedsCount = 0;
     private static bool inCombat = false;
-    public static bool Supress = false;
+    public static bool Suppress = false;
     /// <summary>
     /// Replaced by the streamed set when three or fewer enemies remain, so it holds the same object
     /// the caller passed in, not a copy.
@@ -34,9 +34,9 @@ public static class ReinforcementsManager
     private static Dictionary<Ped, Vehicle> enemyDrivers = new Dictionary<Ped, Vehicle>();
 
 
-    public static void SetSupress(bool supress)
+    public static void SetSuppress(bool suppress)
     {
-        Supress = supress;
+        Suppress = suppress;
     }
 
     /// <summary>
@@ -84,7 +84,7 @@ public static class ReinforcementsManager
                 backupChance = -1;
                 return;
             }
-            else if (Supress == true)
+            else if (Suppress == true)
             {
                 return;
             }
@@ -115,7 +115,7 @@ public static class ReinforcementsManager
                 initialEnemyPedsCount = EnemiesStreamed.Count; //automatially resets
             }
 
-            // The timer is only set here, so an empty list or Supress retries on the next call
+            // The timer is only set here, so an empty list or Suppress retries on the next call
             // rather than waiting 10 seconds.
             lastCheck = Game.GameTime;
 
