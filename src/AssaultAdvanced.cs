@@ -134,7 +134,7 @@ public class AssaultAdvanced : DynamicEventBase
     private void Scenario(EventContext context)
     {
         // ----- Select victim (pedestrian on foot, close, not in sight of player)
-        SecurityCameras.Supress = true;
+        SecurityCameras.Suppress = true;
 
         var victims = World.GetAllPeds()
             .Where(p => p.IsHuman && p.IsAlive && !GangData.IsPedCop(p))

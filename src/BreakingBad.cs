@@ -331,7 +331,7 @@ public class BreakingBad : DynamicEventBase
     private void Scenario(EventContext context)
     {
 
-        SecurityCameras.Supress = true;
+        SecurityCameras.Suppress = true;
         var random = new Random();
         // Reuses a Journey van only if it sits exactly on the encounter point, so an earlier van
         // left in place is not duplicated; any offset, however small, makes a new one.

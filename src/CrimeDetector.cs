@@ -9,8 +9,8 @@ public static class CrimeDetector
 
     private static AsyncEventsManager eventsManager = new AsyncEventsManager();
 
-    public static bool StopCrimeSupressionByWitness { get; set; } = false;
-    public static bool StopCrimeSupressionByCamera { get; set; } = false;
+    public static bool StopCrimeSuppressionByWitness { get; set; } = false;
+    public static bool StopCrimeSuppressionByCamera { get; set; } = false;
 
     public static CrimeKind CurrentPlayerCrime;
 
@@ -126,7 +126,7 @@ public static class CrimeDetector
     {
         // Crimes are suppressed near cameras only while the player has no wanted level, so an
         // existing pursuit is unaffected.
-        if (!StopCrimeSupressionByCamera && SecurityCameras.AreAnyCamerasNearPlayer() && GTA.Game.Player.WantedLevel == 0)
+        if (!StopCrimeSuppressionByCamera && SecurityCameras.AreAnyCamerasNearPlayer() && GTA.Game.Player.WantedLevel == 0)
         {
             foreach (CrimeKind crime in Enum.GetValues(typeof(CrimeKind)))
                 SafeNative.Call(GTA.Native.Hash.SUPPRESS_CRIME_THIS_FRAME, GTA.Game.Player, (int)crime);

@@ -110,7 +110,7 @@ public static class DynamicEventManager
                     EventDataManager.UpdateEventData(eventInProgress.Completed.First().Key);
                 }
                 DebugService.Log($"[DynamicEventManager] Previous event in progress but ended, REMOVING! {eventInProgress.Name}.inprogress: {eventInProgress.InProgress}");
-                SecurityCameras.Supress = false;
+                SecurityCameras.Suppress = false;
                 eventInProgress = null;
             }
             else

@@ -133,7 +133,7 @@ public class GangWar : DynamicEventBase
 
     private void Scenario(EventContext context, Blip eventBlip)
     {
-        SecurityCameras.Supress = true;
+        SecurityCameras.Suppress = true;
         Vector3 EncounterLocation = CurrentEncounter.Location;
         Random rnd = new Random();
         // The upper bound of Random.Next is exclusive, so MaxMembers 5 gives 1 to 4 members per

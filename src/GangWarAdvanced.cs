@@ -171,7 +171,7 @@ public class GangWarAdvanced : DynamicEventBase
     // -------------------
     private void Scenario(EventContext context, Blip eventBlip)
     {
-        SecurityCameras.Supress = true;
+        SecurityCameras.Suppress = true;
 
         Vector3 center = CurrentEncounter.Location; // center of the event (alley point or fallback)
         // Random.Next's upper bound is exclusive, so each side gets 1 to MaxMembers-1 fighters,

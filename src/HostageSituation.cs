@@ -215,7 +215,7 @@ public class HostageSituation : DynamicEventBase
         props.Clear();
         // Security cameras are suppressed as soon as the scenario spawns. Nothing in this class
         // sets them back.
-        SecurityCameras.Supress = true;
+        SecurityCameras.Suppress = true;
         foreach (EventEncounter.ActorData attackerInfo in CurrentEncounter.AttackerInfo)
         {
             Ped attacker = ImmersifyII.CreatePed(InternalModels.HumanPed, attackerInfo.Position, attackerInfo.Heading);

@@ -99,7 +99,7 @@ using GTA.Native;
         private void Scenario(EventContext context)
         {
             // Security cameras are suppressed during the scene.
-            SecurityCameras.Supress = true;
+            SecurityCameras.Suppress = true;
             Random rnd = new Random();
             HashSet<Ped> candidates = GetAllPedsNotInPlayerFOV();
             // With no candidate the event ends at once rather than waiting.

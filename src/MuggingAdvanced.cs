@@ -184,7 +184,7 @@ public class MuggingAdvanced : DynamicEventBase
     private void Scenario(EventContext context)
     {
         // Cameras are switched off for the whole scene.
-        SecurityCameras.Supress = true;
+        SecurityCameras.Suppress = true;
 
         var peds = GetAllPedsNotInPlayerFOV();
 

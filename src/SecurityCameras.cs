@@ -20,7 +20,7 @@ public class SecurityCameras
     private int lastScanTime = 0;
     private static float visionDistance = Config.SecurityCameras.DetectionDistance;
 
-    public static bool Supress = false;
+    public static bool Suppress = false;
     private int crimeDetectionTime = -1;
 
     public bool NeverWantedActive = false;
@@ -136,7 +136,7 @@ public class SecurityCameras
 
         // Mirrors the pause flag every frame, so while the system is paused the crime detector is
         // told not to suppress crimes on the camera's behalf.
-        CrimeDetector.StopCrimeSupressionByCamera = NeverWantedActive;
+        CrimeDetector.StopCrimeSuppressionByCamera = NeverWantedActive;
 
         // Any wanted level shows the player can be wanted again, which ends the pause set by the
         // post-report check.
@@ -149,7 +149,7 @@ public class SecurityCameras
         // Only a crime ranked above the one already being reported starts a new report, so
         // repeated frames of the same crime queue a single delayed event until the delay resets
         // CurrentlyReportedCrime.
-        if ((currentCrime != CrimeKind.None) && (Game.Player.WantedLevel == 0) && (currentCrime > CurrentlyReportedCrime) && Supress == false)
+        if ((currentCrime != CrimeKind.None) && (Game.Player.WantedLevel == 0) && (currentCrime > CurrentlyReportedCrime) && Suppress == false)
         {
             foreach (var camera in cameras)
             {
@@ -177,12 +177,12 @@ public class SecurityCameras
                         // report.
                         if (Config.SecurityCameras.CanStopReport == true && camera.CameraProp.HasBeenDamagedBy(Game.Player.Character))
                         {
-                            CrimeDetector.StopCrimeSupressionByCamera = false;
+                            CrimeDetector.StopCrimeSuppressionByCamera = false;
                             return;
                         }
                         else
                         {
-                            CrimeDetector.StopCrimeSupressionByCamera = true;
+                            CrimeDetector.StopCrimeSuppressionByCamera = true;
                         }
 
                         // REPORT_CRIME is called 50 times in one go, and the suppression flag is
@@ -190,7 +190,7 @@ public class SecurityCameras
                         // report is active.
                         for (int i = 0; i < 50; i++)
                         {
-                            CrimeDetector.StopCrimeSupressionByCamera = true;
+                            CrimeDetector.StopCrimeSuppressionByCamera = true;
                             DebugService.Log($"[CCTV] Invoking REPORT_CRIME: {currentCrime}");
 
                             SafeNative.Call(Hash.REPORT_CRIME, Game.Player, (int)currentCrime, 1);
@@ -211,7 +211,7 @@ public class SecurityCameras
                         // reports above to register.
                         GlobalAsync.AddAsyncEvent(new DelayedAsyncEvent(300, () =>
                         {
-                            CrimeDetector.StopCrimeSupressionByCamera = false;
+                            CrimeDetector.StopCrimeSuppressionByCamera = false;
                         }));
 
                     }));
@@ -245,24 +245,24 @@ public class SecurityCameras
                                     CurrentlyReportedCrime = CrimeKind.None;
                                     if (Config.SecurityCameras.CanStopReport == true && camera.CameraProp.HasBeenDamagedBy(Game.Player.Character))
                                     {
-                                        CrimeDetector.StopCrimeSupressionByCamera = false;
+                                        CrimeDetector.StopCrimeSuppressionByCamera = false;
                                         return;
                                     }
                                     else
                                     {
-                                        CrimeDetector.StopCrimeSupressionByCamera = true;
+                                        CrimeDetector.StopCrimeSuppressionByCamera = true;
                                     }
 
                                     for (int i = 0; i < 50; i++)
                                     {
-                                        CrimeDetector.StopCrimeSupressionByCamera = true;
+                                        CrimeDetector.StopCrimeSuppressionByCamera = true;
                                         DebugService.Log($"Invoking REPORT_CRIME: {(int)currentCrime}");
                                         SafeNative.Call(Hash.REPORT_CRIME, Game.Player, (int)currentCrime, 1);
                                     }
 
                                     GlobalAsync.AddAsyncEvent(new DelayedAsyncEvent(3000, () =>
                                     {
-                                        CrimeDetector.StopCrimeSupressionByCamera = false;
+                                        CrimeDetector.StopCrimeSuppressionByCamera = false;
                                     }));
                                 }));
 

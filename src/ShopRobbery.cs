@@ -150,7 +150,7 @@ public class ShopRobbery : DynamicEventBase
     /// </summary>
     private void Start(EventContext context, Ped shopkeeper)
     {
-        SecurityCameras.Supress = true;
+        SecurityCameras.Suppress = true;
 
         Vector3 robberLocation = CurrentEncounter.Location;
 
@@ -170,7 +170,7 @@ public class ShopRobbery : DynamicEventBase
     /// </summary>
     private void Scenario(EventContext context, Ped shopkeeper, Ped robber)
     {
-        SecurityCameras.Supress = true;
+        SecurityCameras.Suppress = true;
 
         GarbageCleaner.AddEntity(robber);
 
