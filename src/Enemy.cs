@@ -31,7 +31,7 @@ public class Enemy
     public int StealthModeChance = 0;
     public int WritheChance = -1;
     public int SearchTickTime = -1;
-    public int Spottingtime = -1;
+    public int SpottingTime = -1;
     public BlipColor BlipColor;
     public int FleeChance = 0;
     public float DistanceToDestination = -1;
@@ -518,7 +518,7 @@ public class Enemy
 
                 // Integer division drops partial seconds. With SearchDurationSeconds 30 and 26.9 s
                 // elapsed, 30 - 26 = 4, which is not above 5, so this is true.
-                bool LessThenFiveSecondsOfSearchLeft = SearchTime != -1 && State.Equals(ActionState.Search) && !(Config.EnemiesSearch.SearchDurationSeconds - ((Game.GameTime - SearchTime) / 1000) > 5);
+                bool lessThanFiveSecondsOfSearchLeft = SearchTime != -1 && State.Equals(ActionState.Search) && !(Config.EnemiesSearch.SearchDurationSeconds - ((Game.GameTime - SearchTime) / 1000) > 5);
 
                 SafeNative.Call(Hash.SET_PED_STEALTH_MOVEMENT, Actor, true, "DEFAULT_ACTION");
 
@@ -529,7 +529,7 @@ public class Enemy
                     () => {
                         // The loop only runs while the ped is still flagged as an enemy, alive,
                         // not fleeing and searching, and more than five seconds of search remain.
-                        return Actor.GetCustomDataAsBool("IsEnemy") && Actor.IsAlive && !Actor.IsFleeing && Actor.Exists() && State.Equals(ActionState.Search) && !LessThenFiveSecondsOfSearchLeft;
+                        return Actor.GetCustomDataAsBool("IsEnemy") && Actor.IsAlive && !Actor.IsFleeing && Actor.Exists() && State.Equals(ActionState.Search) && !lessThanFiveSecondsOfSearchLeft;
                     },
                     () =>
                     {
@@ -537,10 +537,10 @@ public class Enemy
                         // This is recomputed each tick because the captured local is what the
                         // condition above reads; without this line the loop would never see the
                         // search running out.
-                        LessThenFiveSecondsOfSearchLeft = SearchTime != -1 && State.Equals(ActionState.Search) && !(Config.EnemiesSearch.SearchDurationSeconds - ((Game.GameTime - SearchTime) / 1000) > 5);
-                        bool blipVisualIsBareleyVisible = Game.Player.IsPedInFov(Actor);
+                        lessThanFiveSecondsOfSearchLeft = SearchTime != -1 && State.Equals(ActionState.Search) && !(Config.EnemiesSearch.SearchDurationSeconds - ((Game.GameTime - SearchTime) / 1000) > 5);
+                        bool isActorInPlayerView = Game.Player.IsPedInFov(Actor);
 
-                        if (blipVisualIsBareleyVisible)
+                        if (isActorInPlayerView)
                         {
                             if (enemyBlip.Alpha < 255)
                             {
