@@ -279,8 +279,7 @@ public static class InteractionsManager
             else if (validActor && bestWeapon.Group != WeaponGroup.Unarmed && Game.IsControlJustPressed(Control.Attack))
             {
                 Game.DisableControlThisFrame(Control.Attack);
-                var currentWeapon = bestWeapon.Hash;
-                WeaponHash bestPistol = currentWeapon;
+                WeaponHash bestPistol = bestWeapon.Hash;
 
                 // The first pistol the player owns, in array order, is selected, so the order of
                 // pistolWeapons is the priority order. If the player owns no pistol, the best
