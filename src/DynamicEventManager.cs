@@ -139,8 +139,6 @@ public static class DynamicEventManager
 
                 // An event that has never run ignores its own interval.
                 bool dynamicTimesUp = dynamicEvent.PrevExecutionTime > 0 ? Game.GameTime >= dynamicEvent.NextExecutionTime : true; // dynamic events only
-                bool canTrigger = dynamicTimesUp && IsPlayerNearEventLocation(dynamicEvent, out _) && dynamicEvent.CanEventBeTriggered();
-
 				DebugService.Log($"[DynamicEventManager] HERE 0 {dynamicEvent.Name} | dynamicTimesUp: {dynamicTimesUp} | IsPlNear?: {IsPlayerNearEventLocation(dynamicEvent, out _)} | CanBeTriggered?: {dynamicEvent.CanEventBeTriggered()}");
 
                 // if all of the above do
